@@ -14,8 +14,6 @@ using System.Management;
 using DDCSharedFiles;
 using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Win32;
-using AEiProtect.AEiProtectLic;
-using ConsoleApp3;
 using System.Text.RegularExpressions; 
 
 namespace LansaZo

@@ -905,7 +905,7 @@ namespace LansaZo
                 return;
             }
 
-            connection.OnNotificationEvent += new StreamingSubscriptionConnection.NotificationEventDelegate(OnEventNotification);
+            connection.OnNotificationEvent += new StreamingSubscriptionConnection.NotificationEventDelegate(OnEvent);
             connection.OnDisconnect += new StreamingSubscriptionConnection.SubscriptionErrorDelegate(OnDisconnectEvent);
             connection.OnSubscriptionError += new StreamingSubscriptionConnection.SubscriptionErrorDelegate(OnSubscriptionEventError);
         }

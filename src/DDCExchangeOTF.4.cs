@@ -13,7 +13,6 @@ namespace LansaZo
     using System.Text.RegularExpressions;
     using XMLManager;
     using DistributionServer;
-    using DAL;
     using Microsoft.Exchange.WebServices.Data;
 
     public partial class DDCExchangeOTF : IDisposable

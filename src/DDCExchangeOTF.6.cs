@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using MailboxFolderListWithPath = LansaZo.MoveFolderListWithPath;
 
 namespace LansaZo
 {
@@ -406,19 +407,20 @@ namespace LansaZo
                         break;
                 }
 
+                ExchangeEventMbList objExchangeEventMbList = new ExchangeEventMbList();
+                objExchangeEventMbList.strMbEmailId = subscription.Service.ImpersonatedUserId.Id;
+                objExchangeEventMbList.strEventType = notification.EventType.ToString();
                 if (notification is Microsoft.Exchange.WebServices.Data.ItemEvent)
                 {
                     Microsoft.Exchange.WebServices.Data.ItemEvent itemEvent = (Microsoft.Exchange.WebServices.Data.ItemEvent)notification;
-                    // Passes a null ExchangeEventMbList, and MoreItemInfo reads its fields
-                    // straight away, so this call throws on the event thread.
-                    MoreItemInfo(itemEvent, m_objService, null);
+                    MoreItemInfo(itemEvent, m_objService, objExchangeEventMbList);
                     string strItemMsg = "\nItemId: " + itemEvent.ItemId.UniqueId;
                 }
                 else
                 {
                     Microsoft.Exchange.WebServices.Data.FolderEvent folderEvent = (Microsoft.Exchange.WebServices.Data.FolderEvent)notification;
                     String strFolderMsg = "\nFolderId: " + folderEvent.FolderId.UniqueId;
-                    MoreFolderInfo(folderEvent, m_objService, null);
+                    MoreFolderInfo(folderEvent, m_objService, objExchangeEventMbList);
                 }
             }
         }

@@ -6,7 +6,6 @@ using Microsoft.Exchange.WebServices.Data;
 using XMLManager;
 using DDEngine;
 using System.IO;
-using GALMEREX.DAL;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.Management.Automation;
@@ -17,7 +16,6 @@ using System.Data.SqlClient;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using DistributionServer;
-using GALMEREX;
 
 using IOPath = System.IO.Path;
 using System.Web;
@@ -26,7 +24,7 @@ using System.Timers;
 namespace LansaZo
 {
     #region ***Class GALMEREXExchangeOTF***
-    public partial class GALMEREXExchangeOTF : IDisposable
+    public partial class DDCExchangeOTF : IDisposable
     {
         #region Items of Event Folder for All
 
@@ -891,7 +889,7 @@ namespace LansaZo
                                                             DistributionServer.ErrorDetail resultOCR = new DistributionServer.ErrorDetail();
                                                             // The PDF text parser reports failure through
                                                             // strFileResult, not strErrorReturn.
-                                                            ObjGALMEREXRead.GetTextFromPDF(fileBytes, ref strAttachtext, ref strFileResult, m_bIsThreadRunning);
+                                                            ObjDDCRead.GetTextFromPDF(fileBytes, ref strAttachtext, ref strFileResult, m_bIsThreadRunning);
                                                             if (m_bOCREnable)
                                                             {
                                                                 List<Stream> Listpdfimg = new List<Stream>();
@@ -1362,7 +1360,7 @@ namespace LansaZo
                                                         try
                                                         {
                                                             strAttachtext = "";
-                                                            strAttachtext = ObjGALMEREXRead.ReadFileByIFilter(strfilewriteindrive, ref strErrorReturn);
+                                                            strAttachtext = ObjDDCRead.ReadFileByIFilter(strfilewriteindrive, ref strErrorReturn);
                                                         }
                                                         catch (Exception ex)
                                                         {
@@ -1495,7 +1493,7 @@ namespace LansaZo
                                                     string strText = "";
                                                     try
                                                     {
-                                                        strText = ObjGALMEREXRead.ReadFileByIFilter(strfilewriteindrive, ref strErrorReturn);
+                                                        strText = ObjDDCRead.ReadFileByIFilter(strfilewriteindrive, ref strErrorReturn);
                                                     }
                                                     catch (Exception ex)
                                                     {

@@ -7,12 +7,8 @@ using System.Xml;using System.Linq;
 using System.IO;
 using System.Security.Principal;
 using System.Security.AccessControl;
-using DAL;
-using GALMEREXExchange.Controller;
-using LansaZo.Controller;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using DistributionServerLibrary;
 using System.Net.NetworkInformation;
 using System.Net.Mail;
 using System.Net.Sockets;
@@ -22,7 +18,7 @@ using XMLManager;
 
 namespace LansaZo
 {
-    public partial class GALMEREXExchangeOTF : IDisposable
+    public partial class DDCExchangeOTF : IDisposable
     {
         /// <summary>
         /// Returns true for non-mail item classes compared without case, so "IPM.CONTACT" and

@@ -1,4 +1,3 @@
-using GALMEREXSharedFiles;
 using Microsoft.Exchange.WebServices.Data;
 using System;
 using System.IO;
@@ -7,7 +6,7 @@ using System.Management.Automation;
 
 namespace LansaZo
 {
-    public partial class GALMEREXExchangeOTF : IDisposable
+    public partial class DDCExchangeOTF : IDisposable
     {
         /// <summary>
         /// Tries to load the attachment into objStream up to m_iAttempWhenFailed times and returns
