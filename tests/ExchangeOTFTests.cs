@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using DDCSharedFiles;
+using XMLManager;
+using Xunit;
+
+namespace LansaZo.Tests
+{
+    /// <summary>The back end as the start runs it, over a store of the Exchange stand-in that each test makes.</summary>
+    public class ExchangeOTFTests
+    {
+        private const string Alice = "alice@corp.test";
+        private const string Card = "4111-1111-1111-1111";
+        private const string Ssn = "123-45-6789";
+
+        private static KeyValuePair<string, byte[]> Attachment(string name, string text)
+        {
+            return new KeyValuePair<string, byte[]>(name, Encoding.UTF8.GetBytes(text));
+        }
+
+        private static string Properties(string item)
+        {
+            string path = Path.Combine(item, "properties.txt");
+            return File.Exists(path) ? File.ReadAllText(path) : "";
+        }
+
+        [Fact]
+        public void NewMailWithAMatchIsRecordedAndTaggedButOneWithoutIsNot()
+        {
+            using (var store = new ExchangeTestStore(Alice))
+            using (var run = new RunningOTF(ExchangeTestStore.MakeProfile()))
+            {
+                string plain = store.AddMail(store.Folder(Alice, "Inbox"), "Lunch", "See you at noon.");
+                string hit = store.AddMail(store.Folder(Alice, "Inbox"), "Payment", "Please charge card " + Card + " today.");
+
+                ExchangeTestStore.WaitFor(() => run.Records().Length > 0, 60, "a findings record");
+                ExchangeTestStore.WaitFor(() => Properties(hit).Contains("lp_ddc"), 20, "the item's tags");
+                Thread.Sleep(3000);
+
+                string record = run.Records().Single();
+                Assert.Contains("<sub>Payment</sub>", record);
+                Assert.Contains("<mp>" + Alice + "\\Inbox</mp>", record);
+                Assert.Contains("<n>CreditCard</n><v>" + Card + "</v>", record);
+                Assert.Contains("lp_compliance\tString\tCreditCard", Properties(hit));
+                Assert.DoesNotContain("lp_ddc", Properties(plain));
+            }
+        }
+
+        [Fact]
+        public void RecordsAreMovedToTempFileServerOnStop()
+        {
+            Profile profile = ExchangeTestStore.MakeProfile();
+            using (var store = new ExchangeTestStore(Alice))
+            {
+                using (var run = new RunningOTF(profile))
+                {
+                    store.AddMail(store.Folder(Alice, "Inbox"), "Payroll", "SSN " + Ssn);
+                    ExchangeTestStore.WaitFor(() => run.Records().Length > 0, 60, "a findings record");
+                }
+
+                string moved = Path.Combine(ExchangeTestStore.ProgramFolder, "DDCModule", "ExchCache", "TempFileServer", profile.Name, "Success");
+                Assert.Contains(Ssn, File.ReadAllText(Directory.GetFiles(moved, "*.exch").Single()));
+                Assert.Empty(Directory.GetFiles(Path.Combine(ExchangeTestStore.CacheFolder(profile), "Success")));
+                Assert.False(File.Exists(Path.Combine(ExchangeTestStore.CacheFolder(profile), "SQLInstanceRunning.txt")));
+            }
+        }
+
+        [Fact]
+        public void OnlineProfileIsWatchedThroughTheTenant()
+        {
+            Profile profile = ExchangeTestStore.MakeProfile("Exchange Online");
+            profile.Dataset.Username = "admin@corp.test";
+            using (var store = new ExchangeTestStore(Alice))
+            {
+                File.AppendAllText(Path.Combine(store.Root, "accounts.txt"), "admin@corp.test\t" + ExchangeTestStore.Password + "\tadmin@corp.test\n");
+                using (var run = new RunningOTF(profile))
+                {
+                    store.AddMail(store.Folder(Alice, "Inbox"), "Card", "Card " + Card);
+                    ExchangeTestStore.WaitFor(() => run.Records().Length > 0, 60, "a findings record");
+                    Assert.Contains("<srv>localhost</srv>", run.Records()[0]);
+                }
+            }
+        }
+
+        [Theory]
+        [InlineData("Include Selected", Ssn, Card)]
+        [InlineData("Exclude Selected", Card, Ssn)]
+        public void OnlyAttachmentsOfTheChosenTypesAreRead(string mode, string found, string notFound)
+        {
+            using (var store = new ExchangeTestStore(Alice))
+            using (var run = new RunningOTF(ExchangeTestStore.MakeProfile("Exchange OnPremise", mode, ".txt")))
+            {
+                store.AddMail(store.Folder(Alice, "Inbox"), "Files", "Two files attached.",
+                    Attachment("ssn.txt", "employee " + Ssn), Attachment("card.csv", "card," + Card));
+
+                ExchangeTestStore.WaitFor(() => run.Records().Length > 0, 60, "a findings record");
+                string record = run.Records().Single();
+                Assert.Contains(found, record);
+                Assert.DoesNotContain(notFound, record);
+            }
+        }
+
+        [Theory]
+        [InlineData("All")]
+        [InlineData("Include Selected")]
+        [InlineData("Exclude Selected")]
+        public void ItemsOfAFolderMovedInAreScanned(string mode)
+        {
+            using (var store = new ExchangeTestStore(Alice))
+            using (var run = new RunningOTF(ExchangeTestStore.MakeProfile("Exchange OnPremise", mode, ".txt")))
+            {
+                string outside = Path.Combine(store.Root, "outside");
+                store.AddMail(outside, "Old", "Old card " + Card);
+                Directory.Move(outside, store.Folder(Alice, "Archive"));
+
+                ExchangeTestStore.WaitFor(() => run.Records().Length > 0, 60, "a findings record");
+                string record = run.Records().Single();
+                Assert.Contains("<mp>" + Alice + "\\Archive</mp>", record);
+                Assert.Contains(Card, record);
+            }
+        }
+
+        [Fact]
+        public void DocxAttachmentIsRead()
+        {
+            var docx = new MemoryStream();
+            using (var zip = new ZipArchive(docx, ZipArchiveMode.Create, true))
+            using (var writer = new StreamWriter(zip.CreateEntry("word/document.xml").Open()))
+            {
+                writer.Write("<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>SSN " + Ssn + "</w:t></w:r></w:p></w:body></w:document>");
+            }
+
+            using (var store = new ExchangeTestStore(Alice))
+            using (var run = new RunningOTF(ExchangeTestStore.MakeProfile()))
+            {
+                store.AddMail(store.Folder(Alice, "Inbox"), "Report", "See the report.", new KeyValuePair<string, byte[]>("report.docx", docx.ToArray()));
+
+                ExchangeTestStore.WaitFor(() => run.Records().Length > 0, 60, "a findings record");
+                Assert.Contains("<n>SSN</n><v>" + Ssn + "</v>", run.Records().Single());
+            }
+        }
+
+        [Fact]
+        public void AlertEmailReachesTheSmtpServer()
+        {
+            var smtp = new TcpListener(IPAddress.Loopback, 0);
+            smtp.Start();
+            string received = null;
+            var server = new Thread(() => received = ServeOneMail(smtp));
+            server.Start();
+            string alertFile = Path.Combine(ExchangeTestStore.ProgramFolder, "EmailAlertInfo.dat");
+            File.WriteAllText(alertFile, string.Join("\r\r\n", "<ALERT_FLAG>true</ALERT_FLAG>", "<EMAIL_ACCOUNT>", "<SENDER>dlp@corp.test</SENDER>",
+                "<LOGIN></LOGIN>", "<PWD></PWD>", "<SERVER>127.0.0.1</SERVER>", "<SSL_FLAG>false</SSL_FLAG>",
+                "<PORT>" + ((IPEndPoint)smtp.LocalEndpoint).Port + "</PORT>", "<RCPT>security@corp.test</RCPT>", "<ALERTTYPE>Email</ALERTTYPE>",
+                "<ACTION>Notify</ACTION>", "<BODY>Sensitive data was found.</BODY>", "</EMAIL_ACCOUNT>", ""));
+            try
+            {
+                using (var store = new ExchangeTestStore(Alice))
+                using (var run = new RunningOTF(ExchangeTestStore.MakeProfile()))
+                {
+                    store.AddMail(store.Folder(Alice, "Inbox"), "Payment", "Card " + Card);
+                    Assert.True(server.Join(TimeSpan.FromSeconds(60)), "no alert e-mail arrived");
+                }
+            }
+            finally
+            {
+                File.Delete(alertFile);
+                smtp.Stop();
+            }
+
+            Assert.Contains("RCPT TO:<security@corp.test>", received);
+            Assert.Contains("MAIL FROM:<dlp@corp.test>", received);
+            Assert.Contains("Sensitive data was found.", received);
+            Assert.Contains("Subject: Payment", received);
+            Assert.Contains("Found: CreditCard", received);
+        }
+
+        /// <summary>Takes one e-mail over SMTP and returns the whole conversation the client sent.</summary>
+        private static string ServeOneMail(TcpListener listener)
+        {
+            var conversation = new StringBuilder();
+            using (TcpClient client = listener.AcceptTcpClient())
+            using (var reader = new StreamReader(client.GetStream(), Encoding.ASCII))
+            using (var writer = new StreamWriter(client.GetStream(), Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true })
+            {
+                writer.WriteLine("220 test SMTP");
+                bool inData = false;
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    conversation.AppendLine(line);
+                    if (inData)
+                    {
+                        if (line == ".")
+                        {
+                            inData = false;
+                            writer.WriteLine("250 queued");
+                        }
+                    }
+                    else if (line.StartsWith("DATA", StringComparison.OrdinalIgnoreCase))
+                    {
+                        inData = true;
+                        writer.WriteLine("354 go on");
+                    }
+                    else if (line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase))
+                    {
+                        writer.WriteLine("221 bye");
+                        break;
+                    }
+                    else
+                    {
+                        writer.WriteLine("250 OK");
+                    }
+                }
+            }
+            return conversation.ToString();
+        }
+
+        [Fact]
+        public void ValidateExchangeAcceptsTheRightPasswordOnly()
+        {
+            using (new ExchangeTestStore())
+            {
+                var otf = new DDCExchangeOTF();
+                string error = "";
+                Assert.True(otf.ValidateExchange(ExchangeTestStore.Admin, ExchangeTestStore.Password, "localhost", false, ref error), error);
+
+                Assert.False(otf.ValidateExchange(ExchangeTestStore.Admin, "wrong", "localhost", false, ref error));
+                Assert.Contains("password is incorrect", error);
+            }
+        }
+
+        [Fact]
+        public void GetAllFoldersListsTheMailFoldersButNotHiddenOnes()
+        {
+            using (var store = new ExchangeTestStore())
+            {
+                string mailbox = Path.Combine(store.Root, "mailboxes", "admin@corp.test");
+                Directory.CreateDirectory(Path.Combine(mailbox, "Projects", "2026"));
+                Directory.CreateDirectory(Path.Combine(mailbox, "Secret"));
+                File.WriteAllText(Path.Combine(mailbox, "Secret", "properties.txt"), "tag:4340\tBoolean\tTrue\n");
+                var logon = new ServiceDialog();
+                logon.OnstartLogon(ExchangeTestStore.Admin, ExchangeTestStore.Password, "localhost", 4);
+
+                string error = "";
+                var folders = new DDCExchangeOTF().GetAllFolders(logon.CurrentService, "admin@corp.test", "admin", ref error);
+
+                Assert.Equal(new[] { "admin@corp.test\\Inbox", "admin@corp.test\\Projects", "admin@corp.test\\Projects\\2026" },
+                    folders.Select(f => f.FolderPath).OrderBy(p => p).ToArray());
+            }
+        }
+    }
+}
