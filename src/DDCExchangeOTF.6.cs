@@ -410,6 +410,7 @@ namespace LansaZo
                 ExchangeEventMbList objExchangeEventMbList = new ExchangeEventMbList();
                 objExchangeEventMbList.strMbEmailId = subscription.Service.ImpersonatedUserId.Id;
                 objExchangeEventMbList.strEventType = notification.EventType.ToString();
+                m_strMailboxForAlert = objExchangeEventMbList.strMbEmailId;
                 if (notification is Microsoft.Exchange.WebServices.Data.ItemEvent)
                 {
                     Microsoft.Exchange.WebServices.Data.ItemEvent itemEvent = (Microsoft.Exchange.WebServices.Data.ItemEvent)notification;

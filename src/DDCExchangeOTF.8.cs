@@ -150,31 +150,35 @@ namespace LansaZo
         /// <summary>Binds the item up to m_iAttempWhenFailed times, as GetStreamIfLoadFailed loads.</summary>
         private bool GetItemBindIfLoadFailed(ExchangeService service, ItemId itemId, PropertySet propertySet, ref Item item, ref string strErrorReturn)
         {
-            for (int c = 1; c <= m_iAttempWhenFailed && m_bIsThreadRunning; c++)
+            Item bound = null;
+            if (!BindWithRetries(() => bound = Item.Bind(service, itemId, propertySet), ref strErrorReturn))
             {
-                strErrorReturn = "";
-                try
-                {
-                    item = Item.Bind(service, itemId, propertySet);
-                    return true;
-                }
-                catch (Exception ex)
-                {
-                    strErrorReturn = ex.Message;
-                    System.Threading.Thread.Sleep(400);
-                }
+                return false;
             }
-            return false;
+            item = bound;
+            return true;
         }
 
         private bool GetLoadFolderIfFailed(ExchangeService service, FolderId folderId, PropertySet propertySet, ref Folder folder, ref string strErrorReturn)
+        {
+            Folder bound = null;
+            if (!BindWithRetries(() => bound = Folder.Bind(service, folderId, propertySet), ref strErrorReturn))
+            {
+                return false;
+            }
+            folder = bound;
+            return true;
+        }
+
+        /// <summary>Runs the bind until it succeeds, at most m_iAttempWhenFailed times while the thread runs; the last error stays in strErrorReturn.</summary>
+        private bool BindWithRetries(Action bind, ref string strErrorReturn)
         {
             for (int c = 1; c <= m_iAttempWhenFailed && m_bIsThreadRunning; c++)
             {
                 strErrorReturn = "";
                 try
                 {
-                    folder = Folder.Bind(service, folderId, propertySet);
+                    bind();
                     return true;
                 }
                 catch (Exception ex)

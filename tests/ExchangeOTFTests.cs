@@ -178,6 +178,7 @@ namespace LansaZo.Tests
             Assert.Contains("RCPT TO:<security@corp.test>", received);
             Assert.Contains("MAIL FROM:<dlp@corp.test>", received);
             Assert.Contains("Sensitive data was found.", received);
+            Assert.Contains("Mailbox: " + Alice, received);
             Assert.Contains("Subject: Payment", received);
             Assert.Contains("Found: CreditCard", received);
         }

@@ -24,7 +24,7 @@ namespace DataAccessLayer
     /// Each finding becomes one row of ExchangeFindings (Schema.sql); a file is removed once all
     /// its rows are stored. When the database cannot be reached the files stay and the error is
     /// logged. The worker polls every few seconds and ends when the profile's
-    /// SQLInstanceRunning.txt is gone (StopExchangeOTF removes it) or when Stop() is called.
+    /// SQLInstanceRunning.txt is gone (StopExchangeOTF removes it).
     /// </summary>
     public class SQLInsertion
     {
@@ -45,7 +45,6 @@ namespace DataAccessLayer
         private readonly Profile m_Profile;
         private readonly string m_strProgramFolder;
         private readonly string m_strCacheFolder;
-        private readonly ManualResetEvent m_StopSignal = new ManualResetEvent(false);
 
         public SQLInsertion(string component, Profile profile)
             : this(component, profile, Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), true)
@@ -72,12 +71,6 @@ namespace DataAccessLayer
 
         /// <summary>Seconds to wait for the database server on each pass.</summary>
         public int ConnectTimeoutSeconds { get; set; } = 120;
-
-        /// <summary>Ends the worker after its current pass.</summary>
-        public void Stop()
-        {
-            m_StopSignal.Set();
-        }
 
         /// <summary>
         /// One pass: stores the records of every *.exch file of the Success folder and removes the
@@ -131,8 +124,9 @@ namespace DataAccessLayer
             string runningFile = Path.Combine(m_strCacheFolder, "SQLInstanceRunning.txt");
             // The caller creates the running file right after starting the worker, so it is
             // checked only after the first wait.
-            while (!m_StopSignal.WaitOne(PollMilliseconds))
+            while (true)
             {
+                Thread.Sleep(PollMilliseconds);
                 StoreFindings();
                 if (!File.Exists(runningFile))
                 {
