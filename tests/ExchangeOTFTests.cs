@@ -148,7 +148,7 @@ namespace LansaZo.Tests
         }
 
         [Fact]
-        public void AlertEmailReachesTheSmtpServer()
+        public void AlertSettingsWrittenWhileRunningSendTheAlertEmail()
         {
             var smtp = new TcpListener(IPAddress.Loopback, 0);
             smtp.Start();
@@ -156,15 +156,15 @@ namespace LansaZo.Tests
             var server = new Thread(() => received = ServeOneMail(smtp));
             server.Start();
             string alertFile = Path.Combine(ExchangeTestStore.ProgramFolder, "EmailAlertInfo.dat");
-            File.WriteAllText(alertFile, string.Join("\r\r\n", "<ALERT_FLAG>true</ALERT_FLAG>", "<EMAIL_ACCOUNT>", "<SENDER>dlp@corp.test</SENDER>",
-                "<LOGIN></LOGIN>", "<PWD></PWD>", "<SERVER>127.0.0.1</SERVER>", "<SSL_FLAG>false</SSL_FLAG>",
-                "<PORT>" + ((IPEndPoint)smtp.LocalEndpoint).Port + "</PORT>", "<RCPT>security@corp.test</RCPT>", "<ALERTTYPE>Email</ALERTTYPE>",
-                "<ACTION>Notify</ACTION>", "<BODY>Sensitive data was found.</BODY>", "</EMAIL_ACCOUNT>", ""));
             try
             {
                 using (var store = new ExchangeTestStore(Alice))
                 using (var run = new RunningOTF(ExchangeTestStore.MakeProfile()))
                 {
+                    File.WriteAllText(alertFile, string.Join("\r\r\n", "<ALERT_FLAG>true</ALERT_FLAG>", "<EMAIL_ACCOUNT>", "<SENDER>dlp@corp.test</SENDER>",
+                        "<LOGIN></LOGIN>", "<PWD></PWD>", "<SERVER>127.0.0.1</SERVER>", "<SSL_FLAG>false</SSL_FLAG>",
+                        "<PORT>" + ((IPEndPoint)smtp.LocalEndpoint).Port + "</PORT>", "<RCPT>security@corp.test</RCPT>", "<ALERTTYPE>Email</ALERTTYPE>",
+                        "<ACTION>Notify</ACTION>", "<BODY>Sensitive data was found.</BODY>", "</EMAIL_ACCOUNT>", ""));
                     store.AddMail(store.Folder(Alice, "Inbox"), "Payment", "Card " + Card);
                     Assert.True(server.Join(TimeSpan.FromSeconds(60)), "no alert e-mail arrived");
                 }
@@ -222,6 +222,21 @@ namespace LansaZo.Tests
                 }
             }
             return conversation.ToString();
+        }
+
+        [Fact]
+        public void StartWithAWrongPasswordFailsAndKeepsTheErrorForTheProfile()
+        {
+            Profile profile = ExchangeTestStore.MakeProfile();
+            profile.Dataset.Password = SysazoEncryption.EncryptString("wrong");
+            string errorFile = Path.Combine(ExchangeTestStore.ProgramFolder, "Profiles", profile.ProfileID + ".err");
+            using (new ExchangeTestStore())
+            {
+                Assert.False(new DDCExchangeOTF().StartExchangeOTF(profile));
+            }
+
+            Assert.Equal("The user name or password is incorrect", File.ReadAllText(errorFile));
+            File.Delete(errorFile);
         }
 
         [Fact]
