@@ -143,13 +143,13 @@ namespace LansaZo
 
                     try
                     {
-                        // If the property is missing, TryGetProperty returns false and leaves the
-                        // string null. The Trim call then throws, and the catch below leaves
-                        // strIdMessageId null for this item.
+                        // If the property is missing (a draft, or any item never sent),
+                        // TryGetProperty returns false and leaves the string null. The id is then
+                        // taken as empty, so the item is still recorded.
                         item.TryGetProperty(PidTagInternetMessageId, out strIdMessageId);
                         // The angle brackets around the Internet message id are removed so the id
                         // fits inside the tag markup used later.
-                        strIdMessageId = strIdMessageId.TrimStart('<').TrimEnd('>');
+                        strIdMessageId = (strIdMessageId ?? "").TrimStart('<').TrimEnd('>');
 
                     }
                     catch (Exception ex)

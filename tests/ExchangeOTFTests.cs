@@ -118,12 +118,14 @@ namespace LansaZo.Tests
             {
                 string outside = Path.Combine(store.Root, "outside");
                 store.AddMail(outside, "Old", "Old card " + Card);
+                string draft = Path.Combine(store.AddMail(outside, "Draft", "Draft SSN " + Ssn), "message.txt");
+                File.WriteAllLines(draft, File.ReadAllLines(draft).Where(line => !line.StartsWith("Message-Id:")));
                 Directory.Move(outside, store.Folder(Alice, "Archive"));
 
-                ExchangeTestStore.WaitFor(() => run.Records().Length > 0, 60, "a findings record");
-                string record = run.Records().Single();
-                Assert.Contains("<mp>" + Alice + "\\Archive</mp>", record);
-                Assert.Contains(Card, record);
+                ExchangeTestStore.WaitFor(() => string.Concat(run.Records()).Contains(Card) && string.Concat(run.Records()).Contains(Ssn), 60, "the findings of both mails");
+                string records = string.Concat(run.Records());
+                Assert.Contains("<mp>" + Alice + "\\Archive</mp>", records);
+                Assert.Contains("<sub>Draft</sub>", records);
             }
         }
 
@@ -144,6 +146,39 @@ namespace LansaZo.Tests
 
                 ExchangeTestStore.WaitFor(() => run.Records().Length > 0, 60, "a findings record");
                 Assert.Contains("<n>SSN</n><v>" + Ssn + "</v>", run.Records().Single());
+            }
+        }
+
+        [Fact]
+        public void TextOfAnImageAttachmentIsReadWhenOCRIsEnabled()
+        {
+            Profile profile = ExchangeTestStore.MakeProfile();
+            profile.FileMask.OCREnabled = 1;
+            using (var store = new ExchangeTestStore(Alice))
+            using (var run = new RunningOTF(profile))
+            {
+                store.AddMail(store.Folder(Alice, "Inbox"), "Scan", "The scan is attached.",
+                    new KeyValuePair<string, byte[]>("scan.png", OCRTests.MakePng("SSN " + Ssn, 500, 80)));
+
+                ExchangeTestStore.WaitFor(() => run.Records().Length > 0, 60, "a findings record");
+                Assert.Contains("<n>SSN</n><v>" + Ssn + "</v>", run.Records().Single());
+            }
+        }
+
+        [Fact]
+        public void AttachmentThatCannotBeReadGivesAnErrorRecordNamingIt()
+        {
+            Profile profile = ExchangeTestStore.MakeProfile();
+            string failed = Path.Combine(ExchangeTestStore.CacheFolder(profile), "Failed");
+            using (var store = new ExchangeTestStore(Alice))
+            using (var run = new RunningOTF(profile))
+            {
+                store.AddMail(store.Folder(Alice, "Inbox"), "Broken", "See the file.", Attachment("broken.docx", "this is no zip package"));
+
+                ExchangeTestStore.WaitFor(() => Directory.Exists(failed) && Directory.GetFiles(failed, "*.txt").Length > 0, 60, "an error record");
+                string record = File.ReadAllText(Directory.GetFiles(failed, "*.txt").Single());
+                Assert.Contains("Attachment Name : broken.docx", record);
+                Assert.Contains("<LEP_SEP>Broken<LEP_SEP>alice<LEP_SEP>", record);
             }
         }
 
@@ -270,6 +305,27 @@ namespace LansaZo.Tests
 
                 Assert.Equal(new[] { "admin@corp.test\\Inbox", "admin@corp.test\\Projects", "admin@corp.test\\Projects\\2026" },
                     folders.Select(f => f.FolderPath).OrderBy(p => p).ToArray());
+            }
+        }
+
+        [Fact]
+        public void GetAllFoldersForDeClassifyFindsTheFolderOfAPathOrFailsWhenThereIsNone()
+        {
+            using (var store = new ExchangeTestStore())
+            {
+                Directory.CreateDirectory(Path.Combine(store.Root, "mailboxes", "admin@corp.test", "Projects", "2026"));
+                var logon = new ServiceDialog();
+                logon.OnstartLogon(ExchangeTestStore.Admin, ExchangeTestStore.Password, "localhost", 4);
+                var otf = new DDCExchangeOTF();
+
+                string error = "";
+                var folders = otf.GetAllFoldersForDeClassify(logon.CurrentService, "admin@corp.test", "admin", "admin@corp.test\\Projects\\2026", ref error);
+                Assert.Equal("2026", folders.Single().folder.DisplayName);
+                Assert.Equal("", error);
+
+                folders = otf.GetAllFoldersForDeClassify(logon.CurrentService, "admin@corp.test", "admin", "admin@corp.test\\Missing", ref error);
+                Assert.Empty(folders);
+                Assert.Contains("could not be found", error);
             }
         }
     }

@@ -13,7 +13,7 @@ namespace LansaZo.Tests
     public class OCRTests
     {
         /// <summary>A PNG with the text in black on white, large enough for tesseract.</summary>
-        private static byte[] MakePng(string text, int width, int height)
+        internal static byte[] MakePng(string text, int width, int height)
         {
             using (Bitmap bitmap = new Bitmap(width, height))
             using (Graphics graphics = Graphics.FromImage(bitmap))
