@@ -144,9 +144,10 @@ namespace LansaZo
             }
             catch (Exception ex)
             {
-                // Failures are stored in ErrorString rather than thrown, and any mailboxes
-                // gathered before the failure are still returned.
+                // Failures are stored in ErrorString and strRes rather than thrown, and any
+                // mailboxes gathered before the failure are still returned.
                 ErrorString = ex.Message;
+                strRes = ex.Message;
             }
             Dispose();
             return lstMbInfo;

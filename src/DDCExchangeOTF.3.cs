@@ -182,7 +182,7 @@ namespace LansaZo
                         ErrorString = "Please update version of powershell.";
                         WriteErrorLog(strErrorMsg);
                         UpdateOTFErrorToProfile(ErrorString, strProfileId);
-                        return bIsOTFStarted;
+                        return false;
                     }
 
                     WriteErrorLog("Build Version :" + strBuildVersion);
@@ -209,7 +209,7 @@ namespace LansaZo
                         }
                         WriteErrorLog(strErrorMsg);
                         UpdateOTFErrorToProfile(ErrorString, strProfileId);
-                        return bIsOTFStarted;
+                        return false;
                     }
 
                     string[] arrMajorBuildNo = strBuildVersion.Split(' ');
@@ -262,7 +262,7 @@ namespace LansaZo
 
                     UpdateOTFErrorToProfile(ErrorString, strProfileId);
                     WriteErrorLog("Logon Failed due to Error :" + ex.Message);
-                    return bIsOTFStarted;
+                    return false;
 
                 }
                 objService = dlgSvrDialog.CurrentService;
@@ -401,9 +401,12 @@ namespace LansaZo
                 }
 
             }
-            catch
+            catch (Exception ex)
             {
-
+                bIsOTFStarted = false;
+                ErrorString = ex.Message;
+                UpdateOTFErrorToProfile(ErrorString, strProfileId);
+                WriteErrorLog("Start Exchange OTF failed due to Error :" + ex.Message);
             }
 
             return bIsOTFStarted;
@@ -734,6 +737,7 @@ namespace LansaZo
             }
             catch (Exception ex)
             {
+                strErrorMsg = ex.Message;
                 WriteErrorLog("Failed ConnectToSubscriptions with : " + ex.Message);
             }
 
@@ -972,7 +976,7 @@ namespace LansaZo
                 _reconnect = true;
                 lock (_reconnectLock)
                 {
-                    foreach (string sGroup in _connections.Keys)
+                    foreach (string sGroup in _connections.Keys.ToList())
                     {
                         if (!m_bIsThreadRunning)
                         {
@@ -997,7 +1001,6 @@ namespace LansaZo
                                     UpdateOTFErrorToProfile(ErrorString, strProfileId);
                                     Thread.Sleep(3000);
                                     _reconnect = false;
-                                    break;
                                 }
                                 catch (Exception e)
                                 {
@@ -1029,6 +1032,8 @@ namespace LansaZo
                             }
                         }
                     }
+                    // Ready only when every group's connection is open again; otherwise the next tick retries the rest.
+                    connectionsReady = connectionsReady && _connections.Values.All(c => c.IsOpen);
                 }
 
             }

@@ -12,6 +12,7 @@ namespace LansaZo
         // This is used to get folder name (which is located folderId) using EWS service object (ExchangeService)
         public string GetFolderName(Microsoft.Exchange.WebServices.Data.FolderId folderId, Microsoft.Exchange.WebServices.Data.ExchangeService service, ExchangeEventMbList objExchangeEventMbList)
         {
+            string strFolderName = "";
             try
             {
                 // Extended properties are asked for by numeric tag, so the load must request them
@@ -32,9 +33,8 @@ namespace LansaZo
                 bool bIsLoadSuccess = GetLoadFolderIfFailed(service, folderId, additionalProps, ref folder, ref sExceptionMsg);
                 try
                 {
-                    // Sets the class field strFolderName, and that field is what the method
-                    // returns. If this line throws, the return value is whatever an earlier call
-                    // left in the field.
+                    // The name is what the method returns. If this line throws, it returns an
+                    // empty name.
                     strFolderName = folder.DisplayName.Replace("Top of Information Store", objExchangeEventMbList.strMbName);
                 }
                 catch (Exception ex)
@@ -498,7 +498,7 @@ namespace LansaZo
                 Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition pidTagAttributeHidden = new Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition(4340, Microsoft.Exchange.WebServices.Data.MapiPropertyType.Boolean);
 
                 //Create a Folder view that returns all sub folders
-                Microsoft.Exchange.WebServices.Data.FolderView folderView = new Microsoft.Exchange.WebServices.Data.FolderView(100);
+                Microsoft.Exchange.WebServices.Data.FolderView folderView = new Microsoft.Exchange.WebServices.Data.FolderView(Int32.MaxValue);
                 folderView.PropertySet = new Microsoft.Exchange.WebServices.Data.PropertySet(pidTagAttributeHidden, Microsoft.Exchange.WebServices.Data.FolderSchema.DisplayName);
                 // A Deep Traversal (instead of Shallow) will also find sub/child folders
                 folderView.Traversal = Microsoft.Exchange.WebServices.Data.FolderTraversal.Deep;
@@ -568,9 +568,8 @@ namespace LansaZo
                 strLastFolderwithoutpath = strFolderPath;
             }
             List<MailboxFolderListWithPath> pMailboxFolderListWithPath = new List<MailboxFolderListWithPath>();
-            // The offset is increased but never given to the FolderView below, and the view size
-            // is 50, not this page size. When MoreAvailable is true, the same first page is asked
-            // for again.
+            // Pages of normalFolderPageSize folders are asked for from currentNormalOffSet until
+            // MoreAvailable is false.
             int normalFolderPageSize = 30;
             int currentNormalOffSet = 0;
             normalFolderPageSize = 30;
@@ -585,7 +584,7 @@ namespace LansaZo
                     break;
                 }
                 strFolderPath = MailboxEmailAddress;
-                Microsoft.Exchange.WebServices.Data.FolderView folderpageView = new Microsoft.Exchange.WebServices.Data.FolderView(50);
+                Microsoft.Exchange.WebServices.Data.FolderView folderpageView = new Microsoft.Exchange.WebServices.Data.FolderView(normalFolderPageSize, currentNormalOffSet);
                 folderpageView.PropertySet = new Microsoft.Exchange.WebServices.Data.PropertySet();
                 folderpageView.PropertySet.Add(Microsoft.Exchange.WebServices.Data.FolderSchema.DisplayName);
                 Microsoft.Exchange.WebServices.Data.SearchFilter filter = new Microsoft.Exchange.WebServices.Data.SearchFilter.IsEqualTo(Microsoft.Exchange.WebServices.Data.FolderSchema.DisplayName, strLastFolderwithoutpath);
@@ -659,10 +658,9 @@ namespace LansaZo
                 strFolderPath = MailboxEmailAddress;
                 Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition ptLocalized = new Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition(4340,
                Microsoft.Exchange.WebServices.Data.MapiPropertyType.Boolean);                
-                // Asks for one more folder than the page size from the current offset. For
-                // example, with a page size of 30 the first page is 31 folders at offset 0 and the
-                // next starts at offset 30.
-                Microsoft.Exchange.WebServices.Data.FolderView folderpageView = new Microsoft.Exchange.WebServices.Data.FolderView(normalFolderPageSize + 1, currentNormalOffSet);
+                // Asks for one page from the current offset. For example, with a page size of 30
+                // the first page is 30 folders at offset 0 and the next starts at offset 30.
+                Microsoft.Exchange.WebServices.Data.FolderView folderpageView = new Microsoft.Exchange.WebServices.Data.FolderView(normalFolderPageSize, currentNormalOffSet);
                 folderpageView.PropertySet = new Microsoft.Exchange.WebServices.Data.PropertySet(ptLocalized, Microsoft.Exchange.WebServices.Data.FolderSchema.DisplayName, Microsoft.Exchange.WebServices.Data.FolderSchema.Id, Microsoft.Exchange.WebServices.Data.FolderSchema.ChildFolderCount, Microsoft.Exchange.WebServices.Data.FolderSchema.TotalCount, Microsoft.Exchange.WebServices.Data.FolderSchema.ParentFolderId);
                 List<Microsoft.Exchange.WebServices.Data.SearchFilter> SearchFilterCollection = new List<Microsoft.Exchange.WebServices.Data.SearchFilter>();
                 // The server-side filter keeps only top-level folders whose hidden attribute is

@@ -622,13 +622,9 @@ namespace LansaZo
         private void CloseConnections()
         {
 
-            // Stops at the first connection once a stop is requested; connections not yet reached
-            // stay open.
+            // Runs on stop, after m_bIsThreadRunning is cleared, so it closes every open connection.
             foreach (var connection in _connections.Values)
             {
-                if (!m_bIsThreadRunning)
-                    break;
-
                 if (connection.IsOpen)
                 {
                     connection.Close();
@@ -644,22 +640,14 @@ namespace LansaZo
                 return;
 
             // Walks the keys from last to first because each pass removes its key from
-            // _subscriptions, so counting down keeps the remaining indexes valid. A stop request
-            // ends the walk early and leaves the rest of the subscriptions in place.
+            // _subscriptions, so counting down keeps the remaining indexes valid. It runs on stop,
+            // after m_bIsThreadRunning is cleared, so every subscription is unsubscribed.
             for (int i = _subscriptions.Keys.Count - 1; i >= 0; i--)
             {
-
-                if (!m_bIsThreadRunning)
-                    return;
-
                 var key = _subscriptions.Keys.ElementAt(i);
                 var sub = _subscriptions[key];
                 try
                 {
-
-                    if (!m_bIsThreadRunning)
-                        break;
-
                     // A failed unsubscribe is only logged; the key is removed from _subscriptions
                     // either way, so it is not tried again.
                     sub.Unsubscribe();  // this could result in an exception if connection closed
@@ -690,9 +678,6 @@ namespace LansaZo
 
                 // Connections are closed before unsubscribing, so Unsubscribe may throw for a
                 // closed connection; UnsubscribeAll logs and carries on in that case.
-                // m_bIsThreadRunning is cleared just above, and both CloseConnections and
-                // UnsubscribeAll leave their loops once it is false, so with this order they can
-                // exit at their first item.
                 CloseConnections();
                 UnsubscribeAll();
                 _reconnect = false;

@@ -238,9 +238,8 @@ namespace LansaZo
         #region constructor
         public DDCExchangeOTF()
         {
-            // Any exception during construction is swallowed, so the caller still gets an
-            // instance. Fields assigned after the failing step keep their initializer values, such
-            // as an empty m_DllFolderPath.
+            // An exception during construction goes to the caller, so no half-built instance,
+            // with empty folder paths or tag names, is handed out.
             try
             {
                 m_bIsOnline = false;
@@ -293,6 +292,7 @@ namespace LansaZo
             }
             catch
             {
+                throw;
             }
 
         }
@@ -461,9 +461,10 @@ namespace LansaZo
             // session over http with Kerberos.
             strRes = "";
             string strExchVersion = "";
+            Runspace runspace = null;
             try
             {
-                Runspace runspace = CreateRunspace(strExchangeServerName, UserName, Password, false, ref strRes, "");
+                runspace = CreateRunspace(strExchangeServerName, UserName, Password, false, ref strRes, "");
                 if (runspace == null)
                 {
                     // An empty version means the runspace could not be opened, and strRes holds
@@ -525,13 +526,20 @@ namespace LansaZo
                     }
                 }
 
-                // The runspace is closed only when no exception occurred before this line.
-                runspace.Close();
-                runspace = null;
+                pipeline.Dispose();
             }
             catch (Exception exc)
             {
                 ErrorString = exc.Message;
+            }
+            finally
+            {
+                // The runspace is closed and disposed on every path once it was opened.
+                if (runspace != null)
+                {
+                    runspace.Close();
+                    runspace.Dispose();
+                }
             }
             return strExchVersion;
         }

@@ -25,6 +25,11 @@ namespace LansaZo.Tests
             return new KeyValuePair<string, byte[]>(name, Encoding.UTF8.GetBytes(text));
         }
 
+        private static T Field<T>(object target, string name)
+        {
+            return (T)target.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(target);
+        }
+
         private static string Properties(string item)
         {
             string path = Path.Combine(item, "properties.txt");
@@ -59,7 +64,8 @@ namespace LansaZo.Tests
             Profile profile = ExchangeTestStore.MakeProfile();
             using (var store = new ExchangeTestStore(Alice))
             {
-                using (var run = new RunningOTF(profile))
+                RunningOTF run;
+                using (run = new RunningOTF(profile))
                 {
                     store.AddMail(store.Folder(Alice, "Inbox"), "Payroll", "SSN " + Ssn);
                     ExchangeTestStore.WaitFor(() => run.Records().Length > 0, 60, "a findings record");
@@ -67,6 +73,8 @@ namespace LansaZo.Tests
 
                 string moved = Path.Combine(ExchangeTestStore.ProgramFolder, "DDCModule", "ExchCache", "TempFileServer", profile.Name, "Success");
                 Assert.Contains(Ssn, File.ReadAllText(Directory.GetFiles(moved, "*.exch").Single()));
+                Assert.DoesNotContain(Field<Dictionary<string, Microsoft.Exchange.WebServices.Data.StreamingSubscriptionConnection>>(run.OTF, "_connections").Values, c => c.IsOpen);
+                Assert.Empty(Field<Dictionary<string, Microsoft.Exchange.WebServices.Data.StreamingSubscription>>(run.OTF, "_subscriptions"));
                 Assert.Empty(Directory.GetFiles(Path.Combine(ExchangeTestStore.CacheFolder(profile), "Success")));
                 Assert.False(File.Exists(Path.Combine(ExchangeTestStore.CacheFolder(profile), "SQLInstanceRunning.txt")));
             }
@@ -259,19 +267,81 @@ namespace LansaZo.Tests
             return conversation.ToString();
         }
 
-        [Fact]
-        public void StartWithAWrongPasswordFailsAndKeepsTheErrorForTheProfile()
+        [Theory]
+        [InlineData("Exchange OnPremise", "wrong", true, "The user name or password is incorrect")]
+        [InlineData("Exchange Online", "wrong", true, "(401) Unauthorized")]
+        [InlineData("Exchange OnPremise", ExchangeTestStore.Password, false, "out of range")]
+        public void StartThatFailsReturnsFalseAndKeepsTheErrorForTheProfile(string component, string password, bool withShareFolder, string error)
         {
-            Profile profile = ExchangeTestStore.MakeProfile();
-            profile.Dataset.Password = SysazoEncryption.EncryptString("wrong");
-            string errorFile = Path.Combine(ExchangeTestStore.ProgramFolder, "Profiles", profile.ProfileID + ".err");
-            using (new ExchangeTestStore())
+            Profile profile = ExchangeTestStore.MakeProfile(component);
+            profile.Dataset.Password = SysazoEncryption.EncryptString(password);
+            if (!withShareFolder)
             {
-                Assert.False(new DDCExchangeOTF().StartExchangeOTF(profile));
+                profile.Dataset.Sharefolders.Clear();
             }
+            string errorFile = Path.Combine(ExchangeTestStore.ProgramFolder, "Profiles", profile.ProfileID + ".err");
+            string dbInfo = Path.Combine(ExchangeTestStore.ProgramFolder, "dbinfo.dat");
+            File.WriteAllLines(dbInfo, new[] { "DBINFO", "127.0.0.1", "1", "", "", "Findings" }, Encoding.Unicode);
+            try
+            {
+                using (new ExchangeTestStore())
+                {
+                    Assert.False(new DDCExchangeOTF().StartExchangeOTF(profile));
+                }
+                Assert.Contains(error, File.ReadAllText(errorFile));
+            }
+            finally
+            {
+                File.Delete(dbInfo);
+                File.Delete(errorFile);
+            }
+        }
 
-            Assert.Equal("The user name or password is incorrect", File.ReadAllText(errorFile));
-            File.Delete(errorFile);
+        [Fact]
+        public void ConstructionFailsWhenItsFoldersCannotBeMade()
+        {
+            string tempFiles = Path.Combine(ExchangeTestStore.ProgramFolder, "WriteTempFiles");
+            if (Directory.Exists(tempFiles))
+            {
+                Directory.Delete(tempFiles, true);
+            }
+            File.WriteAllText(tempFiles, "");
+            try
+            {
+                Assert.ThrowsAny<IOException>(() => new DDCExchangeOTF());
+            }
+            finally
+            {
+                File.Delete(tempFiles);
+                Directory.CreateDirectory(tempFiles);
+            }
+        }
+
+        [Fact]
+        public void EveryGroupIsReconnectedWhenTheServerAnswersAgain()
+        {
+            const string Bob = "bob@corp.test";
+            using (var store = new ExchangeTestStore(Alice, Bob))
+            {
+                string bobInfo = Path.Combine(store.Root, "mailboxes", Bob, "mailbox.txt");
+                File.WriteAllText(bobInfo, File.ReadAllText(bobInfo).Replace("EXCH01", "EXCH02"));
+                using (var run = new RunningOTF(ExchangeTestStore.MakeProfile()))
+                {
+                    string log = Path.Combine(ExchangeTestStore.ProgramFolder, "Logs", "DDC_Exch_OTF_" + run.Profile.Name + ".log");
+                    Func<string, int> count = text => File.ReadAllText(log).Split(new[] { text }, StringSplitOptions.None).Length - 1;
+                    string accounts = Path.Combine(store.Root, "accounts.txt");
+                    string account = File.ReadAllText(accounts);
+                    File.WriteAllText(accounts, "");
+                    ExchangeTestStore.WaitFor(() => count("OnDisconnection received") == 2, 30, "both connections to drop");
+                    File.WriteAllText(accounts, account);
+                    ExchangeTestStore.WaitFor(() => count("Re-opened connection") == 2, 60, "both connections to reopen");
+
+                    store.AddMail(store.Folder(Alice, "Inbox"), "Card", "Card " + Card);
+                    store.AddMail(store.Folder(Bob, "Inbox"), "Payroll", "SSN " + Ssn);
+                    ExchangeTestStore.WaitFor(() => run.Records().Length == 2, 60, "the findings of both mailboxes");
+                    Assert.Contains("<mp>" + Bob + "\\Inbox</mp>", string.Concat(run.Records()));
+                }
+            }
         }
 
         [Fact]
@@ -296,6 +366,11 @@ namespace LansaZo.Tests
                 string mailbox = Path.Combine(store.Root, "mailboxes", "admin@corp.test");
                 Directory.CreateDirectory(Path.Combine(mailbox, "Projects", "2026"));
                 Directory.CreateDirectory(Path.Combine(mailbox, "Secret"));
+                string[] more = Enumerable.Range(0, 31).Select(i => "Folder" + i.ToString("00")).ToArray();
+                foreach (string folder in more)
+                {
+                    Directory.CreateDirectory(Path.Combine(mailbox, folder));
+                }
                 File.WriteAllText(Path.Combine(mailbox, "Secret", "properties.txt"), "tag:4340\tBoolean\tTrue\n");
                 var logon = new ServiceDialog();
                 logon.OnstartLogon(ExchangeTestStore.Admin, ExchangeTestStore.Password, "localhost", 4);
@@ -303,7 +378,7 @@ namespace LansaZo.Tests
                 string error = "";
                 var folders = new DDCExchangeOTF().GetAllFolders(logon.CurrentService, "admin@corp.test", "admin", ref error);
 
-                Assert.Equal(new[] { "admin@corp.test\\Inbox", "admin@corp.test\\Projects", "admin@corp.test\\Projects\\2026" },
+                Assert.Equal(new[] { "Inbox", "Projects", "Projects\\2026" }.Concat(more).Select(p => "admin@corp.test\\" + p).OrderBy(p => p).ToArray(),
                     folders.Select(f => f.FolderPath).OrderBy(p => p).ToArray());
             }
         }
@@ -326,6 +401,15 @@ namespace LansaZo.Tests
                 folders = otf.GetAllFoldersForDeClassify(logon.CurrentService, "admin@corp.test", "admin", "admin@corp.test\\Missing", ref error);
                 Assert.Empty(folders);
                 Assert.Contains("could not be found", error);
+
+                for (int i = 0; i < 60; i++)
+                {
+                    Directory.CreateDirectory(Path.Combine(store.Root, "mailboxes", "admin@corp.test", "Box" + i, "Reports"));
+                }
+                var search = System.Threading.Tasks.Task.Run(() => otf.GetAllFoldersForDeClassify(logon.CurrentService, "admin@corp.test", "admin", "admin@corp.test\\Box7\\Reports", ref error));
+                Assert.True(search.Wait(TimeSpan.FromSeconds(60)), "the search did not end");
+                Assert.Equal(60, search.Result.Select(f => f.folder.Id.UniqueId).Distinct().Count());
+                Assert.Equal(60, search.Result.Count);
             }
         }
     }
