@@ -10,7 +10,8 @@ namespace LansaZo
     {
         /// <summary>
         /// Tries to load the attachment into objStream up to m_iAttempWhenFailed times and returns
-        /// true on the first success. If that count is zero or less, or the thread has stopped,
+        /// true on the first success. The stream is emptied before each attempt, so data written by
+        /// a failed attempt is not kept. If that count is zero or less, or the thread has stopped,
         /// nothing is loaded and false is returned.
         /// </summary>
         public bool GetStreamIfLoadFailed(FileAttachment fileAttachment, ref MemoryStream objStream,
@@ -26,6 +27,7 @@ namespace LansaZo
                 strErrorReturn = "";
                 try
                 {
+                    objStream.SetLength(0);
                     fileAttachment.Load(objStream);
                     bResult = true;
                     System.Threading.Thread.Sleep(10);
