@@ -544,10 +544,8 @@ namespace LansaZo
                                         strAttachmentName = fileattachment.Name;
                                         string strFileAtchExtension = "";
                                         // The extension is taken from the last dot and lowercased,
-                                        // so "Report.PDF" becomes ".pdf". Because of the
-                                        // lowercasing, the uppercase entries in the branch lists
-                                        // below can never match, even though the outer list
-                                        // compares without case.
+                                        // so "Report.PDF" becomes ".pdf". The branch lists below
+                                        // are therefore written in lower case.
                                         string strFileAtchExtFuture = fileattachment.Name.Substring(fileattachment.Name.LastIndexOf('.'));
                                         strFileAtchExtension = strFileAtchExtFuture.ToLower();
                                         if (!string.IsNullOrEmpty(strFileAtchExtension))
@@ -780,18 +778,18 @@ namespace LansaZo
                                                                     || (strFileAtchExtension == ".webp") || (strFileAtchExtension == ".heif")
                                                                     || (strFileAtchExtension == ".svg") || (strFileAtchExtension == ".ai")
                                                                     || (strFileAtchExtension == ".eps") || (strFileAtchExtension == ".jpe")
-                                                                    || (strFileAtchExtension == ".FPix")
-                                                                    || (strFileAtchExtension == ".FPX")
-                                                                    || (strFileAtchExtension == ".PICT")
-                                                                    || (strFileAtchExtension == ".PCT")
-                                                                    || (strFileAtchExtension == ".PNTG")
-                                                                    || (strFileAtchExtension == ".QTIF")
-                                                                    || (strFileAtchExtension == ".SGI")
-                                                                    || (strFileAtchExtension == ".TGA")
-                                                                    || (strFileAtchExtension == ".TPIC")
-                                                                    || (strFileAtchExtension == ".WMF")
-                                                                    || (strFileAtchExtension == ".WMZ")
-                                                                    || (strFileAtchExtension == ".DDS")
+                                                                    || (strFileAtchExtension == ".fpix")
+                                                                    || (strFileAtchExtension == ".fpx")
+                                                                    || (strFileAtchExtension == ".pict")
+                                                                    || (strFileAtchExtension == ".pct")
+                                                                    || (strFileAtchExtension == ".pntg")
+                                                                    || (strFileAtchExtension == ".qtif")
+                                                                    || (strFileAtchExtension == ".sgi")
+                                                                    || (strFileAtchExtension == ".tga")
+                                                                    || (strFileAtchExtension == ".tpic")
+                                                                    || (strFileAtchExtension == ".wmf")
+                                                                    || (strFileAtchExtension == ".wmz")
+                                                                    || (strFileAtchExtension == ".dds")
                                                                     || (strFileAtchExtension == ".apng")
                                                                     || (strFileAtchExtension == ".cur")
                                                                     || (strFileAtchExtension == ".jfif")
@@ -815,8 +813,8 @@ namespace LansaZo
                                                                     || (strFileAtchExtension == ".svg")
                                                                     || (strFileAtchExtension == ".svgz")
                                                                     || (strFileAtchExtension == ".eps")
-                                                                    || (strFileAtchExtension == ".EMF")
-                                                                    || (strFileAtchExtension == ".EMZ")
+                                                                    || (strFileAtchExtension == ".emf")
+                                                                    || (strFileAtchExtension == ".emz")
                                                                     || (strFileAtchExtension == ".ai")
                                                                     || (strFileAtchExtension == ".jif")
                                                                     || (strFileAtchExtension == ".tga"))
