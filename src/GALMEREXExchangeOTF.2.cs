@@ -1305,11 +1305,11 @@ namespace LansaZo
                                                         byte[] bytes = fileBytes
                                                                                 .TakeWhile(b => b != (byte)0)
                                                                                 .ToArray();
-                                                        // ASCII decoding turns every byte above 127 into
-                                                        // '?', so non-ASCII text in these files cannot match
-                                                        // patterns. Zero padding is not removed here, but it
-                                                        // is stripped before the scan.
-                                                        strAttachtext = System.Text.Encoding.ASCII.GetString(fileBytes);
+                                                        // Decoded as UTF-8, as the .txt branch does, so
+                                                        // non-ASCII text in these files can match patterns.
+                                                        // Zero padding is not removed here, but it is
+                                                        // stripped before the scan.
+                                                        strAttachtext = System.Text.Encoding.UTF8.GetString(fileBytes);
                                                         bool ocrFailureForAscii = false;
                                                         // OCR runs only for extensions listed in
                                                         // OCRFileExtention. Files in this branch are read as
