@@ -410,11 +410,8 @@ namespace LansaZo
 
                                             strInlineFileName = "Inline picture \"" + inlinepic.strFileName + "\"";
                                             string strWarnOCRResult = "";
-                                            // This checks strErrorReturn, which holds the last
-                                            // item-level error, not the OCR error message. So the
-                                            // "can not be processed" wording depends on an earlier
-                                            // failure.
-                                            if (strErrorReturn.Contains("End of Central Directory"))
+                                            // The wording is chosen from this picture's OCR error.
+                                            if (resultPdfOCR.strErrorMessage.Contains("End of Central Directory"))
                                             {
                                                 strWarnOCRResult = strInlineFileName + " can not be processed.";
                                             }
