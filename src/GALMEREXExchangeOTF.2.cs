@@ -1632,11 +1632,19 @@ namespace LansaZo
                         }
                         // Appointments are bound again as Appointment and tagged through
                         // SetPropInAppointement, so calendar items are updated the way that method
-                        // requires.
+                        // requires. A failed bind leaves the item untagged, so it is rescanned on
+                        // the next run.
                         if (item.ItemClass.StartsWith("IPM.Appointment", StringComparison.OrdinalIgnoreCase))
                         {
-                            Appointment appointment = Appointment.Bind(service, new ItemId(item.Id.ToString()));
-                            SetPropInAppointement(appointment, ItemTag, ClassifyTag, emailPath, prfchecksumTag, strGALMEREXEmailPath, strSenstivePatterns, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
+                            try
+                            {
+                                Appointment appointment = Appointment.Bind(service, new ItemId(item.Id.ToString()));
+                                SetPropInAppointement(appointment, ItemTag, ClassifyTag, emailPath, prfchecksumTag, strGALMEREXEmailPath, strSenstivePatterns, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
+                            }
+                            catch (Exception ex)
+                            {
+                                ex.Message.ToString();
+                            }
                         }
                         else
                         {
