@@ -410,11 +410,8 @@ namespace LansaZo
 
                                             strInlineFileName = "Inline picture \"" + inlinepic.strFileName + "\"";
                                             string strWarnOCRResult = "";
-                                            // This checks strErrorReturn, which holds the last
-                                            // item-level error, not the OCR error message. So the
-                                            // "can not be processed" wording depends on an earlier
-                                            // failure.
-                                            if (strErrorReturn.Contains("End of Central Directory"))
+                                            // The wording is chosen from this picture's OCR error.
+                                            if (resultPdfOCR.strErrorMessage.Contains("End of Central Directory"))
                                             {
                                                 strWarnOCRResult = strInlineFileName + " can not be processed.";
                                             }
@@ -544,10 +541,8 @@ namespace LansaZo
                                         strAttachmentName = fileattachment.Name;
                                         string strFileAtchExtension = "";
                                         // The extension is taken from the last dot and lowercased,
-                                        // so "Report.PDF" becomes ".pdf". Because of the
-                                        // lowercasing, the uppercase entries in the branch lists
-                                        // below can never match, even though the outer list
-                                        // compares without case.
+                                        // so "Report.PDF" becomes ".pdf". The branch lists below
+                                        // are therefore written in lower case.
                                         string strFileAtchExtFuture = fileattachment.Name.Substring(fileattachment.Name.LastIndexOf('.'));
                                         strFileAtchExtension = strFileAtchExtFuture.ToLower();
                                         if (!string.IsNullOrEmpty(strFileAtchExtension))
@@ -780,18 +775,18 @@ namespace LansaZo
                                                                     || (strFileAtchExtension == ".webp") || (strFileAtchExtension == ".heif")
                                                                     || (strFileAtchExtension == ".svg") || (strFileAtchExtension == ".ai")
                                                                     || (strFileAtchExtension == ".eps") || (strFileAtchExtension == ".jpe")
-                                                                    || (strFileAtchExtension == ".FPix")
-                                                                    || (strFileAtchExtension == ".FPX")
-                                                                    || (strFileAtchExtension == ".PICT")
-                                                                    || (strFileAtchExtension == ".PCT")
-                                                                    || (strFileAtchExtension == ".PNTG")
-                                                                    || (strFileAtchExtension == ".QTIF")
-                                                                    || (strFileAtchExtension == ".SGI")
-                                                                    || (strFileAtchExtension == ".TGA")
-                                                                    || (strFileAtchExtension == ".TPIC")
-                                                                    || (strFileAtchExtension == ".WMF")
-                                                                    || (strFileAtchExtension == ".WMZ")
-                                                                    || (strFileAtchExtension == ".DDS")
+                                                                    || (strFileAtchExtension == ".fpix")
+                                                                    || (strFileAtchExtension == ".fpx")
+                                                                    || (strFileAtchExtension == ".pict")
+                                                                    || (strFileAtchExtension == ".pct")
+                                                                    || (strFileAtchExtension == ".pntg")
+                                                                    || (strFileAtchExtension == ".qtif")
+                                                                    || (strFileAtchExtension == ".sgi")
+                                                                    || (strFileAtchExtension == ".tga")
+                                                                    || (strFileAtchExtension == ".tpic")
+                                                                    || (strFileAtchExtension == ".wmf")
+                                                                    || (strFileAtchExtension == ".wmz")
+                                                                    || (strFileAtchExtension == ".dds")
                                                                     || (strFileAtchExtension == ".apng")
                                                                     || (strFileAtchExtension == ".cur")
                                                                     || (strFileAtchExtension == ".jfif")
@@ -815,8 +810,8 @@ namespace LansaZo
                                                                     || (strFileAtchExtension == ".svg")
                                                                     || (strFileAtchExtension == ".svgz")
                                                                     || (strFileAtchExtension == ".eps")
-                                                                    || (strFileAtchExtension == ".EMF")
-                                                                    || (strFileAtchExtension == ".EMZ")
+                                                                    || (strFileAtchExtension == ".emf")
+                                                                    || (strFileAtchExtension == ".emz")
                                                                     || (strFileAtchExtension == ".ai")
                                                                     || (strFileAtchExtension == ".jif")
                                                                     || (strFileAtchExtension == ".tga"))
@@ -1307,11 +1302,11 @@ namespace LansaZo
                                                         byte[] bytes = fileBytes
                                                                                 .TakeWhile(b => b != (byte)0)
                                                                                 .ToArray();
-                                                        // ASCII decoding turns every byte above 127 into
-                                                        // '?', so non-ASCII text in these files cannot match
-                                                        // patterns. Zero padding is not removed here, but it
-                                                        // is stripped before the scan.
-                                                        strAttachtext = System.Text.Encoding.ASCII.GetString(fileBytes);
+                                                        // Decoded as UTF-8, as the .txt branch does, so
+                                                        // non-ASCII text in these files can match patterns.
+                                                        // Zero padding is not removed here, but it is
+                                                        // stripped before the scan.
+                                                        strAttachtext = System.Text.Encoding.UTF8.GetString(fileBytes);
                                                         bool ocrFailureForAscii = false;
                                                         // OCR runs only for extensions listed in
                                                         // OCRFileExtention. Files in this branch are read as
@@ -1637,11 +1632,19 @@ namespace LansaZo
                         }
                         // Appointments are bound again as Appointment and tagged through
                         // SetPropInAppointement, so calendar items are updated the way that method
-                        // requires.
+                        // requires. A failed bind leaves the item untagged, so it is rescanned on
+                        // the next run.
                         if (item.ItemClass.StartsWith("IPM.Appointment", StringComparison.OrdinalIgnoreCase))
                         {
-                            Appointment appointment = Appointment.Bind(service, new ItemId(item.Id.ToString()));
-                            SetPropInAppointement(appointment, ItemTag, ClassifyTag, emailPath, prfchecksumTag, strGALMEREXEmailPath, strSenstivePatterns, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
+                            try
+                            {
+                                Appointment appointment = Appointment.Bind(service, new ItemId(item.Id.ToString()));
+                                SetPropInAppointement(appointment, ItemTag, ClassifyTag, emailPath, prfchecksumTag, strGALMEREXEmailPath, strSenstivePatterns, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
+                            }
+                            catch (Exception ex)
+                            {
+                                ex.Message.ToString();
+                            }
                         }
                         else
                         {
