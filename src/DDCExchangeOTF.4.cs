@@ -917,11 +917,9 @@ namespace LansaZo
                                     // position at the end of the written content. The OCR image
                                     // extractors read memoryStream directly.
                                     memoryStream.Seek(0, SeekOrigin.Begin);
-                                    // GetBuffer returns the stream's whole internal buffer, which
-                                    // can be longer than the data written. The unused tail is zero
-                                    // bytes, which the .txt branch strips and the parsers must
-                                    // tolerate.
-                                    contentDataArray = memoryStream.GetBuffer();
+                                    // ToArray copies only the bytes written, not the unused tail of
+                                    // the stream's buffer.
+                                    contentDataArray = memoryStream.ToArray();
                                     if (contentDataArray == null)
                                     {
                                         continue;
@@ -1465,8 +1463,8 @@ namespace LansaZo
                                     {
                                         if (contentDataArray != null)
                                         {
-                                            // .txt content is decoded as UTF-8, and the zero bytes
-                                            // from the GetBuffer tail are removed.
+                                            // .txt content is decoded as UTF-8, and NUL characters
+                                            // are removed.
                                             contentDoc = System.Text.Encoding.UTF8.GetString(contentDataArray, 0, contentDataArray.Length);
                                             contentDoc = System.Text.Encoding.UTF8.GetString(contentDataArray);
                                             contentDoc = contentDoc.Replace("\0", string.Empty);
@@ -1654,7 +1652,7 @@ namespace LansaZo
 
 
                                     memoryStream.Seek(0, SeekOrigin.Begin);
-                                    contentDataArray = memoryStream.GetBuffer();
+                                    contentDataArray = memoryStream.ToArray();
 
                                     if (contentDataArray == null)
                                     {

@@ -938,11 +938,9 @@ namespace LansaZo
                                         try
                                         {
                                             objMemoryStream.Seek(0, SeekOrigin.Begin);
-                                            // GetBuffer returns the stream's whole internal
-                                            // buffer, which can be longer than its Length. Readers
-                                            // below that use bStreamAsFile may therefore see
-                                            // trailing zero bytes.
-                                            bStreamAsFile = objMemoryStream.GetBuffer();
+                                            // ToArray copies only the attachment's bytes, not the
+                                            // unused tail of the stream's buffer.
+                                            bStreamAsFile = objMemoryStream.ToArray();
 
                                             if (bStreamAsFile == null)
                                                 continue;
@@ -1681,8 +1679,7 @@ namespace LansaZo
                                                 || strAFileExtentions == ".html")
                                             {
                                                 // Other text-like types are decoded as ASCII, which
-                                                // turns every non-ASCII byte into '?'. NUL padding
-                                                // is not stripped in this branch.
+                                                // turns every non-ASCII byte into '?'.
                                                 sAttachmentContent = Encoding.ASCII.GetString(bStreamAsFile);
                                                 var bIsOCRErro = false;
 
@@ -1852,7 +1849,7 @@ namespace LansaZo
                                         try
                                         {
                                             objMemoryStream.Seek(0, SeekOrigin.Begin);
-                                            bStreamAsFile = objMemoryStream.GetBuffer();
+                                            bStreamAsFile = objMemoryStream.ToArray();
 
                                             if (bStreamAsFile == null)
                                                 continue;

@@ -877,12 +877,10 @@ namespace LansaZo
                                                 byte[] fileDataAttachment = null;
                                                 using (StreamReader streamReader1 = new StreamReader(memoryStream))
                                                 {
-                                                    // GetBuffer returns the stream's backing array,
-                                                    // which can be longer than the attachment. The bytes
-                                                    // past the data are zero, and decoders that take the
-                                                    // whole array see them.
+                                                    // ToArray copies only the attachment's bytes, not the
+                                                    // unused tail of the stream's backing array.
                                                     memoryStream.Seek(0, SeekOrigin.Begin);
-                                                    fileDataAttachment = memoryStream.GetBuffer();
+                                                    fileDataAttachment = memoryStream.ToArray();
                                                     if (fileDataAttachment == null)
                                                     { continue; }
 
@@ -1406,8 +1404,7 @@ namespace LansaZo
                                                     {
                                                         if (fileDataAttachment != null)
                                                         {
-                                                            // Text files are decoded as UTF-8, and NULs,
-                                                            // including the zero padding of the buffer, are
+                                                            // Text files are decoded as UTF-8, and NULs are
                                                             // removed.
                                                             strOriginalContent = System.Text.Encoding.UTF8.GetString(fileDataAttachment, 0, fileDataAttachment.Length);
                                                             strOriginalContent = System.Text.Encoding.UTF8.GetString(fileDataAttachment);
@@ -1426,9 +1423,8 @@ namespace LansaZo
                                                                 strExtensionRec == ".shtml" || strExtensionRec == ".vdx" || strExtensionRec == ".rc" || strExtensionRec == ".udl" || strExtensionRec == ".usr" || strExtensionRec == ".html")
                                                     {
                                                         Byte[] doc = fileDataAttachment.TakeWhile(b => b != 0).ToArray();
-                                                        // The other text-like formats are decoded as ASCII
-                                                        // over the whole buffer, so non-ASCII bytes become
-                                                        // '?'.
+                                                        // The other text-like formats are decoded as ASCII,
+                                                        // so non-ASCII bytes become '?'.
                                                         strOriginalContent = System.Text.Encoding.ASCII.GetString(fileDataAttachment);
                                                         bool bOcrError3 = false;
                                                         // Images inside these files are OCR'd only for
@@ -1600,7 +1596,7 @@ namespace LansaZo
                                                 using (StreamReader streamReader1 = new StreamReader(memoryStream))
                                                 {
                                                     memoryStream.Seek(0, SeekOrigin.Begin);
-                                                    fileDataAttachment = memoryStream.GetBuffer();
+                                                    fileDataAttachment = memoryStream.ToArray();
                                                     if (fileDataAttachment == null)
                                                     { continue; }
 
