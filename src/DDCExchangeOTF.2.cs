@@ -384,7 +384,7 @@ namespace LansaZo
                 ImageFileExtention.Add(".PNTG");
                 ImageFileExtention.Add(".QTIF");
                 ImageFileExtention.Add(".SGI");
-                ImageFileExtention.Add(".TGA,");
+                ImageFileExtention.Add(".TGA");
                 ImageFileExtention.Add(".TPIC");
                 ImageFileExtention.Add(".WMF");
                 ImageFileExtention.Add(".WMZ");

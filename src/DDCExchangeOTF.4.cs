@@ -698,8 +698,7 @@ namespace LansaZo
 
                             string _extEmailExt = "";
                             // The extension keeps its leading dot and is lower-cased. The exact ==
-                            // comparisons below depend on this, so upper-case literals such as
-                            // ".FPX" in those lists can never match.
+                            // comparisons below depend on this, so their literals are lower-case.
                             string ext = fileAttachment.Name.Substring(fileAttachment.Name.LastIndexOf('.'));
                             _extEmailExt = ext.ToLower();
 
@@ -876,7 +875,7 @@ namespace LansaZo
                                 (string.Compare(_extEmailExt, ".PNTG", StringComparison.OrdinalIgnoreCase) == 0) ||
                                 (string.Compare(_extEmailExt, ".QTIF", StringComparison.OrdinalIgnoreCase) == 0) ||
                                 (string.Compare(_extEmailExt, ".SGI", StringComparison.OrdinalIgnoreCase) == 0) ||
-                                (string.Compare(_extEmailExt, ".TGA,", StringComparison.OrdinalIgnoreCase) == 0) ||
+                                (string.Compare(_extEmailExt, ".TGA", StringComparison.OrdinalIgnoreCase) == 0) ||
                                 (string.Compare(_extEmailExt, ".TPIC", StringComparison.OrdinalIgnoreCase) == 0) ||
                                 (string.Compare(_extEmailExt, ".WMF", StringComparison.OrdinalIgnoreCase) == 0) ||
                                 (string.Compare(_extEmailExt, ".WMZ", StringComparison.OrdinalIgnoreCase) == 0) ||
@@ -1001,13 +1000,13 @@ namespace LansaZo
                                       || (_extEmailExt == ".pcx") || (_extEmailExt == ".wmf") || (_extEmailExt == ".jpc") || (_extEmailExt == ".pnm") || (_extEmailExt == ".mng") || (_extEmailExt == ".raw")
                                       || (_extEmailExt == ".bmp") || (_extEmailExt == ".gif") || (_extEmailExt == ".wbmp") || (_extEmailExt == ".jp2") || (_extEmailExt == ".ggx") || (_extEmailExt == ".ras")
                                       || (_extEmailExt == ".ska") || (_extEmailExt == ".jpeg") || (_extEmailExt == ".tiff") || (_extEmailExt == ".psd") || (_extEmailExt == ".pgx") || (_extEmailExt == ".webp")
-                                      || (_extEmailExt == ".heif") || (_extEmailExt == ".svg") || (_extEmailExt == ".ai") || (_extEmailExt == ".eps") || (_extEmailExt == ".jpe") || (_extEmailExt == ".FPix") || (_extEmailExt == ".FPX") || (_extEmailExt == ".PICT") || (_extEmailExt == ".PCT")
-                                      || (_extEmailExt == ".PNTG") || (_extEmailExt == ".QTIF") || (_extEmailExt == ".SGI") || (_extEmailExt == ".TGA") || (_extEmailExt == ".TPIC") || (_extEmailExt == ".WMF")
-                                      || (_extEmailExt == ".WMZ") || (_extEmailExt == ".DDS") || (_extEmailExt == ".apng") || (_extEmailExt == ".cur") || (_extEmailExt == ".jfif") || (_extEmailExt == ".jfi")
+                                      || (_extEmailExt == ".heif") || (_extEmailExt == ".svg") || (_extEmailExt == ".ai") || (_extEmailExt == ".eps") || (_extEmailExt == ".jpe") || (_extEmailExt == ".fpix") || (_extEmailExt == ".fpx") || (_extEmailExt == ".pict") || (_extEmailExt == ".pct")
+                                      || (_extEmailExt == ".pntg") || (_extEmailExt == ".qtif") || (_extEmailExt == ".sgi") || (_extEmailExt == ".tga") || (_extEmailExt == ".tpic") || (_extEmailExt == ".wmf")
+                                      || (_extEmailExt == ".wmz") || (_extEmailExt == ".dds") || (_extEmailExt == ".apng") || (_extEmailExt == ".cur") || (_extEmailExt == ".jfif") || (_extEmailExt == ".jfi")
                                       || (_extEmailExt == ".webp") || (_extEmailExt == ".arw") || (_extEmailExt == ".cr2") || (_extEmailExt == ".nrw") || (_extEmailExt == ".k25") || (_extEmailExt == ".dib")
                                       || (_extEmailExt == ".heif") || (_extEmailExt == ".heic") || (_extEmailExt == ".ind") || (_extEmailExt == ".indd") || (_extEmailExt == ".indt") || (_extEmailExt == ".j2k")
                                       || (_extEmailExt == ".jpf") || (_extEmailExt == ".jpx") || (_extEmailExt == ".jpm") || (_extEmailExt == ".mj2") || (_extEmailExt == ".svg") || (_extEmailExt == ".svgz")
-                                      || (_extEmailExt == ".eps") || (_extEmailExt == ".EMF") || (_extEmailExt == ".EMZ") || (_extEmailExt == ".ai") || (_extEmailExt == ".jif") || (_extEmailExt == ".tga")
+                                      || (_extEmailExt == ".eps") || (_extEmailExt == ".emf") || (_extEmailExt == ".emz") || (_extEmailExt == ".ai") || (_extEmailExt == ".jif") || (_extEmailExt == ".tga")
                                       )
                                     {
 

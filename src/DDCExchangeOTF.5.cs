@@ -741,9 +741,9 @@ namespace LansaZo
                                 var strAFileExtentions = "";
                                 // The extension is taken from the last dot and lower-cased. For
                                 // example, "Report.Final.DOCX" becomes ".docx". Because the value
-                                // is always lower-case, the upper-case entries in the lists below
-                                // match only through the case-insensitive check, and never in the
-                                // exact == branches.
+                                // is always lower-case, the upper-case entries in the list below
+                                // match through its case-insensitive check, and the exact ==
+                                // branches use lower-case literals.
                                 var strExtention = objFileAttachment.Name.Substring(objFileAttachment.Name.LastIndexOf('.'));
                                 strAFileExtentions = strExtention.ToLower();
                                 if (!string.IsNullOrEmpty(strAFileExtentions))
@@ -898,7 +898,7 @@ namespace LansaZo
                                         || string.Compare(strAFileExtentions, @".PNTG", StringComparison.OrdinalIgnoreCase) == 0
                                         || string.Compare(strAFileExtentions, @".QTIF", StringComparison.OrdinalIgnoreCase) == 0
                                         || string.Compare(strAFileExtentions, @".SGI", StringComparison.OrdinalIgnoreCase) == 0
-                                        || string.Compare(strAFileExtentions, @".TGA,", StringComparison.OrdinalIgnoreCase) == 0
+                                        || string.Compare(strAFileExtentions, @".TGA", StringComparison.OrdinalIgnoreCase) == 0
                                         || string.Compare(strAFileExtentions, @".TPIC", StringComparison.OrdinalIgnoreCase) == 0
                                         || string.Compare(strAFileExtentions, @".WMF", StringComparison.OrdinalIgnoreCase) == 0
                                         || string.Compare(strAFileExtentions, @".WMZ", StringComparison.OrdinalIgnoreCase) == 0
@@ -1057,18 +1057,18 @@ namespace LansaZo
                                                 || strAFileExtentions == ".ai"
                                                 || strAFileExtentions == ".eps"
                                                 || strAFileExtentions == ".jpe"
-                                                || strAFileExtentions == ".FPix"
-                                                || strAFileExtentions == ".FPX"
-                                                || strAFileExtentions == ".PICT"
-                                                || strAFileExtentions == ".PCT"
-                                                || strAFileExtentions == ".PNTG"
-                                                || strAFileExtentions == ".QTIF"
-                                                || strAFileExtentions == ".SGI"
-                                                || strAFileExtentions == ".TGA"
-                                                || strAFileExtentions == ".TPIC"
-                                                || strAFileExtentions == ".WMF"
-                                                || strAFileExtentions == ".WMZ"
-                                                || strAFileExtentions == ".DDS"
+                                                || strAFileExtentions == ".fpix"
+                                                || strAFileExtentions == ".fpx"
+                                                || strAFileExtentions == ".pict"
+                                                || strAFileExtentions == ".pct"
+                                                || strAFileExtentions == ".pntg"
+                                                || strAFileExtentions == ".qtif"
+                                                || strAFileExtentions == ".sgi"
+                                                || strAFileExtentions == ".tga"
+                                                || strAFileExtentions == ".tpic"
+                                                || strAFileExtentions == ".wmf"
+                                                || strAFileExtentions == ".wmz"
+                                                || strAFileExtentions == ".dds"
                                                 || strAFileExtentions == ".apng"
                                                 || strAFileExtentions == ".cur"
                                                 || strAFileExtentions == ".jfif"
@@ -1092,8 +1092,8 @@ namespace LansaZo
                                                 || strAFileExtentions == ".svg"
                                                 || strAFileExtentions == ".svgz"
                                                 || strAFileExtentions == ".eps"
-                                                || strAFileExtentions == ".EMF"
-                                                || strAFileExtentions == ".EMZ"
+                                                || strAFileExtentions == ".emf"
+                                                || strAFileExtentions == ".emz"
                                                 || strAFileExtentions == ".ai"
                                                 || strAFileExtentions == ".jif"
                                                 || strAFileExtentions == ".tga"
