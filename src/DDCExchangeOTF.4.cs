@@ -556,7 +556,7 @@ namespace LansaZo
                                     string strErrInlineMsg1 = "";
                                     strErrInlineMsg1 = "Inline picture \"" + objAttachment.strFileName + "\"";
                                     string strErrInlineMsg = "";
-                                    if (strErrorReturn.Contains("End of Central Directory"))
+                                    if (ObjErrorDetail.strErrorMessage.Contains("End of Central Directory"))
                                     {
                                         strErrInlineMsg = strErrInlineMsg1 + " can not be processed.";
                                     }
@@ -1868,9 +1868,8 @@ namespace LansaZo
                                         }
                                     }
                                 }
-                                // The flag is set in memory only. It is saved by the Update at
-                                // 1783 for non-appointments; for appointments that Update is not
-                                // reached.
+                                // The flag is saved by the Update below, or for appointments
+                                // by SetPropInAppointement.
                                 if (bIssendSuccess)
                                 {
                                     ItemCopy.SetExtendedProperty(AlreadyAlertProp, true);
@@ -1890,6 +1889,11 @@ namespace LansaZo
                     {
                         Appointment app = Appointment.Bind(service, new ItemId(ItemCopy.Id.ToString()));
                         SetGuidInAppointement(app, CustomPidTag, strGuid);
+                        bool bAlerted;
+                        if (ItemCopy.TryGetProperty(AlreadyAlertProp, out bAlerted) && bAlerted)
+                        {
+                            app.SetExtendedProperty(AlreadyAlertProp, true);
+                        }
                         SetPropInAppointement(app, extendedPropertyDefinition, extendedCompliancePropertyDefinition, extendedPropertyEmailPath, extendedPropertyDefinitionProfileCheckSum, strPathGuidInEmail, errorMessage, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
                     }
                     else

@@ -612,9 +612,7 @@ namespace LansaZo
                                     var strErrLog = "";
                                     strErrLog = string.Concat("Inline picture \"" + lstAttachment.strFileName + "\"");
                                     var strExchLogData1 = "";
-                                    // This message is chosen by checking strErrorReturn, which is
-                                    // left over from earlier steps, not err1.
-                                    if (strErrorReturn.Contains("End of Central Directory"))
+                                    if (err1.strErrorMessage.Contains("End of Central Directory"))
                                     {
                                         strExchLogData1 = string.Concat(strErrLog, " can not be processed.");
                                     }
@@ -2074,13 +2072,17 @@ namespace LansaZo
                     }
 
 
-                    // Appointments are tagged through their own bind-and-save helpers. The alert
-                    // flag set on objItem above is therefore not saved for them, because
-                    // objItem.Update runs only in the else branch.
+                    // Appointments are tagged through their own bind-and-save helpers, so the alert
+                    // flag set on objItem above is copied onto the bound appointment.
                     if (objItem.ItemClass.StartsWith("IPM.Appointment", StringComparison.OrdinalIgnoreCase))
                     {
                         var objAppoinment = Appointment.Bind(service, new Microsoft.Exchange.WebServices.Data.ItemId(objItem.Id.ToString()));
                         SetGuidInAppointement(objAppoinment, MapiPropDefinientionCustomTag, strItemUniqueID);
+                        bool IsAlerted;
+                        if (objItem.TryGetProperty(MapiPropDefinientionIsAlreadyAlert, out IsAlerted) && IsAlerted)
+                        {
+                            objAppoinment.SetExtendedProperty(MapiPropDefinientionIsAlreadyAlert, true);
+                        }
                         SetPropInAppointement(objAppoinment, MapiPropDefinientionNormalTag, MapiPropDefinientionComplianceTag, MapiPropDefinientionEmailPathTag, MapiPropDefinientionProfCheckSumTag, strContentToSave, strEntities, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
                     }
                     else

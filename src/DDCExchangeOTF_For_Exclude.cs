@@ -627,7 +627,7 @@ namespace LansaZo
 
                 if (!string.IsNullOrEmpty(itemAlert))
                 {
-                    itemAlert.Replace("</div>", " </div>");
+                    itemAlert = itemAlert.Replace("</div>", " </div>");
                 }
 
 
@@ -655,9 +655,7 @@ namespace LansaZo
                                     string strInLineFinal = "";
                                     strInLineFinal = string.Concat("Inline picture \"", item1.strFileName, "\"");
                                     string strFailedFileFinal = "";
-                                    // This tests strErrorReturn, which is the item-level error,
-                                    // not the OCR error.
-                                    if (strErrorReturn.Contains("End of Central Directory"))
+                                    if (ErrOcr.strErrorMessage.Contains("End of Central Directory"))
                                     {
                                         strFailedFileFinal = string.Concat(strInLineFinal, " can not be processed.");
                                     }
@@ -1811,8 +1809,8 @@ namespace LansaZo
 
                                 if (bIsAlertSend)
                                 {
-                                    // The alerted flag is saved by the Update call below for
-                                    // non-appointment items.
+                                    // The alerted flag is saved by the Update call below, or
+                                    // for appointments by SetPropInAppointement.
                                     item.SetExtendedProperty(PidTagIsAlreadyAlert, true);
                                 }
 
@@ -1829,6 +1827,11 @@ namespace LansaZo
 
                         Appointment binfrMail = Appointment.Bind(service, new ItemId(item.Id.ToString()));
                         SetGuidInAppointement(binfrMail, PidTagGuidPropertyCustom, strInternatMessageId);
+                        bool bIsAlerted;
+                        if (item.TryGetProperty(PidTagIsAlreadyAlert, out bIsAlerted) && bIsAlerted)
+                        {
+                            binfrMail.SetExtendedProperty(PidTagIsAlreadyAlert, true);
+                        }
                         SetPropInAppointement(binfrMail, PidTagItemExcExtendedProperty, PidTagComplianceExtendedProperty, PidTagEmailPath, PidTagProfileChecksum, strContentTypeForAlert, Reason, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
 
                     }
