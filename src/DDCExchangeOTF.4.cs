@@ -387,12 +387,7 @@ namespace LansaZo
                     EmailAddress[] _arrTemp = ((EmailMessage)ItemCopy).ToRecipients.ToArray();
                     for (int i = 0, arrTempCount = _arrTemp.Count(); i < arrTempCount; i++)
                     {
-                        string _strtorecipientemailaddress = _arrTemp[i].ToString();
-                        // Each recipient string is split on ':' and only the second part is kept,
-                        // with '>' removed. A string without ':' throws, and the catch abandons
-                        // the remaining recipients of that list.
-                        string[] arrInput = Regex.Split(_strtorecipientemailaddress, ":");
-                        string _strTempTorecipientemailaddress = arrInput[1].Replace(">", "");
+                        string _strTempTorecipientemailaddress = _arrTemp[i].Address;
 
                         m_strToRecipientEmailAddress = m_strToRecipientEmailAddress + _strTempTorecipientemailaddress + ",";
 
@@ -416,9 +411,7 @@ namespace LansaZo
                     EmailAddress[] _arrTemp = ((EmailMessage)ItemCopy).CcRecipients.ToArray();
                     for (int i = 0, arrTempCount = _arrTemp.Count(); i < arrTempCount; i++)
                     {
-                        string _strCCRecipientemailaddress = _arrTemp[i].ToString();
-                        string[] arrInput = Regex.Split(_strCCRecipientemailaddress, ":");
-                        string _strTempCCRecipientemailaddress = arrInput[1].Replace(">", "");
+                        string _strTempCCRecipientemailaddress = _arrTemp[i].Address;
                         m_strCCRecipientEmailAddress = m_strCCRecipientEmailAddress + _strTempCCRecipientemailaddress + ",";
                     }
                 }
@@ -439,9 +432,7 @@ namespace LansaZo
                     for (int i = 0, arrTempCount = _arrTemp.Count(); i < arrTempCount; i++)
                     {
 
-                        string _strBCCRecipientemailaddress = _arrTemp[i].ToString();
-                        string[] arrInput = Regex.Split(_strBCCRecipientemailaddress, ":");
-                        string _strTempBCCRecipientemailaddress = arrInput[1].Replace(">", "");
+                        string _strTempBCCRecipientemailaddress = _arrTemp[i].Address;
                         m_strBCCRecipientEmailAddress = m_strBCCRecipientEmailAddress + _strTempBCCRecipientemailaddress + ",";
 
                     }
@@ -1965,12 +1956,12 @@ namespace LansaZo
                         try
                         {
                             // All property changes for non-appointments are saved here in one
-                            // call. A failure is swallowed, so the item keeps its old tags.
+                            // call. A failure is logged, and the item keeps its old tags.
                             ItemCopy.Update(ConflictResolutionMode.AlwaysOverwrite);
                         }
                         catch (Exception e)
                         {
-                            string strErr = e.Message;
+                            WriteErrorLog("Failed: Saving the item's tags due to: " + e.Message);
                         }
 
                     }

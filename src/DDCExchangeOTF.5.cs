@@ -449,10 +449,8 @@ namespace LansaZo
 
                     for (int iCount = 0; iCount < noOfIteration; iCount++)
                     {
-                        strEmailAddress = emailAddress[iCount].ToString();
-                        var strSplitStr = Regex.Split(strEmailAddress, ":");
-                        string strSpiltEmailaddress = strSplitStr[1].Replace(">", "");
-                        m_strToRecipientEmailAddress = string.Concat(m_strToRecipientEmailAddress, strSpiltEmailaddress, ",");
+                        strEmailAddress = emailAddress[iCount].Address;
+                        m_strToRecipientEmailAddress = string.Concat(m_strToRecipientEmailAddress, strEmailAddress, ",");
                     }
                 }
                 catch (Exception ex)
@@ -474,10 +472,8 @@ namespace LansaZo
                     string strEmailAddress = "";
                     for (int iCount = 0; iCount < noOfIteration; iCount++)
                     {
-                        strEmailAddress = emailAddress[iCount].ToString();
-                        var strSplitStr = Regex.Split(strEmailAddress, ":");
-                        string strSpiltEmailaddress = strSplitStr[1].Replace(">", "");
-                        m_strCCRecipientEmailAddress = string.Concat(m_strCCRecipientEmailAddress, strSpiltEmailaddress, ",");
+                        strEmailAddress = emailAddress[iCount].Address;
+                        m_strCCRecipientEmailAddress = string.Concat(m_strCCRecipientEmailAddress, strEmailAddress, ",");
                     }
                 }
                 catch (Exception ex)
@@ -500,10 +496,8 @@ namespace LansaZo
                     string strEmailAddress = "";
                     for (int iCount = 0; iCount < noOfIteration; iCount++)
                     {
-                        strEmailAddress = emailAddress[iCount].ToString();
-                        var strSplitStr = Regex.Split(strEmailAddress, ":");
-                        string strSpiltEmailaddress = strSplitStr[1].Replace(">", "");
-                        m_strBCCRecipientEmailAddress = string.Concat(m_strBCCRecipientEmailAddress, strSpiltEmailaddress, ",");
+                        strEmailAddress = emailAddress[iCount].Address;
+                        m_strBCCRecipientEmailAddress = string.Concat(m_strBCCRecipientEmailAddress, strEmailAddress, ",");
                     }
                 }
                 catch (Exception ex)
@@ -2157,7 +2151,7 @@ namespace LansaZo
                         }
                         catch (Exception ex)
                         {
-                            ex.Message.ToString();
+                            WriteErrorLog(string.Concat("Failed: Saving the item's tags due to: ", ex.Message));
                         }
 
                     }

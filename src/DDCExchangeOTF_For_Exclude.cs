@@ -494,9 +494,7 @@ namespace LansaZo
 
                     for (int i = 0; i < ruleFromRecipients.Count(); i++)
                     {
-                        string EmailAddreses = ruleFromRecipients[i].ToString();
-                        string[] strSplittedEMAData = Regex.Split(EmailAddreses, ":");
-                        string To = strSplittedEMAData[1].Replace(">", "");
+                        string To = ruleFromRecipients[i].Address;
                         m_strToRecipientEmailAddress = string.Concat(m_strToRecipientEmailAddress, To, ",");
                     }
                 }
@@ -517,9 +515,7 @@ namespace LansaZo
 
                     for (int i = 0; i < ruleFromRecipients.Count(); i++)
                     {
-                        string EmailAddreses = ruleFromRecipients[i].ToString();
-                        string[] strSplittedEMAData = Regex.Split(EmailAddreses, ":");
-                        string To = strSplittedEMAData[1].Replace(">", "");
+                        string To = ruleFromRecipients[i].Address;
                         m_strCCRecipientEmailAddress = string.Concat(m_strCCRecipientEmailAddress, To, ",");
                     }
                 }
@@ -540,9 +536,7 @@ namespace LansaZo
 
                     for (int i = 0; i < ruleFromRecipients.Count(); i++)
                     {
-                        string EmailAddreses = ruleFromRecipients[i].ToString();
-                        string[] strSplittedEMAData = Regex.Split(EmailAddreses, ":");
-                        string To = strSplittedEMAData[1].Replace(">", "");
+                        string To = ruleFromRecipients[i].Address;
                         m_strBCCRecipientEmailAddress = string.Concat(m_strBCCRecipientEmailAddress, To, ",");
                     }
                 }
@@ -1903,7 +1897,7 @@ namespace LansaZo
                         }
                         catch (Exception Exp)
                         {
-                            string a = Exp.Message;
+                            WriteErrorLog(string.Concat("Failed: Saving the item's tags due to: ", Exp.Message));
                         }
 
                     }
