@@ -1132,8 +1132,8 @@ namespace LansaZo
                                         using (MemoryStream _ms = new MemoryStream(contentDataArray))
                                         {
                                             strErrorReturn = "";
-                                            // Excel text comes only from the
-                                            // "xl/sharedStrings.xml" part.
+                                            // Excel text comes from the first worksheet's values
+                                            // and the "xl/sharedStrings.xml" part.
                                             contentDoc = ParseDataForExcel(_ms, "", "xl/sharedStrings.xml", ref strErrorReturn);
 
                                             if (m_bOCREnable)

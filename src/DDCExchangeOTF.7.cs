@@ -306,9 +306,8 @@ namespace LansaZo
 
 
 
-                // The text from the entry named by loc, when exactly one exists, replaces the cell
-                // text gathered above. The cell text is returned only when no single such entry
-                // exists.
+                // The text from the entry named by loc, when exactly one exists, is added after the
+                // cell text gathered above.
                 var filesWbXml =
                         from f in archive.Entries
                         where f.FullName == loc
@@ -327,7 +326,7 @@ namespace LansaZo
                             from p in xDoc.Descendants(ns + "t")
                             select (Environment.NewLine + p.Value);
 
-                        strMessage = string.Join(Environment.NewLine, paragraphs.ToArray().Select(p => p.ToString()));
+                        strMessage += string.Join(Environment.NewLine, paragraphs.ToArray().Select(p => p.ToString()));
 
                         stream.Dispose();
                         stream.Close();
@@ -440,7 +439,7 @@ namespace LansaZo
 
 
 
-                // As in ParseDataForXlsb, this result replaces the worksheet text read above
+                // As in ParseDataForXlsb, this text is added after the worksheet text read above
                 // whenever exactly one entry matches loc.
                 var filesWbXml =
                         from f in archive.Entries
@@ -460,7 +459,7 @@ namespace LansaZo
                             from p in xDoc.Descendants(ns + "t")
                             select (Environment.NewLine + p.Value);
 
-                        strMessage = string.Join(Environment.NewLine, paragraphs.ToArray().Select(p => p.ToString()));
+                        strMessage += string.Join(Environment.NewLine, paragraphs.ToArray().Select(p => p.ToString()));
 
                         stream.Dispose();
                         if (stream != null)

@@ -150,6 +150,36 @@ namespace LansaZo.Tests
         }
 
         [Fact]
+        public void NumbersOfAWorkbookAreReadWithItsText()
+        {
+            var xlsx = new MemoryStream();
+            using (var zip = new ZipArchive(xlsx, ZipArchiveMode.Create, true))
+            {
+                using (var writer = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open()))
+                {
+                    writer.Write("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData><row r=\"1\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\"><v>123456789</v></c></row></sheetData></worksheet>");
+                }
+                using (var writer = new StreamWriter(zip.CreateEntry("xl/sharedStrings.xml").Open()))
+                {
+                    writer.Write("<sst xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><si><t>SSN " + Ssn + "</t></si></sst>");
+                }
+            }
+            Profile profile = ExchangeTestStore.MakeProfile();
+            profile.Patterns.Add(new Pattern { Name = "Account", Expression = @"\b\d{9}\b" });
+
+            using (var store = new ExchangeTestStore(Alice))
+            using (var run = new RunningOTF(profile))
+            {
+                store.AddMail(store.Folder(Alice, "Inbox"), "Staff", "See the sheet.", new KeyValuePair<string, byte[]>("staff.xlsx", xlsx.ToArray()));
+
+                ExchangeTestStore.WaitFor(() => run.Records().Length > 0, 60, "a findings record");
+                string record = run.Records().Single();
+                Assert.Contains("<n>SSN</n><v>" + Ssn + "</v>", record);
+                Assert.Contains("<n>Account</n><v>123456789</v>", record);
+            }
+        }
+
+        [Fact]
         public void TextOfAnImageAttachmentIsReadWhenOCRIsEnabled()
         {
             Profile profile = ExchangeTestStore.MakeProfile();
