@@ -387,12 +387,7 @@ namespace LansaZo
                     EmailAddress[] _arrTemp = ((EmailMessage)ItemCopy).ToRecipients.ToArray();
                     for (int i = 0, arrTempCount = _arrTemp.Count(); i < arrTempCount; i++)
                     {
-                        string _strtorecipientemailaddress = _arrTemp[i].ToString();
-                        // Each recipient string is split on ':' and only the second part is kept,
-                        // with '>' removed. A string without ':' throws, and the catch abandons
-                        // the remaining recipients of that list.
-                        string[] arrInput = Regex.Split(_strtorecipientemailaddress, ":");
-                        string _strTempTorecipientemailaddress = arrInput[1].Replace(">", "");
+                        string _strTempTorecipientemailaddress = _arrTemp[i].Address;
 
                         m_strToRecipientEmailAddress = m_strToRecipientEmailAddress + _strTempTorecipientemailaddress + ",";
 
@@ -416,9 +411,7 @@ namespace LansaZo
                     EmailAddress[] _arrTemp = ((EmailMessage)ItemCopy).CcRecipients.ToArray();
                     for (int i = 0, arrTempCount = _arrTemp.Count(); i < arrTempCount; i++)
                     {
-                        string _strCCRecipientemailaddress = _arrTemp[i].ToString();
-                        string[] arrInput = Regex.Split(_strCCRecipientemailaddress, ":");
-                        string _strTempCCRecipientemailaddress = arrInput[1].Replace(">", "");
+                        string _strTempCCRecipientemailaddress = _arrTemp[i].Address;
                         m_strCCRecipientEmailAddress = m_strCCRecipientEmailAddress + _strTempCCRecipientemailaddress + ",";
                     }
                 }
@@ -439,9 +432,7 @@ namespace LansaZo
                     for (int i = 0, arrTempCount = _arrTemp.Count(); i < arrTempCount; i++)
                     {
 
-                        string _strBCCRecipientemailaddress = _arrTemp[i].ToString();
-                        string[] arrInput = Regex.Split(_strBCCRecipientemailaddress, ":");
-                        string _strTempBCCRecipientemailaddress = arrInput[1].Replace(">", "");
+                        string _strTempBCCRecipientemailaddress = _arrTemp[i].Address;
                         m_strBCCRecipientEmailAddress = m_strBCCRecipientEmailAddress + _strTempBCCRecipientemailaddress + ",";
 
                     }
@@ -556,7 +547,7 @@ namespace LansaZo
                                     string strErrInlineMsg1 = "";
                                     strErrInlineMsg1 = "Inline picture \"" + objAttachment.strFileName + "\"";
                                     string strErrInlineMsg = "";
-                                    if (strErrorReturn.Contains("End of Central Directory"))
+                                    if (ObjErrorDetail.strErrorMessage.Contains("End of Central Directory"))
                                     {
                                         strErrInlineMsg = strErrInlineMsg1 + " can not be processed.";
                                     }
@@ -698,8 +689,7 @@ namespace LansaZo
 
                             string _extEmailExt = "";
                             // The extension keeps its leading dot and is lower-cased. The exact ==
-                            // comparisons below depend on this, so upper-case literals such as
-                            // ".FPX" in those lists can never match.
+                            // comparisons below depend on this, so their literals are lower-case.
                             string ext = fileAttachment.Name.Substring(fileAttachment.Name.LastIndexOf('.'));
                             _extEmailExt = ext.ToLower();
 
@@ -876,7 +866,7 @@ namespace LansaZo
                                 (string.Compare(_extEmailExt, ".PNTG", StringComparison.OrdinalIgnoreCase) == 0) ||
                                 (string.Compare(_extEmailExt, ".QTIF", StringComparison.OrdinalIgnoreCase) == 0) ||
                                 (string.Compare(_extEmailExt, ".SGI", StringComparison.OrdinalIgnoreCase) == 0) ||
-                                (string.Compare(_extEmailExt, ".TGA,", StringComparison.OrdinalIgnoreCase) == 0) ||
+                                (string.Compare(_extEmailExt, ".TGA", StringComparison.OrdinalIgnoreCase) == 0) ||
                                 (string.Compare(_extEmailExt, ".TPIC", StringComparison.OrdinalIgnoreCase) == 0) ||
                                 (string.Compare(_extEmailExt, ".WMF", StringComparison.OrdinalIgnoreCase) == 0) ||
                                 (string.Compare(_extEmailExt, ".WMZ", StringComparison.OrdinalIgnoreCase) == 0) ||
@@ -917,11 +907,9 @@ namespace LansaZo
                                     // position at the end of the written content. The OCR image
                                     // extractors read memoryStream directly.
                                     memoryStream.Seek(0, SeekOrigin.Begin);
-                                    // GetBuffer returns the stream's whole internal buffer, which
-                                    // can be longer than the data written. The unused tail is zero
-                                    // bytes, which the .txt branch strips and the parsers must
-                                    // tolerate.
-                                    contentDataArray = memoryStream.GetBuffer();
+                                    // ToArray copies only the bytes written, not the unused tail of
+                                    // the stream's buffer.
+                                    contentDataArray = memoryStream.ToArray();
                                     if (contentDataArray == null)
                                     {
                                         continue;
@@ -1003,13 +991,13 @@ namespace LansaZo
                                       || (_extEmailExt == ".pcx") || (_extEmailExt == ".wmf") || (_extEmailExt == ".jpc") || (_extEmailExt == ".pnm") || (_extEmailExt == ".mng") || (_extEmailExt == ".raw")
                                       || (_extEmailExt == ".bmp") || (_extEmailExt == ".gif") || (_extEmailExt == ".wbmp") || (_extEmailExt == ".jp2") || (_extEmailExt == ".ggx") || (_extEmailExt == ".ras")
                                       || (_extEmailExt == ".ska") || (_extEmailExt == ".jpeg") || (_extEmailExt == ".tiff") || (_extEmailExt == ".psd") || (_extEmailExt == ".pgx") || (_extEmailExt == ".webp")
-                                      || (_extEmailExt == ".heif") || (_extEmailExt == ".svg") || (_extEmailExt == ".ai") || (_extEmailExt == ".eps") || (_extEmailExt == ".jpe") || (_extEmailExt == ".FPix") || (_extEmailExt == ".FPX") || (_extEmailExt == ".PICT") || (_extEmailExt == ".PCT")
-                                      || (_extEmailExt == ".PNTG") || (_extEmailExt == ".QTIF") || (_extEmailExt == ".SGI") || (_extEmailExt == ".TGA") || (_extEmailExt == ".TPIC") || (_extEmailExt == ".WMF")
-                                      || (_extEmailExt == ".WMZ") || (_extEmailExt == ".DDS") || (_extEmailExt == ".apng") || (_extEmailExt == ".cur") || (_extEmailExt == ".jfif") || (_extEmailExt == ".jfi")
+                                      || (_extEmailExt == ".heif") || (_extEmailExt == ".svg") || (_extEmailExt == ".ai") || (_extEmailExt == ".eps") || (_extEmailExt == ".jpe") || (_extEmailExt == ".fpix") || (_extEmailExt == ".fpx") || (_extEmailExt == ".pict") || (_extEmailExt == ".pct")
+                                      || (_extEmailExt == ".pntg") || (_extEmailExt == ".qtif") || (_extEmailExt == ".sgi") || (_extEmailExt == ".tga") || (_extEmailExt == ".tpic") || (_extEmailExt == ".wmf")
+                                      || (_extEmailExt == ".wmz") || (_extEmailExt == ".dds") || (_extEmailExt == ".apng") || (_extEmailExt == ".cur") || (_extEmailExt == ".jfif") || (_extEmailExt == ".jfi")
                                       || (_extEmailExt == ".webp") || (_extEmailExt == ".arw") || (_extEmailExt == ".cr2") || (_extEmailExt == ".nrw") || (_extEmailExt == ".k25") || (_extEmailExt == ".dib")
                                       || (_extEmailExt == ".heif") || (_extEmailExt == ".heic") || (_extEmailExt == ".ind") || (_extEmailExt == ".indd") || (_extEmailExt == ".indt") || (_extEmailExt == ".j2k")
                                       || (_extEmailExt == ".jpf") || (_extEmailExt == ".jpx") || (_extEmailExt == ".jpm") || (_extEmailExt == ".mj2") || (_extEmailExt == ".svg") || (_extEmailExt == ".svgz")
-                                      || (_extEmailExt == ".eps") || (_extEmailExt == ".EMF") || (_extEmailExt == ".EMZ") || (_extEmailExt == ".ai") || (_extEmailExt == ".jif") || (_extEmailExt == ".tga")
+                                      || (_extEmailExt == ".eps") || (_extEmailExt == ".emf") || (_extEmailExt == ".emz") || (_extEmailExt == ".ai") || (_extEmailExt == ".jif") || (_extEmailExt == ".tga")
                                       )
                                     {
 
@@ -1144,8 +1132,8 @@ namespace LansaZo
                                         using (MemoryStream _ms = new MemoryStream(contentDataArray))
                                         {
                                             strErrorReturn = "";
-                                            // Excel text comes only from the
-                                            // "xl/sharedStrings.xml" part.
+                                            // Excel text comes from the first worksheet's values
+                                            // and the "xl/sharedStrings.xml" part.
                                             contentDoc = ParseDataForExcel(_ms, "", "xl/sharedStrings.xml", ref strErrorReturn);
 
                                             if (m_bOCREnable)
@@ -1465,8 +1453,8 @@ namespace LansaZo
                                     {
                                         if (contentDataArray != null)
                                         {
-                                            // .txt content is decoded as UTF-8, and the zero bytes
-                                            // from the GetBuffer tail are removed.
+                                            // .txt content is decoded as UTF-8, and NUL characters
+                                            // are removed.
                                             contentDoc = System.Text.Encoding.UTF8.GetString(contentDataArray, 0, contentDataArray.Length);
                                             contentDoc = System.Text.Encoding.UTF8.GetString(contentDataArray);
                                             contentDoc = contentDoc.Replace("\0", string.Empty);
@@ -1654,7 +1642,7 @@ namespace LansaZo
 
 
                                     memoryStream.Seek(0, SeekOrigin.Begin);
-                                    contentDataArray = memoryStream.GetBuffer();
+                                    contentDataArray = memoryStream.ToArray();
 
                                     if (contentDataArray == null)
                                     {
@@ -1871,9 +1859,8 @@ namespace LansaZo
                                         }
                                     }
                                 }
-                                // The flag is set in memory only. It is saved by the Update at
-                                // 1783 for non-appointments; for appointments that Update is not
-                                // reached.
+                                // The flag is saved by the Update below, or for appointments
+                                // by SetPropInAppointement.
                                 if (bIssendSuccess)
                                 {
                                     ItemCopy.SetExtendedProperty(AlreadyAlertProp, true);
@@ -1893,6 +1880,11 @@ namespace LansaZo
                     {
                         Appointment app = Appointment.Bind(service, new ItemId(ItemCopy.Id.ToString()));
                         SetGuidInAppointement(app, CustomPidTag, strGuid);
+                        bool bAlerted;
+                        if (ItemCopy.TryGetProperty(AlreadyAlertProp, out bAlerted) && bAlerted)
+                        {
+                            app.SetExtendedProperty(AlreadyAlertProp, true);
+                        }
                         SetPropInAppointement(app, extendedPropertyDefinition, extendedCompliancePropertyDefinition, extendedPropertyEmailPath, extendedPropertyDefinitionProfileCheckSum, strPathGuidInEmail, errorMessage, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
                     }
                     else
@@ -1964,12 +1956,12 @@ namespace LansaZo
                         try
                         {
                             // All property changes for non-appointments are saved here in one
-                            // call. A failure is swallowed, so the item keeps its old tags.
+                            // call. A failure is logged, and the item keeps its old tags.
                             ItemCopy.Update(ConflictResolutionMode.AlwaysOverwrite);
                         }
                         catch (Exception e)
                         {
-                            string strErr = e.Message;
+                            WriteErrorLog("Failed: Saving the item's tags due to: " + e.Message);
                         }
 
                     }

@@ -449,10 +449,8 @@ namespace LansaZo
 
                     for (int iCount = 0; iCount < noOfIteration; iCount++)
                     {
-                        strEmailAddress = emailAddress[iCount].ToString();
-                        var strSplitStr = Regex.Split(strEmailAddress, ":");
-                        string strSpiltEmailaddress = strSplitStr[1].Replace(">", "");
-                        m_strToRecipientEmailAddress = string.Concat(m_strToRecipientEmailAddress, strSpiltEmailaddress, ",");
+                        strEmailAddress = emailAddress[iCount].Address;
+                        m_strToRecipientEmailAddress = string.Concat(m_strToRecipientEmailAddress, strEmailAddress, ",");
                     }
                 }
                 catch (Exception ex)
@@ -474,10 +472,8 @@ namespace LansaZo
                     string strEmailAddress = "";
                     for (int iCount = 0; iCount < noOfIteration; iCount++)
                     {
-                        strEmailAddress = emailAddress[iCount].ToString();
-                        var strSplitStr = Regex.Split(strEmailAddress, ":");
-                        string strSpiltEmailaddress = strSplitStr[1].Replace(">", "");
-                        m_strCCRecipientEmailAddress = string.Concat(m_strCCRecipientEmailAddress, strSpiltEmailaddress, ",");
+                        strEmailAddress = emailAddress[iCount].Address;
+                        m_strCCRecipientEmailAddress = string.Concat(m_strCCRecipientEmailAddress, strEmailAddress, ",");
                     }
                 }
                 catch (Exception ex)
@@ -500,10 +496,8 @@ namespace LansaZo
                     string strEmailAddress = "";
                     for (int iCount = 0; iCount < noOfIteration; iCount++)
                     {
-                        strEmailAddress = emailAddress[iCount].ToString();
-                        var strSplitStr = Regex.Split(strEmailAddress, ":");
-                        string strSpiltEmailaddress = strSplitStr[1].Replace(">", "");
-                        m_strBCCRecipientEmailAddress = string.Concat(m_strBCCRecipientEmailAddress, strSpiltEmailaddress, ",");
+                        strEmailAddress = emailAddress[iCount].Address;
+                        m_strBCCRecipientEmailAddress = string.Concat(m_strBCCRecipientEmailAddress, strEmailAddress, ",");
                     }
                 }
                 catch (Exception ex)
@@ -612,9 +606,7 @@ namespace LansaZo
                                     var strErrLog = "";
                                     strErrLog = string.Concat("Inline picture \"" + lstAttachment.strFileName + "\"");
                                     var strExchLogData1 = "";
-                                    // This message is chosen by checking strErrorReturn, which is
-                                    // left over from earlier steps, not err1.
-                                    if (strErrorReturn.Contains("End of Central Directory"))
+                                    if (err1.strErrorMessage.Contains("End of Central Directory"))
                                     {
                                         strExchLogData1 = string.Concat(strErrLog, " can not be processed.");
                                     }
@@ -741,9 +733,9 @@ namespace LansaZo
                                 var strAFileExtentions = "";
                                 // The extension is taken from the last dot and lower-cased. For
                                 // example, "Report.Final.DOCX" becomes ".docx". Because the value
-                                // is always lower-case, the upper-case entries in the lists below
-                                // match only through the case-insensitive check, and never in the
-                                // exact == branches.
+                                // is always lower-case, the upper-case entries in the list below
+                                // match through its case-insensitive check, and the exact ==
+                                // branches use lower-case literals.
                                 var strExtention = objFileAttachment.Name.Substring(objFileAttachment.Name.LastIndexOf('.'));
                                 strAFileExtentions = strExtention.ToLower();
                                 if (!string.IsNullOrEmpty(strAFileExtentions))
@@ -898,7 +890,7 @@ namespace LansaZo
                                         || string.Compare(strAFileExtentions, @".PNTG", StringComparison.OrdinalIgnoreCase) == 0
                                         || string.Compare(strAFileExtentions, @".QTIF", StringComparison.OrdinalIgnoreCase) == 0
                                         || string.Compare(strAFileExtentions, @".SGI", StringComparison.OrdinalIgnoreCase) == 0
-                                        || string.Compare(strAFileExtentions, @".TGA,", StringComparison.OrdinalIgnoreCase) == 0
+                                        || string.Compare(strAFileExtentions, @".TGA", StringComparison.OrdinalIgnoreCase) == 0
                                         || string.Compare(strAFileExtentions, @".TPIC", StringComparison.OrdinalIgnoreCase) == 0
                                         || string.Compare(strAFileExtentions, @".WMF", StringComparison.OrdinalIgnoreCase) == 0
                                         || string.Compare(strAFileExtentions, @".WMZ", StringComparison.OrdinalIgnoreCase) == 0
@@ -938,11 +930,9 @@ namespace LansaZo
                                         try
                                         {
                                             objMemoryStream.Seek(0, SeekOrigin.Begin);
-                                            // GetBuffer returns the stream's whole internal
-                                            // buffer, which can be longer than its Length. Readers
-                                            // below that use bStreamAsFile may therefore see
-                                            // trailing zero bytes.
-                                            bStreamAsFile = objMemoryStream.GetBuffer();
+                                            // ToArray copies only the attachment's bytes, not the
+                                            // unused tail of the stream's buffer.
+                                            bStreamAsFile = objMemoryStream.ToArray();
 
                                             if (bStreamAsFile == null)
                                                 continue;
@@ -1059,18 +1049,18 @@ namespace LansaZo
                                                 || strAFileExtentions == ".ai"
                                                 || strAFileExtentions == ".eps"
                                                 || strAFileExtentions == ".jpe"
-                                                || strAFileExtentions == ".FPix"
-                                                || strAFileExtentions == ".FPX"
-                                                || strAFileExtentions == ".PICT"
-                                                || strAFileExtentions == ".PCT"
-                                                || strAFileExtentions == ".PNTG"
-                                                || strAFileExtentions == ".QTIF"
-                                                || strAFileExtentions == ".SGI"
-                                                || strAFileExtentions == ".TGA"
-                                                || strAFileExtentions == ".TPIC"
-                                                || strAFileExtentions == ".WMF"
-                                                || strAFileExtentions == ".WMZ"
-                                                || strAFileExtentions == ".DDS"
+                                                || strAFileExtentions == ".fpix"
+                                                || strAFileExtentions == ".fpx"
+                                                || strAFileExtentions == ".pict"
+                                                || strAFileExtentions == ".pct"
+                                                || strAFileExtentions == ".pntg"
+                                                || strAFileExtentions == ".qtif"
+                                                || strAFileExtentions == ".sgi"
+                                                || strAFileExtentions == ".tga"
+                                                || strAFileExtentions == ".tpic"
+                                                || strAFileExtentions == ".wmf"
+                                                || strAFileExtentions == ".wmz"
+                                                || strAFileExtentions == ".dds"
                                                 || strAFileExtentions == ".apng"
                                                 || strAFileExtentions == ".cur"
                                                 || strAFileExtentions == ".jfif"
@@ -1094,8 +1084,8 @@ namespace LansaZo
                                                 || strAFileExtentions == ".svg"
                                                 || strAFileExtentions == ".svgz"
                                                 || strAFileExtentions == ".eps"
-                                                || strAFileExtentions == ".EMF"
-                                                || strAFileExtentions == ".EMZ"
+                                                || strAFileExtentions == ".emf"
+                                                || strAFileExtentions == ".emz"
                                                 || strAFileExtentions == ".ai"
                                                 || strAFileExtentions == ".jif"
                                                 || strAFileExtentions == ".tga"
@@ -1681,8 +1671,7 @@ namespace LansaZo
                                                 || strAFileExtentions == ".html")
                                             {
                                                 // Other text-like types are decoded as ASCII, which
-                                                // turns every non-ASCII byte into '?'. NUL padding
-                                                // is not stripped in this branch.
+                                                // turns every non-ASCII byte into '?'.
                                                 sAttachmentContent = Encoding.ASCII.GetString(bStreamAsFile);
                                                 var bIsOCRErro = false;
 
@@ -1852,7 +1841,7 @@ namespace LansaZo
                                         try
                                         {
                                             objMemoryStream.Seek(0, SeekOrigin.Begin);
-                                            bStreamAsFile = objMemoryStream.GetBuffer();
+                                            bStreamAsFile = objMemoryStream.ToArray();
 
                                             if (bStreamAsFile == null)
                                                 continue;
@@ -2077,13 +2066,17 @@ namespace LansaZo
                     }
 
 
-                    // Appointments are tagged through their own bind-and-save helpers. The alert
-                    // flag set on objItem above is therefore not saved for them, because
-                    // objItem.Update runs only in the else branch.
+                    // Appointments are tagged through their own bind-and-save helpers, so the alert
+                    // flag set on objItem above is copied onto the bound appointment.
                     if (objItem.ItemClass.StartsWith("IPM.Appointment", StringComparison.OrdinalIgnoreCase))
                     {
                         var objAppoinment = Appointment.Bind(service, new Microsoft.Exchange.WebServices.Data.ItemId(objItem.Id.ToString()));
                         SetGuidInAppointement(objAppoinment, MapiPropDefinientionCustomTag, strItemUniqueID);
+                        bool IsAlerted;
+                        if (objItem.TryGetProperty(MapiPropDefinientionIsAlreadyAlert, out IsAlerted) && IsAlerted)
+                        {
+                            objAppoinment.SetExtendedProperty(MapiPropDefinientionIsAlreadyAlert, true);
+                        }
                         SetPropInAppointement(objAppoinment, MapiPropDefinientionNormalTag, MapiPropDefinientionComplianceTag, MapiPropDefinientionEmailPathTag, MapiPropDefinientionProfCheckSumTag, strContentToSave, strEntities, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
                     }
                     else
@@ -2158,7 +2151,7 @@ namespace LansaZo
                         }
                         catch (Exception ex)
                         {
-                            ex.Message.ToString();
+                            WriteErrorLog(string.Concat("Failed: Saving the item's tags due to: ", ex.Message));
                         }
 
                     }

@@ -494,9 +494,7 @@ namespace LansaZo
 
                     for (int i = 0; i < ruleFromRecipients.Count(); i++)
                     {
-                        string EmailAddreses = ruleFromRecipients[i].ToString();
-                        string[] strSplittedEMAData = Regex.Split(EmailAddreses, ":");
-                        string To = strSplittedEMAData[1].Replace(">", "");
+                        string To = ruleFromRecipients[i].Address;
                         m_strToRecipientEmailAddress = string.Concat(m_strToRecipientEmailAddress, To, ",");
                     }
                 }
@@ -517,9 +515,7 @@ namespace LansaZo
 
                     for (int i = 0; i < ruleFromRecipients.Count(); i++)
                     {
-                        string EmailAddreses = ruleFromRecipients[i].ToString();
-                        string[] strSplittedEMAData = Regex.Split(EmailAddreses, ":");
-                        string To = strSplittedEMAData[1].Replace(">", "");
+                        string To = ruleFromRecipients[i].Address;
                         m_strCCRecipientEmailAddress = string.Concat(m_strCCRecipientEmailAddress, To, ",");
                     }
                 }
@@ -540,9 +536,7 @@ namespace LansaZo
 
                     for (int i = 0; i < ruleFromRecipients.Count(); i++)
                     {
-                        string EmailAddreses = ruleFromRecipients[i].ToString();
-                        string[] strSplittedEMAData = Regex.Split(EmailAddreses, ":");
-                        string To = strSplittedEMAData[1].Replace(">", "");
+                        string To = ruleFromRecipients[i].Address;
                         m_strBCCRecipientEmailAddress = string.Concat(m_strBCCRecipientEmailAddress, To, ",");
                     }
                 }
@@ -627,7 +621,7 @@ namespace LansaZo
 
                 if (!string.IsNullOrEmpty(itemAlert))
                 {
-                    itemAlert.Replace("</div>", " </div>");
+                    itemAlert = itemAlert.Replace("</div>", " </div>");
                 }
 
 
@@ -655,9 +649,7 @@ namespace LansaZo
                                     string strInLineFinal = "";
                                     strInLineFinal = string.Concat("Inline picture \"", item1.strFileName, "\"");
                                     string strFailedFileFinal = "";
-                                    // This tests strErrorReturn, which is the item-level error,
-                                    // not the OCR error.
-                                    if (strErrorReturn.Contains("End of Central Directory"))
+                                    if (ErrOcr.strErrorMessage.Contains("End of Central Directory"))
                                     {
                                         strFailedFileFinal = string.Concat(strInLineFinal, " can not be processed.");
                                     }
@@ -877,12 +869,10 @@ namespace LansaZo
                                                 byte[] fileDataAttachment = null;
                                                 using (StreamReader streamReader1 = new StreamReader(memoryStream))
                                                 {
-                                                    // GetBuffer returns the stream's backing array,
-                                                    // which can be longer than the attachment. The bytes
-                                                    // past the data are zero, and decoders that take the
-                                                    // whole array see them.
+                                                    // ToArray copies only the attachment's bytes, not the
+                                                    // unused tail of the stream's backing array.
                                                     memoryStream.Seek(0, SeekOrigin.Begin);
-                                                    fileDataAttachment = memoryStream.GetBuffer();
+                                                    fileDataAttachment = memoryStream.ToArray();
                                                     if (fileDataAttachment == null)
                                                     { continue; }
 
@@ -959,11 +949,11 @@ namespace LansaZo
 
                                                     }
                                                     else if (strExtensionRec == ".bmp" || strExtensionRec == ".png" || strExtensionRec == ".jpg" || strExtensionRec == ".tif" || strExtensionRec == ".ico" || strExtensionRec == ".pcx" || strExtensionRec == ".wmf" || strExtensionRec == ".jpc" || strExtensionRec == ".pnm" || strExtensionRec == ".mng" || strExtensionRec == ".raw" || strExtensionRec == ".bmp" || strExtensionRec == ".gif" || strExtensionRec == ".wbmp" || strExtensionRec == ".jp2" || strExtensionRec == ".ggx" || strExtensionRec == ".ras" || strExtensionRec == ".ska" || strExtensionRec == ".jpeg" || strExtensionRec == ".tiff" || strExtensionRec == ".psd" || strExtensionRec == ".pgx" ||
-                                                           strExtensionRec == ".webp" || strExtensionRec == ".heif" || strExtensionRec == ".svg" || strExtensionRec == ".ai" || strExtensionRec == ".eps" || strExtensionRec == ".jpe" || strExtensionRec == ".FPix" || strExtensionRec == ".FPX" || strExtensionRec == ".PICT" || strExtensionRec == ".PCT" ||
-                                                           strExtensionRec == ".PNTG" || strExtensionRec == ".QTIF" || strExtensionRec == ".SGI" || strExtensionRec == ".TGA" || strExtensionRec == ".TPIC" || strExtensionRec == ".WMF" || strExtensionRec == ".WMZ" || strExtensionRec == ".DDS" || strExtensionRec == ".apng" ||
+                                                           strExtensionRec == ".webp" || strExtensionRec == ".heif" || strExtensionRec == ".svg" || strExtensionRec == ".ai" || strExtensionRec == ".eps" || strExtensionRec == ".jpe" || strExtensionRec == ".fpix" || strExtensionRec == ".fpx" || strExtensionRec == ".pict" || strExtensionRec == ".pct" ||
+                                                           strExtensionRec == ".pntg" || strExtensionRec == ".qtif" || strExtensionRec == ".sgi" || strExtensionRec == ".tga" || strExtensionRec == ".tpic" || strExtensionRec == ".wmf" || strExtensionRec == ".wmz" || strExtensionRec == ".dds" || strExtensionRec == ".apng" ||
                                                            strExtensionRec == ".cur" || strExtensionRec == ".jfif" || strExtensionRec == ".jfi" || strExtensionRec == ".webp" || strExtensionRec == ".arw" || strExtensionRec == ".cr2" || strExtensionRec == ".nrw" || strExtensionRec == ".k25" ||
                                                            strExtensionRec == ".dib" || strExtensionRec == ".heif" || strExtensionRec == ".heic" || strExtensionRec == ".ind" || strExtensionRec == ".indd" || strExtensionRec == ".indt" || strExtensionRec == ".j2k" || strExtensionRec == ".jpf" || strExtensionRec == ".jpx" || strExtensionRec == ".jpm" || strExtensionRec == ".mj2" ||
-                                                           strExtensionRec == ".svg" || strExtensionRec == ".svgz" || strExtensionRec == ".eps" || strExtensionRec == ".EMF" || strExtensionRec == ".EMZ" || strExtensionRec == ".ai" || strExtensionRec == ".jif" || strExtensionRec == ".tga")
+                                                           strExtensionRec == ".svg" || strExtensionRec == ".svgz" || strExtensionRec == ".eps" || strExtensionRec == ".emf" || strExtensionRec == ".emz" || strExtensionRec == ".ai" || strExtensionRec == ".jif" || strExtensionRec == ".tga")
                                                     {
                                                         // Image attachments are classified only through OCR.
                                                         // With OCR off, strOriginalContent stays empty for
@@ -1406,8 +1396,7 @@ namespace LansaZo
                                                     {
                                                         if (fileDataAttachment != null)
                                                         {
-                                                            // Text files are decoded as UTF-8, and NULs,
-                                                            // including the zero padding of the buffer, are
+                                                            // Text files are decoded as UTF-8, and NULs are
                                                             // removed.
                                                             strOriginalContent = System.Text.Encoding.UTF8.GetString(fileDataAttachment, 0, fileDataAttachment.Length);
                                                             strOriginalContent = System.Text.Encoding.UTF8.GetString(fileDataAttachment);
@@ -1426,9 +1415,8 @@ namespace LansaZo
                                                                 strExtensionRec == ".shtml" || strExtensionRec == ".vdx" || strExtensionRec == ".rc" || strExtensionRec == ".udl" || strExtensionRec == ".usr" || strExtensionRec == ".html")
                                                     {
                                                         Byte[] doc = fileDataAttachment.TakeWhile(b => b != 0).ToArray();
-                                                        // The other text-like formats are decoded as ASCII
-                                                        // over the whole buffer, so non-ASCII bytes become
-                                                        // '?'.
+                                                        // The other text-like formats are decoded as ASCII,
+                                                        // so non-ASCII bytes become '?'.
                                                         strOriginalContent = System.Text.Encoding.ASCII.GetString(fileDataAttachment);
                                                         bool bOcrError3 = false;
                                                         // Images inside these files are OCR'd only for
@@ -1600,7 +1588,7 @@ namespace LansaZo
                                                 using (StreamReader streamReader1 = new StreamReader(memoryStream))
                                                 {
                                                     memoryStream.Seek(0, SeekOrigin.Begin);
-                                                    fileDataAttachment = memoryStream.GetBuffer();
+                                                    fileDataAttachment = memoryStream.ToArray();
                                                     if (fileDataAttachment == null)
                                                     { continue; }
 
@@ -1815,8 +1803,8 @@ namespace LansaZo
 
                                 if (bIsAlertSend)
                                 {
-                                    // The alerted flag is saved by the Update call below for
-                                    // non-appointment items.
+                                    // The alerted flag is saved by the Update call below, or
+                                    // for appointments by SetPropInAppointement.
                                     item.SetExtendedProperty(PidTagIsAlreadyAlert, true);
                                 }
 
@@ -1833,6 +1821,11 @@ namespace LansaZo
 
                         Appointment binfrMail = Appointment.Bind(service, new ItemId(item.Id.ToString()));
                         SetGuidInAppointement(binfrMail, PidTagGuidPropertyCustom, strInternatMessageId);
+                        bool bIsAlerted;
+                        if (item.TryGetProperty(PidTagIsAlreadyAlert, out bIsAlerted) && bIsAlerted)
+                        {
+                            binfrMail.SetExtendedProperty(PidTagIsAlreadyAlert, true);
+                        }
                         SetPropInAppointement(binfrMail, PidTagItemExcExtendedProperty, PidTagComplianceExtendedProperty, PidTagEmailPath, PidTagProfileChecksum, strContentTypeForAlert, Reason, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
 
                     }
@@ -1904,7 +1897,7 @@ namespace LansaZo
                         }
                         catch (Exception Exp)
                         {
-                            string a = Exp.Message;
+                            WriteErrorLog(string.Concat("Failed: Saving the item's tags due to: ", Exp.Message));
                         }
 
                     }
