@@ -1465,9 +1465,9 @@ namespace LansaZo
 
                                     {
                                         byte[] trimmedByteArray = contentDataArray.TakeWhile(b => b != 0x00).ToArray();
-                                        // These text-like formats are decoded as ASCII, so
-                                        // non-ASCII characters become '?' before pattern matching.
-                                        contentDoc = System.Text.Encoding.ASCII.GetString(contentDataArray);
+                                        // These text-like formats are decoded as UTF-8, as .txt is,
+                                        // so non-ASCII characters are kept for pattern matching.
+                                        contentDoc = System.Text.Encoding.UTF8.GetString(contentDataArray);
 
                                         bool bChecPartialOcrRtf = false;
                                         // OCR runs on these text-like formats only when the

@@ -1670,9 +1670,9 @@ namespace LansaZo
                                                 || strAFileExtentions == ".usr"
                                                 || strAFileExtentions == ".html")
                                             {
-                                                // Other text-like types are decoded as ASCII, which
-                                                // turns every non-ASCII byte into '?'.
-                                                sAttachmentContent = Encoding.ASCII.GetString(bStreamAsFile);
+                                                // Other text-like types are decoded as UTF-8, as .txt
+                                                // is, so non-ASCII text is kept.
+                                                sAttachmentContent = Encoding.UTF8.GetString(bStreamAsFile);
                                                 var bIsOCRErro = false;
 
                                                 if (m_bOCREnable)

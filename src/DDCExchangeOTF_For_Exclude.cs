@@ -1415,9 +1415,9 @@ namespace LansaZo
                                                                 strExtensionRec == ".shtml" || strExtensionRec == ".vdx" || strExtensionRec == ".rc" || strExtensionRec == ".udl" || strExtensionRec == ".usr" || strExtensionRec == ".html")
                                                     {
                                                         Byte[] doc = fileDataAttachment.TakeWhile(b => b != 0).ToArray();
-                                                        // The other text-like formats are decoded as ASCII,
-                                                        // so non-ASCII bytes become '?'.
-                                                        strOriginalContent = System.Text.Encoding.ASCII.GetString(fileDataAttachment);
+                                                        // The other text-like formats are decoded as UTF-8,
+                                                        // as .txt is, so non-ASCII text is kept.
+                                                        strOriginalContent = System.Text.Encoding.UTF8.GetString(fileDataAttachment);
                                                         bool bOcrError3 = false;
                                                         // Images inside these files are OCR'd only for
                                                         // extensions listed in OCRFileExtention.

@@ -8,7 +8,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public enum ConnectingIdType { SmtpAddress }
 
-    public enum MapiPropertyType { Binary, BinaryArray, Boolean, Integer, String, SystemTime }
+    public enum MapiPropertyType { Binary, BinaryArray, Boolean, Integer, Long, String, SystemTime }
 
     public enum DefaultExtendedPropertySet { Common, Address, PublicStrings, InternetHeaders }
 
