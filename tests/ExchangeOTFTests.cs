@@ -436,10 +436,11 @@ namespace LansaZo.Tests
                 {
                     Directory.CreateDirectory(Path.Combine(store.Root, "mailboxes", "admin@corp.test", "Box" + i, "Reports"));
                 }
-                var search = System.Threading.Tasks.Task.Run(() => otf.GetAllFoldersForDeClassify(logon.CurrentService, "admin@corp.test", "admin", "admin@corp.test\\Box7\\Reports", ref error));
-                Assert.True(search.Wait(TimeSpan.FromSeconds(60)), "the search did not end");
-                Assert.Equal(60, search.Result.Select(f => f.folder.Id.UniqueId).Distinct().Count());
-                Assert.Equal(60, search.Result.Count);
+                var search = new Thread(() => folders = otf.GetAllFoldersForDeClassify(logon.CurrentService, "admin@corp.test", "admin", "admin@corp.test\\Box7\\Reports", ref error)) { IsBackground = true };
+                search.Start();
+                Assert.True(search.Join(TimeSpan.FromSeconds(60)), "the search did not end");
+                Assert.Equal(60, folders.Select(f => f.folder.Id.UniqueId).Distinct().Count());
+                Assert.Equal(60, folders.Count);
             }
         }
     }
