@@ -54,7 +54,6 @@ namespace LansaZo
         private EwsEditorAppSettings m_oAppSettings;
         private ExchangeService m_objService;
         public List<string> m_objListAlert = new List<string>();
-        private string strFolderName = string.Empty;
         private string strSubjectName = string.Empty;
         public OCR ObjOCR = new OCR();
         public DDCRead ObjDDCRead = new DDCRead();
