@@ -51,7 +51,7 @@ namespace Microsoft.Exchange.WebServices.Data
             return new Folder(service, service.Request().WellKnownFolder(name), PropertySet.FirstClass);
         }
 
-        /// <summary>Not in the inventory: GetLoadFolderIfFailed (src/DDCExchangeOTF.8.cs) binds folders by id this way.</summary>
+        /// <summary>Binds the folder that id names, with the properties of propertySet (GetLoadFolderIfFailed binds folders this way).</summary>
         public static Folder Bind(ExchangeService service, FolderId id, PropertySet propertySet)
         {
             if (service == null)
