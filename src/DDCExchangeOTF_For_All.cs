@@ -86,8 +86,8 @@ namespace LansaZo
                 int nOffset = 0;
 
                 // This view asks for nPageSize + 1 items at offset 0, which is 301 with a page
-                // size of 300. The view is configured here, but in the code shown no FindItems
-                // call uses it; the item is loaded through GetItemBindIfLoadFailed instead.
+                // size of 300. The view is configured here, but no FindItems call in
+                // this method uses it; the item is loaded through GetItemBindIfLoadFailed instead.
                 ItemView ivCustomViewItems = new ItemView(nPageSize + 1, nOffset);
                 ivCustomViewItems.PropertySet = new PropertySet(ItemSchema.Subject);
                 ivCustomViewItems.OrderBy.Add(ItemSchema.DateTimeReceived, SortDirection.Descending);
@@ -253,8 +253,8 @@ namespace LansaZo
                 {
                     // This is a fallback for when the typed lookup returns nothing. It scans the
                     // loaded extended properties for one named "PCHK", and the scan stops early if
-                    // the worker thread is shutting down. The value read is not used again in the
-                    // code shown.
+                    // the worker thread is shutting down. The value read is not used again in this
+                    // method.
                     if (string.IsNullOrEmpty(strProfileChecksum) && objItem.ExtendedProperties.Count > 0)
                     {
                         try
@@ -302,7 +302,7 @@ namespace LansaZo
                 try
                 {
                     // This is the same fallback for the stored folder path, matched by the name
-                    // "DDCEmailPath". The value read is not used again in the code shown.
+                    // "DDCEmailPath". The value read is not used again in this method.
                     if (string.IsNullOrEmpty(strEmailPath) && objItem.ExtendedProperties.Count > 0)
                     {
                         foreach (ExtendedProperty extPropertySet in objItem.ExtendedProperties)

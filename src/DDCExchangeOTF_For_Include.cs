@@ -17,7 +17,7 @@ namespace LansaZo
 
     public partial class DDCExchangeOTF : IDisposable
     {
-        #region    *****  Pattern Alert *****   (1 => 2)
+        #region    *****  Pattern Alert *****
 
         /// <summary>
         /// Get Items from DB and Checked for Content
@@ -157,7 +157,7 @@ namespace LansaZo
 
                 // When the item has no PR_ENTRYID, a fresh GUID prefixed "LAS" is generated and
                 // stored on the item. Later steps use that prefix to tell generated ids from real
-                // ones (see 275 and 1721).
+                // ones (see the "LAS" checks on the item date and before tagging).
                 if (string.IsNullOrEmpty(strGuid))
                 {
                     // The lock serialises id generation and the write-back across threads that
@@ -269,7 +269,7 @@ namespace LansaZo
 
                 try
                 {
-                    // As at 194, this falls back to matching the extended property named
+                    // As for the profile checksum above, this falls back to matching the extended property named
                     // "DDCEmailPath".
                     if (string.IsNullOrEmpty(strEmailPathFound) && ItemCopy.ExtendedProperties.Count > 0)
                     {
@@ -477,7 +477,7 @@ namespace LansaZo
                     // Only one leading '<' and one trailing '>' are trimmed from the subject.
                     strItemSubject = ItemCopy.Subject.TrimStart('<').TrimEnd('>');
                     // Only "<" and "> " (with its trailing space) are replaced. The subject goes
-                    // into the angle-bracket record built at 1639, where raw brackets would break
+                    // into the angle-bracket .exch record built below, where raw brackets would break
                     // the tags.
                     strItemSubject = strItemSubject.Replace("<", "LEP_SYML").Replace("> ", "LEP_SYMG");
                     m_strSubjectForSendAlertOnly = ItemCopy.Subject;
@@ -718,7 +718,7 @@ namespace LansaZo
 
                             // Extensions in this list are read in-process, either by a
                             // format-specific parser, by OCR or by plain byte decoding. Any other
-                            // extension falls to the else branch at 1516, which writes the file to
+                            // extension falls to the else branch below, which writes the file to
                             // disk and reads it through an IFilter.
                             if ((string.Compare(_extEmailExt, ".rtf", StringComparison.OrdinalIgnoreCase) == 0) ||
                                         (string.Compare(_extEmailExt, ".docx", StringComparison.OrdinalIgnoreCase) == 0) ||
@@ -956,7 +956,7 @@ namespace LansaZo
                                             }
 
 
-                                            // strErrorReturn was cleared at 848, so any text here
+                                            // strErrorReturn was cleared before ParseDataForMsDocx, so any text here
                                             // came from ParseDataForMsDocx. A failed parse is
                                             // reported as "can not be processed", taking
                                             // precedence over the partial-OCR message.
@@ -1719,7 +1719,7 @@ namespace LansaZo
                     // this combined pass.
                     strAttachmentText = strAttachmentText + " " + Item_Body + " " + strItemSubject;
                     // errorMessage is cleared so that only this combined scan's message is written
-                    // to the compliance property at 1749.
+                    // to the compliance property below.
                     errorMessage = "";
                     strAttachmentText = strAttachmentText.Replace("\0", "");
                     strAttachmentText = strAttachmentText.Replace("ÿ", "");
@@ -1750,7 +1750,7 @@ namespace LansaZo
                             _dtemailreceived.ToString("tt"));
 
                             // The outer <ps> wrapper is removed before splitting on "</p>" and put
-                            // back at 1636, so each finding is split and de-duplicated on its own.
+                            // back below, so each finding is split and de-duplicated on its own.
                             strPathGuidInEmail = strPathGuidInEmail.Replace("<ps>", "").Replace("</ps>", "");
                             // Splitting on "</p>" leaves a trailing empty part when the text ends
                             // with "</p>". The empty string is contained in any string, so it is
@@ -1889,8 +1889,8 @@ namespace LansaZo
                     }
                     else
                     {
-                        // The generated "LAS" id is set again here because the write-back at
-                        // 162/170 may have failed silently.
+                        // The generated "LAS" id is set again here because the write-back when
+                        // the id was generated may have failed silently.
                         if (strGuid.StartsWith("LAS", StringComparison.OrdinalIgnoreCase))
                         {
                             try
@@ -2011,7 +2011,7 @@ namespace LansaZo
                 WriteErrorLog("GetItemsForDBForInclude" + ex22.StackTrace.ToString());
             }
         }
-        #endregion    *****  Pattern Alert *****   (1 => 2)
+        #endregion    *****  Pattern Alert *****
 
         /// <summary>
         /// Returns only the file name part of an attachment name, without any folder or drive part
