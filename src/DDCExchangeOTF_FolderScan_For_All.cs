@@ -1300,7 +1300,7 @@ namespace LansaZo
                                                         // The result is not used. The decoding below reads
                                                         // all of fileBytes.
                                                         byte[] bytes = fileBytes
-                                                                                .TakeWhile(b => b != (byte)0)
+                                                                                .TakeWhile(b => b != 0)
                                                                                 .ToArray();
                                                         // Decoded as UTF-8, as the .txt branch does, so
                                                         // non-ASCII text in these files can match patterns.

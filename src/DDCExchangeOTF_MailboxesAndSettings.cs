@@ -98,7 +98,7 @@ namespace LansaZo
                                 break;
                             ExchangeMailboxes objMailBoxTemp = new ExchangeMailboxes();
                             string name_ = "";
-                            name_ = ((PSMemberInfo)(Mailboxes.Properties["Name"])).Value.ToString();
+                            name_ = Mailboxes.Properties["Name"].Value.ToString();
                             // Angle brackets in names are swapped for LEP_SYML and LEP_SYMG
                             // markers, because '<' and '>' also delimit the tag-style settings
                             // text handled elsewhere in this class. Only a '>' followed by a space
@@ -107,7 +107,7 @@ namespace LansaZo
                             name_ = name_.Replace("<", "LEP_SYML").Replace("> ", "LEP_SYMG");
                             objMailBoxTemp.Name = name_;
 
-                            string strServerName = ((PSMemberInfo)(Mailboxes.Properties["ServerName"])).Value.ToString().ToLower();
+                            string strServerName = Mailboxes.Properties["ServerName"].Value.ToString().ToLower();
                             // The server name is lowercased first so that both "MB" and "mb" act
                             // as the split point, and only the part before the first "mb" is kept
                             // for grouping. For example, "EX01MB03" becomes "ex01mb03", then
@@ -115,19 +115,19 @@ namespace LansaZo
                             string[] strServerTemp = System.Text.RegularExpressions.Regex.Split(strServerName, "mb");
                             objMailBoxTemp.ServerNameForGroupping = strServerTemp[0].ToUpper();
 
-                            objMailBoxTemp.PrimarySmtpAddress = ((PSMemberInfo)(Mailboxes.Properties["PrimarySmtpAddress"])).Value.ToString();
+                            objMailBoxTemp.PrimarySmtpAddress = Mailboxes.Properties["PrimarySmtpAddress"].Value.ToString();
                             if (bIsForOnline == true)
                             {
                                 // This property is read only for online sessions, because
                                 // on-premises mailboxes leave it empty.
-                                objMailBoxTemp.MicrosoftOnlineServicesID = ((PSMemberInfo)(Mailboxes.Properties["MicrosoftOnlineServicesID"])).Value.ToString();
+                                objMailBoxTemp.MicrosoftOnlineServicesID = Mailboxes.Properties["MicrosoftOnlineServicesID"].Value.ToString();
                             }
                             else
                             {
                                 objMailBoxTemp.MicrosoftOnlineServicesID = "";
                             }
-                            objMailBoxTemp.SamAccountName = ((PSMemberInfo)(Mailboxes.Properties["SamAccountName"])).Value.ToString();
-                            objMailBoxTemp.DisplayName = ((PSMemberInfo)(Mailboxes.Properties["displayName"])).Value.ToString();
+                            objMailBoxTemp.SamAccountName = Mailboxes.Properties["SamAccountName"].Value.ToString();
+                            objMailBoxTemp.DisplayName = Mailboxes.Properties["displayName"].Value.ToString();
 
                             lstMbInfo.Add(objMailBoxTemp);
                         }
@@ -207,10 +207,10 @@ namespace LansaZo
                 if (objIpHostEntry.HostName.Contains("."))
                 {
                      string [] strHostNameTemp = objIpHostEntry.HostName.Split('.');
-                     strHostName = strHostNameTemp[0].ToString();
+                     strHostName = strHostNameTemp[0];
                 }
                 else
-                strHostName = objIpHostEntry.HostName.ToString();
+                strHostName = objIpHostEntry.HostName;
                 
                 
             }
@@ -618,7 +618,7 @@ namespace LansaZo
                 {
                     m_bSSLFlag = false;
                 }
-                m_iPort = int.Parse(strReceiptArray[5].ToString());
+                m_iPort = int.Parse(strReceiptArray[5]);
                 m_strReceiverEmailAddress = strReceiptArray[6];
 
                 m_strAlertTypeForAlert = strReceiptArray[7];

@@ -14,8 +14,8 @@ namespace LansaZo
                 int len = input.Length;
                 for (int i = 0; i < len; i++)
                 {
-                    int b = (int)(input[i]);
-                    b = (int)(b ^ 9000);
+                    int b = input[i];
+                    b = b ^ 9000;
                     byte b1 = (byte)(b);
                     encryptionString += b1.ToString("X2");
                 }
@@ -37,7 +37,7 @@ namespace LansaZo
                     input = input.Length > 2 ? input.Substring(2) : "";
                     byte b = Convert.ToByte(a, 16);
                     int c = b;
-                    c = (int)(c ^ 9000);
+                    c = c ^ 9000;
                     byte b1 = (byte)(c);
                     decryptionString += (char)(b1);
                 }
