@@ -308,8 +308,7 @@ namespace LansaZo
             // PSCredential takes only a SecureString, so the plain password is copied into one
             // character by character.
             SecureString securePassword = new SecureString();
-            string strPwdString = strPwd;
-            foreach (char ch in strPwdString)
+            foreach (char ch in strPwd)
                 securePassword.AppendChar(ch);
 
             PSCredential credential = new PSCredential(strUserName, securePassword);
@@ -394,8 +393,7 @@ namespace LansaZo
                 myCommand.Parameters.Add("Role", "ApplicationImpersonation");
                 pipeline.Commands.Add(myCommand);
 
-                Collection<PSObject> results = new Collection<PSObject>();
-                results = pipeline.Invoke();
+                Collection<PSObject> results = pipeline.Invoke();
                 // Success is judged only by whether the cmdlet returned any objects. An empty
                 // result counts as a failure even though no exception was raised.
                 if (results.Count > 0)
@@ -509,17 +507,14 @@ namespace LansaZo
                             break;
                         }
 
-                        string strPropertyname = pso.Name;
-
                         // The break leaves only the property loop and the outer loop keeps going.
                         // With several servers, the last server that has AdminDisplayVersion
                         // decides the returned value.
                         if (pso.Name == "AdminDisplayVersion")
                         {
-                            object value = pso.Value;
                             // A null value throws here, and the outer catch records the message in
                             // ErrorString.
-                            strExchVersion = value.ToString();
+                            strExchVersion = pso.Value.ToString();
                             break;
                         }
                     }

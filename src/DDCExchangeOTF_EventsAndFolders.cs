@@ -80,7 +80,7 @@ namespace LansaZo
                 bool blIsReallyHidden = false;
                 try
                 {
-                    bool bb = folder.TryGetProperty(ptLocalized, out blIsReallyHidden);
+                    folder.TryGetProperty(ptLocalized, out blIsReallyHidden);
                 }
                 catch (Exception ex)
                 {
@@ -254,7 +254,6 @@ namespace LansaZo
                         // Recurses with the extended path. Failures in a subtree are caught inside
                         // the recursive call, so the siblings still get processed.
                         GetAllSubFolders(service, folder.Id, pMailboxFolderListWithPath, objExchangeEventMbList, path);
-                        path = "";
                         path = strPath;
                     }
                 }
@@ -572,10 +571,7 @@ namespace LansaZo
             // MoreAvailable is false.
             int normalFolderPageSize = 30;
             int currentNormalOffSet = 0;
-            normalFolderPageSize = 30;
             bool hasMoreNormalFolders = true;
-            hasMoreNormalFolders = true;
-            currentNormalOffSet = 0;
             strFolderPath = "";
             while (hasMoreNormalFolders)
             {
@@ -642,12 +638,9 @@ namespace LansaZo
         public List<MailboxFolderListWithPath> GetAllFolders(Microsoft.Exchange.WebServices.Data.ExchangeService service, string MailboxEmailAddress, string MailboxName, ref string strErrorReturn)
         {
             List<MailboxFolderListWithPath> pMailboxFolderListWithPath = new List<MailboxFolderListWithPath>();            
-            int normalFolderPageSize;
+            int normalFolderPageSize = 30;
             int currentNormalOffSet = 0;
-            normalFolderPageSize = 30;
-            bool hasMoreNormalFolders = false;
-            hasMoreNormalFolders = true;
-            currentNormalOffSet = 0;            
+            bool hasMoreNormalFolders = true;
             string strFolderPath = "";
             while (hasMoreNormalFolders)
             {
@@ -728,8 +721,7 @@ namespace LansaZo
                             strErrorReturn = Ex.Message;
                             continue;
                         }
-                        bool blIsExist = false;
-                        blIsExist = IsFolderHidden(objListHiddenFolder, folder.DisplayName);
+                        bool blIsExist = IsFolderHidden(objListHiddenFolder, folder.DisplayName);
                         objMailboxFolders.folder = folder;
                         strFolderPath = MailboxEmailAddress + "\\" + folder.DisplayName;
                         objMailboxFolders.strMailboxName = MailboxName;
@@ -803,7 +795,6 @@ namespace LansaZo
                         }
 
                         FindAllSubFolders(service, folder.Id, pMailboxFolderListWithPath, MailboxName, MbEmailAddress, path, pListHiddenFolder);
-                        path = "";
                         path = strPath;
                     }
                 }

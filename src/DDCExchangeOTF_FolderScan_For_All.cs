@@ -543,8 +543,7 @@ namespace LansaZo
                                         // The extension is taken from the last dot and lowercased,
                                         // so "Report.PDF" becomes ".pdf". The branch lists below
                                         // are therefore written in lower case.
-                                        string strFileAtchExtFuture = fileattachment.Name.Substring(fileattachment.Name.LastIndexOf('.'));
-                                        strFileAtchExtension = strFileAtchExtFuture.ToLower();
+                                        strFileAtchExtension = fileattachment.Name.Substring(fileattachment.Name.LastIndexOf('.')).ToLower();
                                         if (!string.IsNullOrEmpty(strFileAtchExtension))
                                         {
                                             // Listed extensions go to a parser chosen by type. Any
@@ -702,11 +701,10 @@ namespace LansaZo
                                                             strAttachtext = ParseDataForMsDocx(memStr2, "", "word/document.xml", ref strErrorReturn);
                                                             if (m_bOCREnable)
                                                             {
-                                                                List<Stream> ListDocxImage = new List<Stream>();
                                                                 // Images are taken from the original stream, not
                                                                 // memStr2, so the embedded pictures are OCR'd
                                                                 // separately from the text parse.
-                                                                ListDocxImage = ObjOCR.GetImageFromWords(tempStream);
+                                                                List<Stream> ListDocxImage = ObjOCR.GetImageFromWords(tempStream);
                                                                 DistributionServer.ErrorDetail resultDocx = new DistributionServer.ErrorDetail();
                                                                 foreach (var item2 in ListDocxImage)
                                                                 {
@@ -887,8 +885,7 @@ namespace LansaZo
                                                             ObjDDCRead.GetTextFromPDF(fileBytes, ref strAttachtext, ref strFileResult, m_bIsThreadRunning);
                                                             if (m_bOCREnable)
                                                             {
-                                                                List<Stream> Listpdfimg = new List<Stream>();
-                                                                Listpdfimg = ObjOCR.GetImageFromPDF(tempStream);
+                                                                List<Stream> Listpdfimg = ObjOCR.GetImageFromPDF(tempStream);
                                                                 foreach (var item2 in Listpdfimg)
                                                                 {
                                                                     if (m_bIsThreadRunning == false)
@@ -953,8 +950,7 @@ namespace LansaZo
                                                             if (m_bOCREnable)
                                                             {
 
-                                                                List<Stream> ListExcelImage = new List<Stream>();
-                                                                ListExcelImage = ObjOCR.GetImageFromCells(tempStream);
+                                                                List<Stream> ListExcelImage = ObjOCR.GetImageFromCells(tempStream);
                                                                 DistributionServer.ErrorDetail resultExcel = new DistributionServer.ErrorDetail();
                                                                 foreach (var item2 in ListExcelImage)
                                                                 {
@@ -1017,8 +1013,7 @@ namespace LansaZo
 
                                                             if (m_bOCREnable)
                                                             {
-                                                                List<Stream> ListPptxImage = new List<Stream>();
-                                                                ListPptxImage = ObjOCR.GetImageFromSlides(tempStream);
+                                                                List<Stream> ListPptxImage = ObjOCR.GetImageFromSlides(tempStream);
                                                                 DistributionServer.ErrorDetail resultPptx = new DistributionServer.ErrorDetail();
                                                                 foreach (var item2 in ListPptxImage)
                                                                 {
@@ -1079,8 +1074,7 @@ namespace LansaZo
 
                                                             if (m_bOCREnable)
                                                             {
-                                                                List<Stream> ListOdtImage = new List<Stream>();
-                                                                ListOdtImage = ObjOCR.GetImageFromWords(tempStream);
+                                                                List<Stream> ListOdtImage = ObjOCR.GetImageFromWords(tempStream);
                                                                 DistributionServer.ErrorDetail resultOdt = new DistributionServer.ErrorDetail();
                                                                 foreach (var item2 in ListOdtImage)
                                                                 {
@@ -1139,8 +1133,7 @@ namespace LansaZo
 
                                                             if (m_bOCREnable)
                                                             {
-                                                                List<Stream> ListVorImage = new List<Stream>();
-                                                                ListVorImage = ObjOCR.GetImageFromWords(tempStream);
+                                                                List<Stream> ListVorImage = ObjOCR.GetImageFromWords(tempStream);
                                                                 DistributionServer.ErrorDetail resultVor = new DistributionServer.ErrorDetail();
                                                                 foreach (var item2 in ListVorImage)
                                                                 {
@@ -1201,8 +1194,7 @@ namespace LansaZo
 
                                                             if (m_bOCREnable)
                                                             {
-                                                                List<Stream> ListImagesdcesparser = new List<Stream>();
-                                                                ListImagesdcesparser = ObjOCR.GetImageFromWords(tempStream);
+                                                                List<Stream> ListImagesdcesparser = ObjOCR.GetImageFromWords(tempStream);
                                                                 DistributionServer.ErrorDetail sdcOCRResult = new DistributionServer.ErrorDetail();
                                                                 foreach (var item2 in ListImagesdcesparser)
                                                                 {
@@ -1260,9 +1252,6 @@ namespace LansaZo
                                                         // removes it.
                                                         if(fileBytes != null)
                                                         {
-                                                            strAttachtext = System.Text.Encoding.UTF8.GetString(fileBytes, 0, fileBytes.Length);                                                            
-                                                            // This decodes the same bytes again and overwrites
-                                                            // the line above, with the same result.
                                                             strAttachtext = Encoding.UTF8.GetString(fileBytes);                                                          
                                                             strAttachtext = strAttachtext.Replace("\0", string.Empty);
                                                         }

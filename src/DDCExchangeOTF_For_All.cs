@@ -194,8 +194,7 @@ namespace LansaZo
                         // The lock serialises ID generation and the write-back to the server
                         // across threads that share _MessageIdLock.
                         Monitor.Enter(_MessageIdLock, ref lockTaken);
-                        strItemUniqueID = Guid.NewGuid().ToString();
-                        strItemUniqueID = string.Concat("LAS", strItemUniqueID);
+                        strItemUniqueID = string.Concat("LAS", Guid.NewGuid().ToString());
                         if (!string.IsNullOrEmpty(strItemUniqueID))
                         {
                             // Appointments are re-bound as Appointment objects and given the ID
@@ -736,8 +735,7 @@ namespace LansaZo
                                 // is always lower-case, the upper-case entries in the list below
                                 // match through its case-insensitive check, and the exact ==
                                 // branches use lower-case literals.
-                                var strExtention = objFileAttachment.Name.Substring(objFileAttachment.Name.LastIndexOf('.'));
-                                strAFileExtentions = strExtention.ToLower();
+                                strAFileExtentions = objFileAttachment.Name.Substring(objFileAttachment.Name.LastIndexOf('.')).ToLower();
                                 if (!string.IsNullOrEmpty(strAFileExtentions))
                                 {
 
@@ -966,8 +964,7 @@ namespace LansaZo
 
                                                     if (m_bOCREnable)
                                                     {
-                                                        List<Stream> listStreamget = new List<Stream>();
-                                                        listStreamget = ObjOCR.GetImageFromWords(objMemoryStream);
+                                                        List<Stream> listStreamget = ObjOCR.GetImageFromWords(objMemoryStream);
                                                         ErrorDetail err1 = new ErrorDetail();
                                                         foreach (var objimgMem in listStreamget)
                                                         {
@@ -1173,9 +1170,8 @@ namespace LansaZo
 
                                                     if (m_bOCREnable)
                                                     {
-                                                        List<Stream> listStreamget = new List<Stream>();
 
-                                                        listStreamget = ObjOCR.GetImageFromPDF(objMemoryStream);
+                                                        List<Stream> listStreamget = ObjOCR.GetImageFromPDF(objMemoryStream);
                                                         foreach (var objimgMem in listStreamget)
                                                         {
                                                             if (m_bIsThreadRunning == false)
@@ -1255,8 +1251,7 @@ namespace LansaZo
 
                                                     if (m_bOCREnable)
                                                     {
-                                                        List<Stream> listStreamget = new List<Stream>();
-                                                        listStreamget = ObjOCR.GetImageFromCells(objMemoryStream);
+                                                        List<Stream> listStreamget = ObjOCR.GetImageFromCells(objMemoryStream);
                                                         ErrorDetail err1 = new ErrorDetail();
                                                         foreach (var objimgMem in listStreamget)
                                                         {
@@ -1325,8 +1320,7 @@ namespace LansaZo
 
                                                     if (m_bOCREnable)
                                                     {
-                                                        List<Stream> listStreamget = new List<Stream>();
-                                                        listStreamget = ObjOCR.GetImageFromSlides(objMemoryStream);
+                                                        List<Stream> listStreamget = ObjOCR.GetImageFromSlides(objMemoryStream);
                                                         ErrorDetail err1 = new ErrorDetail();
                                                         foreach (var objimgMem in listStreamget)
                                                         {
@@ -1392,8 +1386,7 @@ namespace LansaZo
                                                     sAttachmentContent = ParseDataForODTAndODS(objOdtMemoryStream, "", contentfile, ref strErrorReturn);
                                                     if (m_bOCREnable)
                                                     {
-                                                        List<Stream> listStreamget = new List<Stream>();
-                                                        listStreamget = ObjOCR.GetImageFromWords(objMemoryStream);
+                                                        List<Stream> listStreamget = ObjOCR.GetImageFromWords(objMemoryStream);
                                                         ErrorDetail err1 = new ErrorDetail();
                                                         foreach (var objimgMem in listStreamget)
                                                         {
@@ -1457,8 +1450,7 @@ namespace LansaZo
                                                     sAttachmentContent = ParseDataForVorAndWps(objVorMemoryStream, "", contentfile, ref strErrorReturn);
                                                     if (m_bOCREnable)
                                                     {
-                                                        List<Stream> listStreamget = new List<Stream>();
-                                                        listStreamget = ObjOCR.GetImageFromWords(objMemoryStream);
+                                                        List<Stream> listStreamget = ObjOCR.GetImageFromWords(objMemoryStream);
                                                         ErrorDetail err1 = new ErrorDetail();
                                                         foreach (var objimgMem in listStreamget)
                                                         {
@@ -1528,8 +1520,7 @@ namespace LansaZo
                                                     sAttachmentContent = ParseDataForSdcAll(objSdcMemoryStream, "", contentfile, ref strErrorReturn);
                                                     if (m_bOCREnable)
                                                     {
-                                                        List<Stream> listStreamget = new List<Stream>();
-                                                        listStreamget = ObjOCR.GetImageFromWords(objMemoryStream);
+                                                        List<Stream> listStreamget = ObjOCR.GetImageFromWords(objMemoryStream);
                                                         ErrorDetail err1 = new ErrorDetail();
                                                         foreach (var objimgMem in listStreamget)
                                                         {
@@ -1585,7 +1576,6 @@ namespace LansaZo
                                             {
                                                 if (bStreamAsFile != null)
                                                 {
-                                                    sAttachmentContent = Encoding.UTF8.GetString(bStreamAsFile, 0, bStreamAsFile.Length);
                                                     sAttachmentContent = Encoding.UTF8.GetString(bStreamAsFile);
                                                     sAttachmentContent = sAttachmentContent.Replace("\0", string.Empty);
                                                 }
@@ -1681,8 +1671,7 @@ namespace LansaZo
                                                     // in OCRFileExtention.
                                                     if (OCRFileExtention.Contains(strAFileExtentions))
                                                     {
-                                                        List<Stream> listStreamget = new List<Stream>();
-                                                        listStreamget = ObjOCR.GetImageFromWords(objMemoryStream);
+                                                        List<Stream> listStreamget = ObjOCR.GetImageFromWords(objMemoryStream);
                                                         ErrorDetail err1 = new ErrorDetail();
                                                         foreach (var objimgMem in listStreamget)
                                                         {
@@ -1736,8 +1725,7 @@ namespace LansaZo
                                                     var bIsOCRErro = false;
                                                     if (OCRFileExtention.Contains(strAFileExtentions))
                                                     {
-                                                        List<Stream> listStreamget = new List<Stream>();
-                                                        listStreamget = ObjOCR.GetImageFromWords(objMemoryStream);
+                                                        List<Stream> listStreamget = ObjOCR.GetImageFromWords(objMemoryStream);
                                                         ErrorDetail err1 = new ErrorDetail();
                                                         foreach (var objimgMem in listStreamget)
                                                         {

@@ -208,9 +208,7 @@ namespace LansaZo
                         // The lock keeps generating and stamping the id to one thread at a time.
                         // It is released in the finally block only if it was actually taken.
                         Monitor.Enter(_MessageIdLock, ref LockTaken);
-                        Guid guid = Guid.NewGuid();
-                        strInternatMessageId = guid.ToString();
-                        strInternatMessageId = string.Concat("LAS", strInternatMessageId);
+                        strInternatMessageId = string.Concat("LAS", Guid.NewGuid().ToString());
 
 
                         if (!string.IsNullOrEmpty(strInternatMessageId))
@@ -778,8 +776,7 @@ namespace LansaZo
                                     string strFilename = "";
                                     strFilename = fileAttachment.Name;
                                     string strExtensionRec = "";
-                                    var strExtennsion = fileAttachment.Name.Substring(fileAttachment.Name.LastIndexOf('.'));
-                                    strExtensionRec = strExtennsion.ToLower();
+                                    strExtensionRec = fileAttachment.Name.Substring(fileAttachment.Name.LastIndexOf('.')).ToLower();
 
                                     if (!string.IsNullOrEmpty(strExtensionRec))
                                     {
@@ -891,10 +888,9 @@ namespace LansaZo
 
                                                             if (m_bOCREnable)
                                                             {
-                                                                List<Stream> ImageStreams = new List<Stream>();
                                                                 // Images are pulled from the original memoryStream,
                                                                 // not the copy being parsed.
-                                                                ImageStreams = ObjOCR.GetImageFromWords(memoryStream);
+                                                                List<Stream> ImageStreams = ObjOCR.GetImageFromWords(memoryStream);
                                                                 DistributionServer.ErrorDetail ErrorOcr = new DistributionServer.ErrorDetail();
                                                                 foreach (Stream imgStreams in ImageStreams)
                                                                 {
@@ -1029,9 +1025,8 @@ namespace LansaZo
 
                                                             if (m_bOCREnable)
                                                             {
-                                                                List<Stream> ImageStreams = new List<Stream>();
 
-                                                                ImageStreams = ObjOCR.GetImageFromPDF(memoryStream);
+                                                                List<Stream> ImageStreams = ObjOCR.GetImageFromPDF(memoryStream);
 
                                                                 foreach (Stream imgStreams in ImageStreams)
                                                                 {
@@ -1094,8 +1089,7 @@ namespace LansaZo
 
                                                             if (m_bOCREnable)
                                                             {
-                                                                List<Stream> ImageStreams = new List<Stream>();
-                                                                ImageStreams = ObjOCR.GetImageFromCells(memoryStream);
+                                                                List<Stream> ImageStreams = ObjOCR.GetImageFromCells(memoryStream);
                                                                 DistributionServer.ErrorDetail ErrorOcr = new DistributionServer.ErrorDetail();
                                                                 foreach (Stream imgStreams in ImageStreams)
                                                                 {
@@ -1157,8 +1151,7 @@ namespace LansaZo
 
                                                             if (m_bOCREnable)
                                                             {
-                                                                List<Stream> ImageStreams = new List<Stream>();
-                                                                ImageStreams = ObjOCR.GetImageFromSlides(memoryStream);
+                                                                List<Stream> ImageStreams = ObjOCR.GetImageFromSlides(memoryStream);
                                                                 DistributionServer.ErrorDetail ErrorOcr = new DistributionServer.ErrorDetail();
                                                                 foreach (Stream imgStreams in ImageStreams)
                                                                 {
@@ -1221,8 +1214,7 @@ namespace LansaZo
 
                                                             if (m_bOCREnable)
                                                             {
-                                                                List<Stream> ImageStreams = new List<Stream>();
-                                                                ImageStreams = ObjOCR.GetImageFromWords(memoryStream);
+                                                                List<Stream> ImageStreams = ObjOCR.GetImageFromWords(memoryStream);
                                                                 DistributionServer.ErrorDetail ErrorOcr = new DistributionServer.ErrorDetail();
                                                                 foreach (Stream imgStreams in ImageStreams)
                                                                 {
@@ -1282,8 +1274,7 @@ namespace LansaZo
 
                                                             if (m_bOCREnable)
                                                             {
-                                                                List<Stream> ImageStreams = new List<Stream>();
-                                                                ImageStreams = ObjOCR.GetImageFromWords(memoryStream);
+                                                                List<Stream> ImageStreams = ObjOCR.GetImageFromWords(memoryStream);
                                                                 DistributionServer.ErrorDetail ErrorOcr = new DistributionServer.ErrorDetail();
                                                                 foreach (Stream imgStreams in ImageStreams)
                                                                 {
@@ -1343,8 +1334,7 @@ namespace LansaZo
 
                                                             if (m_bOCREnable)
                                                             {
-                                                                List<Stream> ImageStreams = new List<Stream>();
-                                                                ImageStreams = ObjOCR.GetImageFromWords(memoryStream);
+                                                                List<Stream> ImageStreams = ObjOCR.GetImageFromWords(memoryStream);
                                                                 DistributionServer.ErrorDetail ErrorOcr = new DistributionServer.ErrorDetail();
                                                                 foreach (Stream imgStreams in ImageStreams)
                                                                 {
@@ -1398,7 +1388,6 @@ namespace LansaZo
                                                         {
                                                             // Text files are decoded as UTF-8, and NULs are
                                                             // removed.
-                                                            strOriginalContent = System.Text.Encoding.UTF8.GetString(fileDataAttachment, 0, fileDataAttachment.Length);
                                                             strOriginalContent = System.Text.Encoding.UTF8.GetString(fileDataAttachment);
                                                             strOriginalContent = strOriginalContent.Replace("\0", string.Empty);
                                                         }
@@ -1423,8 +1412,7 @@ namespace LansaZo
                                                         // extensions listed in OCRFileExtention.
                                                         if (m_bOCREnable && OCRFileExtention.Contains(strExtensionRec))
                                                         {
-                                                            List<Stream> ImageStreams = new List<Stream>();
-                                                            ImageStreams = ObjOCR.GetImageFromWords(memoryStream);
+                                                            List<Stream> ImageStreams = ObjOCR.GetImageFromWords(memoryStream);
                                                             DistributionServer.ErrorDetail ErrorOcr = new DistributionServer.ErrorDetail();
                                                             foreach (Stream imgStreams in ImageStreams)
                                                             {
@@ -1484,8 +1472,7 @@ namespace LansaZo
                                                             bool bOcrError = false;
                                                             if (OCRFileExtention.Contains(strExtensionRec))
                                                             {
-                                                                List<Stream> ImageStreams = new List<Stream>();
-                                                                ImageStreams = ObjOCR.GetImageFromWords(memoryStream);
+                                                                List<Stream> ImageStreams = ObjOCR.GetImageFromWords(memoryStream);
                                                                 DistributionServer.ErrorDetail ErrorOcr = new DistributionServer.ErrorDetail();
                                                                 foreach (Stream imgStreams in ImageStreams)
                                                                 {

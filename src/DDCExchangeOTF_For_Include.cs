@@ -164,9 +164,7 @@ namespace LansaZo
                     // share this instance.
                     lock (_MessageIdLock)
                     {
-                        Guid itemId1 = Guid.NewGuid();
-                        strGuid = itemId1.ToString();
-                        strGuid = "LAS" + strGuid;
+                        strGuid = "LAS" + Guid.NewGuid().ToString();
                         if (!string.IsNullOrEmpty(strGuid))
                         {
                             // Appointments are re-bound as Appointment and tagged through
@@ -500,9 +498,8 @@ namespace LansaZo
                     strErrorReturn = ex13.Message;
                 }
 
-                List<InLineAttachment> AttachmentListBottom = new List<InLineAttachment>();
 
-                AttachmentListBottom = GetAttachmentsFromEmail(service, itemId);
+                List<InLineAttachment> AttachmentListBottom = GetAttachmentsFromEmail(service, itemId);
 
                 string Item_Body = "";
                 try
@@ -690,8 +687,7 @@ namespace LansaZo
                             string _extEmailExt = "";
                             // The extension keeps its leading dot and is lower-cased. The exact ==
                             // comparisons below depend on this, so their literals are lower-case.
-                            string ext = fileAttachment.Name.Substring(fileAttachment.Name.LastIndexOf('.'));
-                            _extEmailExt = ext.ToLower();
+                            _extEmailExt = fileAttachment.Name.Substring(fileAttachment.Name.LastIndexOf('.')).ToLower();
 
                             if (string.IsNullOrEmpty(_extEmailExt))
                             {
@@ -1074,8 +1070,7 @@ namespace LansaZo
 
                                             if (m_bOCREnable)
                                             {
-                                                List<Stream> lImages = new List<Stream>();
-                                                lImages = ObjOCR.GetImageFromPDF(memoryStream);
+                                                List<Stream> lImages = ObjOCR.GetImageFromPDF(memoryStream);
                                                 foreach (Stream img in lImages)
                                                 {
                                                     if (!m_bIsThreadRunning)
@@ -1455,7 +1450,6 @@ namespace LansaZo
                                         {
                                             // .txt content is decoded as UTF-8, and NUL characters
                                             // are removed.
-                                            contentDoc = System.Text.Encoding.UTF8.GetString(contentDataArray, 0, contentDataArray.Length);
                                             contentDoc = System.Text.Encoding.UTF8.GetString(contentDataArray);
                                             contentDoc = contentDoc.Replace("\0", string.Empty);
                                         }

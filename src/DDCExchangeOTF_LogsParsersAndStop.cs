@@ -510,7 +510,6 @@ namespace LansaZo
                     using (xtr)
                     {
                         XDocument xDoc = XDocument.Load(xtr, LoadOptions.SetBaseUri);
-                        var xmlContent = xDoc.Root.Value;
                         XNamespace w = "http://schemas.openxmlformats.org/drawingml/2006/main";
                         var paragraphs =
                             from p in xDoc.Descendants(w + "t")
@@ -687,8 +686,7 @@ namespace LansaZo
             }
             catch (Exception Ex)
             {
-                string ErrorMsg = Ex.Message;
-                WriteErrorLog("Stop Exchange OTF error: " + ErrorMsg);
+                WriteErrorLog("Stop Exchange OTF error: " + Ex.Message);
 
                 m_bIsThreadRunning = false;
                 m_bToStopOTF = true;

@@ -197,9 +197,7 @@ namespace LansaZo
             string strHostName = "";
             try
             {
-                System.Net.IPHostEntry objIpHostEntry = new System.Net.IPHostEntry();
-
-                objIpHostEntry = System.Net.Dns.GetHostEntry(strServerIp);
+                System.Net.IPHostEntry objIpHostEntry = System.Net.Dns.GetHostEntry(strServerIp);
 
                 // Only the first DNS label is kept, so "mail01.corp.local" becomes "mail01". A
                 // lookup failure leaves the result empty, and ValidateExchange treats an empty
@@ -591,10 +589,7 @@ namespace LansaZo
             string strRetrun = "";
             try
             {
-                string data = strAlert;
-
                 string[] strReceiptArray = Regex.Split(strAlert, "<LEP_SEP>");
-                var values1 = Regex.Split(data, "<LEP_SEP>");
                 m_strSenderEmailAddress = strReceiptArray[0];
                 m_strLoginUserName = strReceiptArray[1];
                 // The password is stored encrypted in the settings and is decrypted before use.
@@ -746,8 +741,7 @@ namespace LansaZo
         /// </summary>
         public string GetExecutingDirectoryName()
         {
-            string exepath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            return exepath;
+            return Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
         }
 
     }

@@ -46,8 +46,7 @@ namespace LansaZo
                 if (File.Exists(m_strAlertFilePathName))
                 {
                     string strIsAlert = string.Empty;
-                    List<string> liValues = GetValues1(m_strAlertFilePathName, ref strIsAlert);
-                    m_objListAlert = liValues;
+                    m_objListAlert = GetValues1(m_strAlertFilePathName, ref strIsAlert);
 
                     if (strIsAlert.Equals("true", StringComparison.OrdinalIgnoreCase))
                     {
@@ -92,8 +91,7 @@ namespace LansaZo
                 //Profile Creation->Path to store structure & all profile oriented information
                 if (string.IsNullOrEmpty(m_ProfileFolderpath))
                 {
-                    string temp = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                    m_ProfileFolderpath = temp.TrimEnd('\\') + "\\Profiles";
+                    m_ProfileFolderpath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location).TrimEnd('\\') + "\\Profiles";
                 }
 
                 string dbPath = GetExecutingDirectoryName();
@@ -169,9 +167,7 @@ namespace LansaZo
                     WriteErrorLog("Computer Name : " + strExchangerOption);
                     if (strExchangerOption == "")
                     {
-                        string strMsg = "";
-                        strMsg = "The server is not operational.";
-                        ErrorString = strMsg;
+                        ErrorString = "The server is not operational.";
                         UpdateOTFErrorToProfile(ErrorString, strProfileId);
                         return false;
                     }
@@ -783,8 +779,7 @@ namespace LansaZo
             {
                 timerMonitorConnections.Stop();
 
-                bool connectionsReady = false;
-                connectionsReady = ReconnectToSubscriptions();
+                bool connectionsReady = ReconnectToSubscriptions();
 
                 if (connectionsReady)
                 {
@@ -1018,8 +1013,7 @@ namespace LansaZo
                                         if (e.Message.Contains(message))
                                         {
 
-                                            string strMsg = "Make sure you are connected to internet and try again.";
-                                            ErrorString = strMsg;
+                                            ErrorString = "Make sure you are connected to internet and try again.";
                                             UpdateOTFErrorToProfile(ErrorString, strProfileId);
                                             Thread.Sleep(3000);
                                         }
