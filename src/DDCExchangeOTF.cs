@@ -86,12 +86,12 @@ namespace LansaZo
         private string m_strProfilechecksum = "";
         public string m_ProfileFolderpath = "";
         private string m_FilePathWriteInDrive = "";
-        private string m_strEmailPath = "";
-        private string m_strCustomGuid = "";
+        private string m_strEmailPathTagName = "";
+        private string m_strCustomTagName = "";
         private string m_strItemTagName = "";
         private string m_strComplianceTagName = "";
         private string m_strProfCheckSumTagName = "";
-        private string m_strIsAlreadyAlert = "";
+        private string m_strIsAlreadyAlertTagName = "";
         private string m_strTagGuid = "";
         private string m_LogFolderpath = "";
         public string ErrorString = "";
@@ -281,9 +281,9 @@ namespace LansaZo
 
                 m_strTagGuid = "{00020329-0000-0000-C000-000000000046}";
 
-                m_strIsAlreadyAlert = "lp_Alert";
-                m_strEmailPath = "DDCEmailPath";
-                m_strCustomGuid = "LAS";
+                m_strIsAlreadyAlertTagName = "lp_Alert";
+                m_strEmailPathTagName = "DDCEmailPath";
+                m_strCustomTagName = "LAS";
 
                 // This overrides the field initializer of 8, so 15 is the retry count every
                 // instance actually starts with.
@@ -489,7 +489,7 @@ namespace LansaZo
                 {
                     int iErrorCount = pipeline.Error.Count;
                 }
-                foreach (PSObject folder in results)
+                foreach (PSObject psServer in results)
                 {
                     // Clearing m_bIsThreadRunning lets a stop request end the scan between
                     // servers.
@@ -498,7 +498,7 @@ namespace LansaZo
                         break;
                     }
 
-                    foreach (var psp in folder.Properties)
+                    foreach (var psp in psServer.Properties)
                     {
                         var pso = (PSProperty)psp;
 

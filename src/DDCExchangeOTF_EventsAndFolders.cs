@@ -17,13 +17,13 @@ namespace LansaZo
             {
                 // Extended properties are asked for by numeric tag, so the load must request them
                 // next to the first-class properties. Otherwise TryGetProperty finds nothing.
-                Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition ptHidden = new Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition(26293, Microsoft.Exchange.WebServices.Data.MapiPropertyType.String);
-                Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition ptLocalized = new Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition(4340,
+                Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition pidTagFolderPath = new Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition(26293, Microsoft.Exchange.WebServices.Data.MapiPropertyType.String);
+                Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition pidTagAttributeHidden = new Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition(4340,
 
                 Microsoft.Exchange.WebServices.Data.MapiPropertyType.Boolean);
                 Microsoft.Exchange.WebServices.Data.PropertySet additionalProps = new Microsoft.Exchange.WebServices.Data.PropertySet(Microsoft.Exchange.WebServices.Data.BasePropertySet.FirstClassProperties);
-                additionalProps.Add(ptHidden);
-                additionalProps.Add(ptLocalized);
+                additionalProps.Add(pidTagFolderPath);
+                additionalProps.Add(pidTagAttributeHidden);
 
                 Microsoft.Exchange.WebServices.Data.Folder folder = null;
                 var sExceptionMsg = string.Empty;
@@ -39,27 +39,27 @@ namespace LansaZo
                 }
                 catch (Exception ex)
                 {
-                    string qq = ex.Message;
+                    string strError = ex.Message;
                 }
-                string folderHiddenPath = null;
+                string strRawFolderPath = null;
                 try
                 {
-                    folder.TryGetProperty(ptHidden, out folderHiddenPath);
+                    folder.TryGetProperty(pidTagFolderPath, out strRawFolderPath);
                 }
                 catch (Exception ex)
                 {
-                    string mm = ex.Message;
+                    string strError = ex.Message;
                 }
                 // A missing or empty property turns into an empty string, so the Replace and
                 // ToLower calls below never run on null.
-                if (string.IsNullOrEmpty(folderHiddenPath))
+                if (string.IsNullOrEmpty(strRawFolderPath))
                 {
-                    folderHiddenPath = "";
+                    strRawFolderPath = "";
                 }
                 // Takes out spaces and lowercases before comparing with the well-known folder
                 // name. For example "Recoverable Items Deletions" becomes
                 // "recoverableitemsdeletions", which matches the enum name.
-                string strHide = folderHiddenPath.Replace(" ", string.Empty);
+                string strHide = strRawFolderPath.Replace(" ", string.Empty);
                 string strhideRes = strHide.ToLower();
                 string strWhoWantToHide = "";
                 try
@@ -68,7 +68,7 @@ namespace LansaZo
                 }
                 catch (Exception ex)
                 {
-                    string mm = ex.Message;
+                    string strError = ex.Message;
                 }
                 string strExchangeHideFolder = strWhoWantToHide.ToLower();
                 // Only sets the flag and never clears it. A true value left on the shared object
@@ -80,11 +80,11 @@ namespace LansaZo
                 bool blIsReallyHidden = false;
                 try
                 {
-                    folder.TryGetProperty(ptLocalized, out blIsReallyHidden);
+                    folder.TryGetProperty(pidTagAttributeHidden, out blIsReallyHidden);
                 }
                 catch (Exception ex)
                 {
-                    string ccd = ex.Message;
+                    string strError = ex.Message;
                 }
                 // Copies the value only when it is true, so this step can mark a folder hidden but
                 // never un-hides it.
@@ -93,19 +93,19 @@ namespace LansaZo
                     objExchangeEventMbList.bIsFolderHidden = blIsReallyHidden;
                 }
 
-                string MessagePath = "";
+                string strDecodedFolderPath = "";
                 try
                 {
                     // Re-encodes the hidden-path string as UTF-16 bytes, turns each FE-FF byte
                     // pair into 5C-00 (a UTF-16LE backslash) and decodes it again, so the
                     // separators in this property become backslashes. The path is then prefixed
                     // with the mailbox address.
-                    MessagePath = System.Text.Encoding.Unicode.GetString(HexStringToByteArray(BitConverter.ToString(Encoding.Unicode.GetBytes(folderHiddenPath)).Replace("FE-FF", "5C-00").Replace("-", "")));
-                    objExchangeEventMbList.strFolderPath = objExchangeEventMbList.strMbEmailId + MessagePath.Replace("Top of Information Store", objExchangeEventMbList.strMbName);
+                    strDecodedFolderPath = System.Text.Encoding.Unicode.GetString(HexStringToByteArray(BitConverter.ToString(Encoding.Unicode.GetBytes(strRawFolderPath)).Replace("FE-FF", "5C-00").Replace("-", "")));
+                    objExchangeEventMbList.strFolderPath = objExchangeEventMbList.strMbEmailId + strDecodedFolderPath.Replace("Top of Information Store", objExchangeEventMbList.strMbName);
                 }
                 catch (Exception ex)
                 {
-                    string nn = ex.Message;
+                    string strError = ex.Message;
                 }
                 try
                 {
@@ -113,7 +113,7 @@ namespace LansaZo
                 }
                 catch (Exception ex)
                 {
-                    string nn = ex.Message;
+                    string strError = ex.Message;
                 }
                 try
                 {
@@ -123,12 +123,12 @@ namespace LansaZo
                 }
                 catch (Exception ex)
                 {
-                    string nn = ex.Message;
+                    string strError = ex.Message;
                 }
             }
             catch (Exception ex)
             {
-                string mm = ex.Message;
+                string strError = ex.Message;
             }
             return strFolderName;
         }
@@ -156,7 +156,7 @@ namespace LansaZo
             }
             catch (Exception ex)
             {
-                string sdfdsf = ex.Message;
+                string strError = ex.Message;
             }
 
             return "";
@@ -165,17 +165,17 @@ namespace LansaZo
         //Stop Creating event for Alert.
         public bool StopCreateEventForAlert(string strFolderPath, string strFolderName, string strFolderClass)
         {
-            bool strIsReturn = false;
+            bool bIsStop = false;
             if (strFolderClass.Equals("IPF.StickyNote", StringComparison.InvariantCultureIgnoreCase) || strFolderClass.Equals("IPF.Appointment", StringComparison.InvariantCultureIgnoreCase) || strFolderClass.Equals("IPF.Appointment.Birthday", StringComparison.InvariantCultureIgnoreCase) || strFolderClass.Equals("IPF.Contact", StringComparison.InvariantCultureIgnoreCase) || strFolderClass.Equals("IPF.Contact.MOC.QuickContacts", StringComparison.InvariantCultureIgnoreCase) || strFolderClass.Equals("IPF.Contact.MOC.ImContactList", StringComparison.InvariantCultureIgnoreCase) || strFolderClass.Equals("IPF.Contact.Company", StringComparison.InvariantCultureIgnoreCase) || strFolderClass.Equals("IPF.Contact.GalContacts", StringComparison.InvariantCultureIgnoreCase) || strFolderClass.Equals("IPF.Contact.OrganizationalContacts", StringComparison.InvariantCultureIgnoreCase) || strFolderClass.Equals("IPF.Contact.PeopleCentricConversationBuddies", StringComparison.InvariantCultureIgnoreCase) || strFolderClass.Equals("IPF.Contact.RecipientCache", StringComparison.InvariantCultureIgnoreCase) || strFolderClass.Equals("IPF.Note.OutlookHomepage", StringComparison.InvariantCultureIgnoreCase) || strFolderClass.Equals("IPF.Journal", StringComparison.InvariantCultureIgnoreCase) || strFolderClass.Equals("IPF.Configuration", StringComparison.InvariantCultureIgnoreCase) || strFolderClass.Equals("IPF.Task", StringComparison.InvariantCultureIgnoreCase))
             {
-                strIsReturn = true;
+                bIsStop = true;
             }
             else
             {
-                strIsReturn = false;
+                bIsStop = false;
             }
 
-            return strIsReturn;
+            return bIsStop;
         }
 
         // This is used to get item information on the bases of ItemId using EWS service
@@ -225,7 +225,7 @@ namespace LansaZo
             try
             {
                 // Never set to true here, so every subfolder is added.
-                Boolean IsFolderHidden = false;
+                Boolean blIsHidden = false;
                 Microsoft.Exchange.WebServices.Data.FolderView FolderView = new Microsoft.Exchange.WebServices.Data.FolderView(Int32.MaxValue);
                 Microsoft.Exchange.WebServices.Data.FindFoldersResults result = service.FindFolders(parentFolderId, FolderView);
                 if (result != null)
@@ -246,7 +246,7 @@ namespace LansaZo
 
                         string path = strPath + "\\" + folder.DisplayName;
                         objMoveFolderListWithPath.FolderPath = path;
-                        if (!IsFolderHidden)
+                        if (!blIsHidden)
                         {
                             pMailboxFolderListWithPath.Add(objMoveFolderListWithPath);
                         }
@@ -281,12 +281,12 @@ namespace LansaZo
                 if (m_bAllFileType)
                 {
                     List<MoveFolderListWithPath> pMailboxFolderListWithPath = new List<MoveFolderListWithPath>();
-                    bool objIsLockTaken = false;
+                    bool bIsLockTaken = false;
                     try
                     {
                         // Uses the Enter overload with lockTaken so the finally block releases
                         // only a lock that was really taken, even if Enter is interrupted.
-                        System.Threading.Monitor.Enter(Locker_MoveFolders, ref objIsLockTaken);
+                        System.Threading.Monitor.Enter(Locker_MoveFolders, ref bIsLockTaken);
                         GetItemsEventFolderForAll(service, e.FolderId, objExchangeEventMbList, ref strSize, m_ObjDataDiscovery, m_Objprofile);
                         // Starts from the path GetFolderName just set, so the subfolder paths are
                         // built on the moved or copied folder's full path.
@@ -306,7 +306,7 @@ namespace LansaZo
                     finally
                     {
                         // Ensure that the lock is released.
-                        if (objIsLockTaken)
+                        if (bIsLockTaken)
                             System.Threading.Monitor.Exit(Locker_MoveFolders);
                     }
 
@@ -314,10 +314,10 @@ namespace LansaZo
                 else if (m_bIncludeFileType)
                 {
                     List<MoveFolderListWithPath> pMailboxFolderListWithPath = new List<MoveFolderListWithPath>();
-                    bool objIsLockTaken = false;
+                    bool bIsLockTaken = false;
                     try
                     {
-                        System.Threading.Monitor.Enter(Locker_MoveFolders, ref objIsLockTaken);
+                        System.Threading.Monitor.Enter(Locker_MoveFolders, ref bIsLockTaken);
                         GetItemsEventFolderForInclude(service, e.FolderId, objExchangeEventMbList, ref strSize, m_ObjDataDiscovery, m_Objprofile);
                         GetAllSubFolders(service, e.FolderId, pMailboxFolderListWithPath, objExchangeEventMbList, objExchangeEventMbList.strFolderPath);
                         if (pMailboxFolderListWithPath.Count > 0)
@@ -336,17 +336,17 @@ namespace LansaZo
                     finally
                     {
                         // Ensure that the lock is released.
-                        if (objIsLockTaken)
+                        if (bIsLockTaken)
                             System.Threading.Monitor.Exit(Locker_MoveFolders);
                     }
                 }
                 else
                 {
                     List<MoveFolderListWithPath> pMailboxFolderListWithPath = new List<MoveFolderListWithPath>();
-                    bool objIsLockTaken = false;
+                    bool bIsLockTaken = false;
                     try
                     {
-                        System.Threading.Monitor.Enter(Locker_MoveFolders, ref objIsLockTaken);
+                        System.Threading.Monitor.Enter(Locker_MoveFolders, ref bIsLockTaken);
                         GetItemsEventFolderForExclude(service, e.FolderId, objExchangeEventMbList, ref strSize, m_ObjDataDiscovery, m_Objprofile);
                         GetAllSubFolders(service, e.FolderId, pMailboxFolderListWithPath, objExchangeEventMbList, objExchangeEventMbList.strFolderPath);
                         if (pMailboxFolderListWithPath.Count > 0)
@@ -365,7 +365,7 @@ namespace LansaZo
                     finally
                     {
                         // Ensure that the lock is released.
-                        if (objIsLockTaken)
+                        if (bIsLockTaken)
                             System.Threading.Monitor.Exit(Locker_MoveFolders);
                     }
                 }
@@ -488,7 +488,7 @@ namespace LansaZo
         }
 
         //Hidden folders
-        private List<string> FindHiddenFolders(Microsoft.Exchange.WebServices.Data.ExchangeService service, Microsoft.Exchange.WebServices.Data.Folder folderId)
+        private List<string> FindHiddenFolders(Microsoft.Exchange.WebServices.Data.ExchangeService service, Microsoft.Exchange.WebServices.Data.Folder rootFolder)
         {
             List<string> objList = new List<string>();
             try
@@ -503,7 +503,7 @@ namespace LansaZo
                 folderView.Traversal = Microsoft.Exchange.WebServices.Data.FolderTraversal.Deep;
 
                 // Find all folders that are flagged with a Attribute Hidden property set to true                           
-                Microsoft.Exchange.WebServices.Data.FindFoldersResults response = service.FindFolders(folderId.Id, new Microsoft.Exchange.WebServices.Data.SearchFilter.IsEqualTo(pidTagAttributeHidden, true), folderView);
+                Microsoft.Exchange.WebServices.Data.FindFoldersResults response = service.FindFolders(rootFolder.Id, new Microsoft.Exchange.WebServices.Data.SearchFilter.IsEqualTo(pidTagAttributeHidden, true), folderView);
                 // Only display names are kept, so a visible folder that shares a name with a
                 // hidden one is also treated as hidden later.
                 foreach (Microsoft.Exchange.WebServices.Data.Folder curFolder in response)
@@ -649,17 +649,17 @@ namespace LansaZo
                     break;
                 }
                 strFolderPath = MailboxEmailAddress;
-                Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition ptLocalized = new Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition(4340,
+                Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition pidTagAttributeHidden = new Microsoft.Exchange.WebServices.Data.ExtendedPropertyDefinition(4340,
                Microsoft.Exchange.WebServices.Data.MapiPropertyType.Boolean);                
                 // Asks for one page from the current offset. For example, with a page size of 30
                 // the first page is 30 folders at offset 0 and the next starts at offset 30.
                 Microsoft.Exchange.WebServices.Data.FolderView folderpageView = new Microsoft.Exchange.WebServices.Data.FolderView(normalFolderPageSize, currentNormalOffSet);
-                folderpageView.PropertySet = new Microsoft.Exchange.WebServices.Data.PropertySet(ptLocalized, Microsoft.Exchange.WebServices.Data.FolderSchema.DisplayName, Microsoft.Exchange.WebServices.Data.FolderSchema.Id, Microsoft.Exchange.WebServices.Data.FolderSchema.ChildFolderCount, Microsoft.Exchange.WebServices.Data.FolderSchema.TotalCount, Microsoft.Exchange.WebServices.Data.FolderSchema.ParentFolderId);
-                List<Microsoft.Exchange.WebServices.Data.SearchFilter> SearchFilterCollection = new List<Microsoft.Exchange.WebServices.Data.SearchFilter>();
+                folderpageView.PropertySet = new Microsoft.Exchange.WebServices.Data.PropertySet(pidTagAttributeHidden, Microsoft.Exchange.WebServices.Data.FolderSchema.DisplayName, Microsoft.Exchange.WebServices.Data.FolderSchema.Id, Microsoft.Exchange.WebServices.Data.FolderSchema.ChildFolderCount, Microsoft.Exchange.WebServices.Data.FolderSchema.TotalCount, Microsoft.Exchange.WebServices.Data.FolderSchema.ParentFolderId);
+                List<Microsoft.Exchange.WebServices.Data.SearchFilter> lstSearchFilters = new List<Microsoft.Exchange.WebServices.Data.SearchFilter>();
                 // The server-side filter keeps only top-level folders whose hidden attribute is
                 // false.
-                SearchFilterCollection.Add(new Microsoft.Exchange.WebServices.Data.SearchFilter.IsEqualTo(ptLocalized, false));
-                Microsoft.Exchange.WebServices.Data.SearchFilter.SearchFilterCollection searchFilterCollection = new Microsoft.Exchange.WebServices.Data.SearchFilter.SearchFilterCollection(Microsoft.Exchange.WebServices.Data.LogicalOperator.And, SearchFilterCollection.ToArray());
+                lstSearchFilters.Add(new Microsoft.Exchange.WebServices.Data.SearchFilter.IsEqualTo(pidTagAttributeHidden, false));
+                Microsoft.Exchange.WebServices.Data.SearchFilter.SearchFilterCollection searchFilterCollection = new Microsoft.Exchange.WebServices.Data.SearchFilter.SearchFilterCollection(Microsoft.Exchange.WebServices.Data.LogicalOperator.And, lstSearchFilters.ToArray());
                 Microsoft.Exchange.WebServices.Data.Folder rootfolder = null;
                 try
                 {

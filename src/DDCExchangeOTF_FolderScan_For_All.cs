@@ -81,7 +81,7 @@ namespace LansaZo
                 // on every run.
                 ExtendedPropertyDefinition ItemTag = new ExtendedPropertyDefinition(idDataDiscovery, m_strItemTagName, MapiPropertyType.String);
                 ExtendedPropertyDefinition ClassifyTag = new ExtendedPropertyDefinition(idDataDiscovery, m_strComplianceTagName, MapiPropertyType.String);
-                ExtendedPropertyDefinition emailPath = new ExtendedPropertyDefinition(idDataDiscovery, m_strEmailPath, MapiPropertyType.String);
+                ExtendedPropertyDefinition emailPath = new ExtendedPropertyDefinition(idDataDiscovery, m_strEmailPathTagName, MapiPropertyType.String);
                 ExtendedPropertyDefinition prfchecksumTag = new ExtendedPropertyDefinition(idDataDiscovery, m_strProfCheckSumTagName, MapiPropertyType.String);
                 // The first pass loads only ids, tags and a few MAPI properties, so the check for
                 // already-processed items stays cheap. The full item is bound later, and only when

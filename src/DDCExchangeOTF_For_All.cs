@@ -108,10 +108,10 @@ namespace LansaZo
                 // any of the names makes tags written earlier unreadable.
                 ExtendedPropertyDefinition MapiPropDefinientionNormalTag = new ExtendedPropertyDefinition(MyPropSetId, m_strItemTagName, MapiPropertyType.String);
                 ExtendedPropertyDefinition MapiPropDefinientionComplianceTag = new ExtendedPropertyDefinition(MyPropSetId, m_strComplianceTagName, MapiPropertyType.String);
-                ExtendedPropertyDefinition MapiPropDefinientionEmailPathTag = new ExtendedPropertyDefinition(MyPropSetId, m_strEmailPath, MapiPropertyType.String);
-                ExtendedPropertyDefinition MapiPropDefinientionCustomTag = new ExtendedPropertyDefinition(MyPropSetId, m_strCustomGuid, MapiPropertyType.String);
+                ExtendedPropertyDefinition MapiPropDefinientionEmailPathTag = new ExtendedPropertyDefinition(MyPropSetId, m_strEmailPathTagName, MapiPropertyType.String);
+                ExtendedPropertyDefinition MapiPropDefinientionCustomTag = new ExtendedPropertyDefinition(MyPropSetId, m_strCustomTagName, MapiPropertyType.String);
                 ExtendedPropertyDefinition MapiPropDefinientionProfCheckSumTag = new ExtendedPropertyDefinition(MyPropSetId, m_strProfCheckSumTagName, MapiPropertyType.String);
-                ExtendedPropertyDefinition MapiPropDefinientionIsAlreadyAlert = new ExtendedPropertyDefinition(MyPropSetId, m_strIsAlreadyAlert, MapiPropertyType.Boolean);
+                ExtendedPropertyDefinition MapiPropDefinientionIsAlreadyAlert = new ExtendedPropertyDefinition(MyPropSetId, m_strIsAlreadyAlertTagName, MapiPropertyType.Boolean);
 
                 ivCustomViewItems.PropertySet = new PropertySet(BasePropertySet.IdOnly, ItemSchema.Subject,
                 EmailMessageSchema.From, EmailMessageSchema.ToRecipients, MapiPropDefinientionNormalTag,

@@ -104,13 +104,13 @@ namespace LansaZo
 
                 ExtendedPropertyDefinition PidTagComplianceExtendedProperty = new ExtendedPropertyDefinition(TagGuid, m_strComplianceTagName, MapiPropertyType.String);
 
-                ExtendedPropertyDefinition PidTagEmailPath = new ExtendedPropertyDefinition(TagGuid, m_strEmailPath, MapiPropertyType.String);
+                ExtendedPropertyDefinition PidTagEmailPath = new ExtendedPropertyDefinition(TagGuid, m_strEmailPathTagName, MapiPropertyType.String);
 
-                ExtendedPropertyDefinition PidTagGuidPropertyCustom = new ExtendedPropertyDefinition(TagGuid, m_strCustomGuid, MapiPropertyType.String);
+                ExtendedPropertyDefinition PidTagGuidPropertyCustom = new ExtendedPropertyDefinition(TagGuid, m_strCustomTagName, MapiPropertyType.String);
 
                 ExtendedPropertyDefinition PidTagProfileChecksum = new ExtendedPropertyDefinition(TagGuid, m_strProfCheckSumTagName, MapiPropertyType.String);
 
-                ExtendedPropertyDefinition PidTagIsAlreadyAlert = new ExtendedPropertyDefinition(TagGuid, m_strIsAlreadyAlert, MapiPropertyType.Boolean);
+                ExtendedPropertyDefinition PidTagIsAlreadyAlert = new ExtendedPropertyDefinition(TagGuid, m_strIsAlreadyAlertTagName, MapiPropertyType.Boolean);
 
 
 

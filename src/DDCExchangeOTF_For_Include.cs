@@ -89,9 +89,9 @@ namespace LansaZo
                 ExtendedPropertyDefinition extendedPropertyDefinition = new ExtendedPropertyDefinition(propertyGuid, m_strItemTagName, MapiPropertyType.String);
                 ExtendedPropertyDefinition extendedCompliancePropertyDefinition = new ExtendedPropertyDefinition(propertyGuid, m_strComplianceTagName, MapiPropertyType.String);
                 ExtendedPropertyDefinition extendedPropertyDefinitionProfileCheckSum = new ExtendedPropertyDefinition(propertyGuid, m_strProfCheckSumTagName, MapiPropertyType.String);
-                ExtendedPropertyDefinition extendedPropertyEmailPath = new ExtendedPropertyDefinition(propertyGuid, m_strEmailPath, MapiPropertyType.String);
-                ExtendedPropertyDefinition CustomPidTag = new ExtendedPropertyDefinition(propertyGuid, m_strCustomGuid, MapiPropertyType.String);
-                ExtendedPropertyDefinition AlreadyAlertProp = new ExtendedPropertyDefinition(propertyGuid, m_strIsAlreadyAlert, MapiPropertyType.Boolean);
+                ExtendedPropertyDefinition extendedPropertyEmailPath = new ExtendedPropertyDefinition(propertyGuid, m_strEmailPathTagName, MapiPropertyType.String);
+                ExtendedPropertyDefinition CustomPidTag = new ExtendedPropertyDefinition(propertyGuid, m_strCustomTagName, MapiPropertyType.String);
+                ExtendedPropertyDefinition AlreadyAlertProp = new ExtendedPropertyDefinition(propertyGuid, m_strIsAlreadyAlertTagName, MapiPropertyType.Boolean);
 
                 iv.PropertySet = new PropertySet(BasePropertySet.IdOnly, ItemSchema.Subject, EmailMessageSchema.From, EmailMessageSchema.ToRecipients, extendedPropertyDefinition, extendedCompliancePropertyDefinition, extendedPropertyDefinitionProfileCheckSum, extendedPropertyEmailPath, PidTagInternetMessageId, CustomPidTag, AlreadyAlertProp, PidTagEntryId, PidTagLastModificationTime, PidTagMessageDeliveryTime);
                 // The bind uses first-class properties with a plain-text body, so Body.ToString()

@@ -361,7 +361,7 @@ namespace LansaZo
                 }
                 m_dtAlertInfoWriteTime = dtWriteTime;
                 string strIsAlert = string.Empty;
-                m_objListAlert = GetValues1(m_strAlertFilePathName, ref strIsAlert);
+                m_objListAlert = GetValuesPerAccount(m_strAlertFilePathName, ref strIsAlert);
                 m_bIsAlertEnabled = strIsAlert.Equals("true", StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception ex)

@@ -82,20 +82,20 @@ namespace LansaZo
             {
                 // Builds the error time from its parts. 14:05:09 on a given day gives
                 // "yyyy_MM_dd_14_05_09_PM"; "tt" is culture dependent and can be empty.
-                string FolderName = ErrorTime.ToString("yyyy") + "_" + ErrorTime.ToString("MM") + "_" + ErrorTime.ToString("dd") + "_" + ErrorTime.ToString("HH") + "_" + ErrorTime.ToString("mm") + "_" + ErrorTime.ToString("ss") + "_" + ErrorTime.ToString("tt");
+                string strTimeStamp = ErrorTime.ToString("yyyy") + "_" + ErrorTime.ToString("MM") + "_" + ErrorTime.ToString("dd") + "_" + ErrorTime.ToString("HH") + "_" + ErrorTime.ToString("mm") + "_" + ErrorTime.ToString("ss") + "_" + ErrorTime.ToString("tt");
                 // An empty ReceivedTime is replaced by the error time stamp, so that field is
                 // never blank in the dump. A null value is not replaced.
                 if (ReceivedTime == "")
                 {
-                    ReceivedTime = FolderName;
+                    ReceivedTime = strTimeStamp;
                 }
                 // One record per line, with fields joined by "<LEP_SEP>". A field that itself
                 // contains the separator or a newline will shift or split the record for whatever
                 // reads it.
-                string ErrorString = ClassifierType + "<LEP_SEP>" + AgentServer + "<LEP_SEP>" + MailPath + "<LEP_SEP>" + ErrorMessage + "<LEP_SEP>" + FolderName + "<LEP_SEP>" +
+                string strErrorRecord = ClassifierType + "<LEP_SEP>" + AgentServer + "<LEP_SEP>" + MailPath + "<LEP_SEP>" + ErrorMessage + "<LEP_SEP>" + strTimeStamp + "<LEP_SEP>" +
                     Criticality + "<LEP_SEP>" + ExchangeServer + "<LEP_SEP>" + ProfileId.ToString() + "<LEP_SEP>" + ItemGUID + "<LEP_SEP>" +
                     Subject + "<LEP_SEP>" + MailboxName + "<LEP_SEP>" + ReceivedTime + Environment.NewLine;
-                CommitToFileFailed(ErrorString, ".txt", m_ObjProfile.Name);
+                CommitToFileFailed(strErrorRecord, ".txt", m_ObjProfile.Name);
             }
             catch (Exception Ex)
             {

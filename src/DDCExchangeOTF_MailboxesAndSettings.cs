@@ -90,24 +90,24 @@ namespace LansaZo
 
                     if (colResult != null && colResult.Count > 0)
                     {
-                        foreach (var Mailboxes in colResult)
+                        foreach (var psMailbox in colResult)
                         {
                             // Clearing m_bIsThreadRunning stops the loop early, and the mailboxes
                             // read up to that point are still returned.
                             if (m_bIsThreadRunning == false)
                                 break;
                             ExchangeMailboxes objMailBoxTemp = new ExchangeMailboxes();
-                            string name_ = "";
-                            name_ = Mailboxes.Properties["Name"].Value.ToString();
+                            string strMbName = "";
+                            strMbName = psMailbox.Properties["Name"].Value.ToString();
                             // Angle brackets in names are swapped for LEP_SYML and LEP_SYMG
                             // markers, because '<' and '>' also delimit the tag-style settings
                             // text handled elsewhere in this class. Only a '>' followed by a space
                             // is replaced, so "A<B> C" becomes "ALEP_SYMLBLEP_SYMGC" but a
                             // trailing '>' stays as it is.
-                            name_ = name_.Replace("<", "LEP_SYML").Replace("> ", "LEP_SYMG");
-                            objMailBoxTemp.Name = name_;
+                            strMbName = strMbName.Replace("<", "LEP_SYML").Replace("> ", "LEP_SYMG");
+                            objMailBoxTemp.Name = strMbName;
 
-                            string strServerName = Mailboxes.Properties["ServerName"].Value.ToString().ToLower();
+                            string strServerName = psMailbox.Properties["ServerName"].Value.ToString().ToLower();
                             // The server name is lowercased first so that both "MB" and "mb" act
                             // as the split point, and only the part before the first "mb" is kept
                             // for grouping. For example, "EX01MB03" becomes "ex01mb03", then
@@ -115,19 +115,19 @@ namespace LansaZo
                             string[] strServerTemp = System.Text.RegularExpressions.Regex.Split(strServerName, "mb");
                             objMailBoxTemp.ServerNameForGroupping = strServerTemp[0].ToUpper();
 
-                            objMailBoxTemp.PrimarySmtpAddress = Mailboxes.Properties["PrimarySmtpAddress"].Value.ToString();
+                            objMailBoxTemp.PrimarySmtpAddress = psMailbox.Properties["PrimarySmtpAddress"].Value.ToString();
                             if (bIsForOnline == true)
                             {
                                 // This property is read only for online sessions, because
                                 // on-premises mailboxes leave it empty.
-                                objMailBoxTemp.MicrosoftOnlineServicesID = Mailboxes.Properties["MicrosoftOnlineServicesID"].Value.ToString();
+                                objMailBoxTemp.MicrosoftOnlineServicesID = psMailbox.Properties["MicrosoftOnlineServicesID"].Value.ToString();
                             }
                             else
                             {
                                 objMailBoxTemp.MicrosoftOnlineServicesID = "";
                             }
-                            objMailBoxTemp.SamAccountName = Mailboxes.Properties["SamAccountName"].Value.ToString();
-                            objMailBoxTemp.DisplayName = Mailboxes.Properties["displayName"].Value.ToString();
+                            objMailBoxTemp.SamAccountName = psMailbox.Properties["SamAccountName"].Value.ToString();
+                            objMailBoxTemp.DisplayName = psMailbox.Properties["displayName"].Value.ToString();
 
                             lstMbInfo.Add(objMailBoxTemp);
                         }
@@ -161,7 +161,7 @@ namespace LansaZo
         public bool IsMatchedMbForClassify(string strEmailAddress, string samAccountName, List<ExchangeMailboxes> listExchangeMailboxes, ref string strName, ref string strsamAccountName, ref string strEmailAddressFromPS, ref string strMicrosoftOnlineServicesID, ref string strServerNameForGroupping)
         {
             string strUserNameTemp = samAccountName.ToLower();
-            bool bIsMatname = false;
+            bool bIsMatched = false;
             
             try
             {
@@ -184,13 +184,13 @@ namespace LansaZo
                         strEmailAddressFromPS = Mbx.PrimarySmtpAddress;
                         strName = Mbx.Name;
                         strServerNameForGroupping = Mbx.ServerNameForGroupping;
-                        bIsMatname = true;
+                        bIsMatched = true;
                         break;
                     }
                 }
             }
             catch { }
-            return bIsMatname;
+            return bIsMatched;
         }
         public string getHostName(string strServerIp)
         {
@@ -221,12 +221,12 @@ namespace LansaZo
 
         public int GetPowershellVersion()
         {
-            int intPsersion = 0;
+            int intPsVersion = 0;
             
-            string a = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\PowerShell\3", "Install", null).ToString();
-            a.Equals("1");
+            string strInstallValue = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\PowerShell\3", "Install", null).ToString();
+            strInstallValue.Equals("1");
 
-            return intPsersion;
+            return intPsVersion;
         }
 
         public bool ValidateExchange(string strUserName, string strPassword, string strExchangeIP, bool bIsOnLine, ref string strErrorReturn)
@@ -589,12 +589,12 @@ namespace LansaZo
             string strRetrun = "";
             try
             {
-                string[] strReceiptArray = Regex.Split(strAlert, "<LEP_SEP>");
-                m_strSenderEmailAddress = strReceiptArray[0];
-                m_strLoginUserName = strReceiptArray[1];
+                string[] strAlertValues = Regex.Split(strAlert, "<LEP_SEP>");
+                m_strSenderEmailAddress = strAlertValues[0];
+                m_strLoginUserName = strAlertValues[1];
                 // The password is stored encrypted in the settings and is decrypted before use.
-                m_strLoginPassword = SysazoEncryption.DecryptString(strReceiptArray[2]);
-                m_strLoginserverIp = strReceiptArray[3];
+                m_strLoginPassword = SysazoEncryption.DecryptString(strAlertValues[2]);
+                m_strLoginserverIp = strAlertValues[3];
                 m_bIsWithoutCred = false;
                 // An empty login together with an empty decrypted password means the server is
                 // used without credentials.
@@ -602,7 +602,7 @@ namespace LansaZo
                 {
                     m_bIsWithoutCred = true;
                 }
-                string strFalg = strReceiptArray[4];
+                string strFalg = strAlertValues[4];
                 // Only "true", ignoring case, turns SSL on. Any other text, including an empty
                 // value, turns it off.
                 if (strFalg.Equals("true", StringComparison.OrdinalIgnoreCase))
@@ -613,13 +613,13 @@ namespace LansaZo
                 {
                     m_bSSLFlag = false;
                 }
-                m_iPort = int.Parse(strReceiptArray[5]);
-                m_strReceiverEmailAddress = strReceiptArray[6];
+                m_iPort = int.Parse(strAlertValues[5]);
+                m_strReceiverEmailAddress = strAlertValues[6];
 
-                m_strAlertTypeForAlert = strReceiptArray[7];
-                m_strActionForAlert = strReceiptArray[8];
+                m_strAlertTypeForAlert = strAlertValues[7];
+                m_strActionForAlert = strAlertValues[8];
 
-                m_strEmailBodyFormat = strReceiptArray[9];
+                m_strEmailBodyFormat = strAlertValues[9];
 
 
             }
@@ -633,7 +633,7 @@ namespace LansaZo
         /// Reads a file that can hold several accounts. It returns one flattened string per account
         /// and reports the shared alert flag through ALERT_FLAG.
         /// </summary>
-        public List<string> GetValues1(string strAlertFilePathName,ref string ALERT_FLAG)
+        public List<string> GetValuesPerAccount(string strAlertFilePathName,ref string ALERT_FLAG)
         {
             string strAlert = "";
             List<string> lstAlert = new List<string>();

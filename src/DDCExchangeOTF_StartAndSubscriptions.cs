@@ -46,7 +46,7 @@ namespace LansaZo
                 if (File.Exists(m_strAlertFilePathName))
                 {
                     string strIsAlert = string.Empty;
-                    m_objListAlert = GetValues1(m_strAlertFilePathName, ref strIsAlert);
+                    m_objListAlert = GetValuesPerAccount(m_strAlertFilePathName, ref strIsAlert);
 
                     if (strIsAlert.Equals("true", StringComparison.OrdinalIgnoreCase))
                     {
@@ -110,7 +110,7 @@ namespace LansaZo
                     string strMbName = Objprofile.Dataset.Username;
                     string strPassword = SysazoEncryption.DecryptString(Objprofile.Dataset.Password);
                     string strExchangeIP = "";
-                    string strExchangerOption = "";
+                    string strExchangeServerName = "";
 
                     m_lProfileCheckSum = Objprofile.ProfileChecksum;
                 m_strProfilechecksum = m_lProfileCheckSum.ToString();
@@ -150,29 +150,29 @@ namespace LansaZo
                     bDiscoverExch = false;
                     strExchangeIP = Objprofile.Dataset.Sharefolders[0].Server;
 
-                    strExchangerOption = getHostName(strExchangeIP);
-                    if (strExchangerOption == "")
+                    strExchangeServerName = getHostName(strExchangeIP);
+                    if (strExchangeServerName == "")
                     {
-                        strExchangerOption = GetServerNameUsingEWS(strMbName, strPassword, strExchangeIP, bDiscoverExch, iSchemaVersion, ref strErrorMsg);
-                            if (strExchangerOption == "")
+                        strExchangeServerName = GetServerNameUsingEWS(strMbName, strPassword, strExchangeIP, bDiscoverExch, iSchemaVersion, ref strErrorMsg);
+                            if (strExchangeServerName == "")
                             {
-                                strExchangerOption = GetServerNameUsingEWS(strMbName, strPassword, strExchangeIP, bDiscoverExch, 1, ref strErrorMsg);
-                                if (strExchangerOption != "")
+                                strExchangeServerName = GetServerNameUsingEWS(strMbName, strPassword, strExchangeIP, bDiscoverExch, 1, ref strErrorMsg);
+                                if (strExchangeServerName != "")
                                 {
                                     iSchemaVersion = 1;
                                 }
                             }
                     }
 
-                    WriteErrorLog("Computer Name : " + strExchangerOption);
-                    if (strExchangerOption == "")
+                    WriteErrorLog("Computer Name : " + strExchangeServerName);
+                    if (strExchangeServerName == "")
                     {
                         ErrorString = "The server is not operational.";
                         UpdateOTFErrorToProfile(ErrorString, strProfileId);
                         return false;
                     }
 
-                    strBuildVersion = GetExchangeServerDetailsUsingPs(strExchangerOption, strMbName, strPassword, false, ref strErrorMsg);//find exchange version & server name
+                    strBuildVersion = GetExchangeServerDetailsUsingPs(strExchangeServerName, strMbName, strPassword, false, ref strErrorMsg);//find exchange version & server name
                     if (strBuildVersion == "" && strErrorMsg == "")
                     {
                         ErrorString = "Please update version of powershell.";
@@ -271,7 +271,7 @@ namespace LansaZo
                     try
                     {
                         var oResponseHeaders = objService.HttpResponseHeaders;
-                        strExchangerOption = oResponseHeaders["X-BEServer"];
+                        strExchangeServerName = oResponseHeaders["X-BEServer"];
                     }
                     catch (Exception ex)
                     {
@@ -282,12 +282,12 @@ namespace LansaZo
                 }
 
 
-                if (bDiscoverExch == false && strExchangerOption == "" && irequestVersion >= 14)
+                if (bDiscoverExch == false && strExchangeServerName == "" && irequestVersion >= 14)
                 {
                     try
                     {
                         var oResponseHeaders = objService.HttpResponseHeaders;
-                        strExchangerOption = oResponseHeaders["X-BEServer"];
+                        strExchangeServerName = oResponseHeaders["X-BEServer"];
                     }
                     catch (Exception ex)
                     {
@@ -297,7 +297,7 @@ namespace LansaZo
                     }
                 }
 
-                if (strExchangerOption == "")
+                if (strExchangeServerName == "")
                 {
                     strErrorMsg = "The server is not operational.";
                     ErrorString = strErrorMsg;
@@ -305,7 +305,7 @@ namespace LansaZo
                     return false;
                 }
 
-                List<ExchangeMailboxes> listMailbox = GetAllMailboxListUsingPowerShell(strExchangerOption, oAppSettings, bDiscoverExch, ref strErrorMsg);
+                List<ExchangeMailboxes> listMailbox = GetAllMailboxListUsingPowerShell(strExchangeServerName, oAppSettings, bDiscoverExch, ref strErrorMsg);
                 if (listMailbox.Count == 0)
                 {
                     if (strErrorMsg != "")
@@ -543,7 +543,7 @@ namespace LansaZo
         public string MatchSpecialChar(string strMbName)
         {
             bool bIsMatch = false;
-            string strFnlMBNMae = "";
+            string strFinalMbName = "";
             string mPattern = "<";
             string Pattern1 = ">";
 
@@ -552,24 +552,24 @@ namespace LansaZo
             while (m.Success)
             {
                 bIsMatch = true;
-                strFnlMBNMae = strMbName.Replace("<", "LEP_SYML");
+                strFinalMbName = strMbName.Replace("<", "LEP_SYML");
                 break;
             }
             if (!bIsMatch)
             {
-                strFnlMBNMae = strMbName;
+                strFinalMbName = strMbName;
             }
 
 
             Regex r1 = new Regex(Pattern1, RegexOptions.IgnoreCase);
-            Match m1 = r1.Match(strFnlMBNMae);
+            Match m1 = r1.Match(strFinalMbName);
             while (m1.Success)
             {
-                strFnlMBNMae = strFnlMBNMae.Replace(">", "LEP_SYMG");
+                strFinalMbName = strFinalMbName.Replace(">", "LEP_SYMG");
                 break;
             }
 
-            return strFnlMBNMae;
+            return strFinalMbName;
         }
 
         public int GetExchangeServerSchema(int iVersionBuild)
@@ -609,8 +609,8 @@ namespace LansaZo
             {
                 CreateGroups(pExchangeMailboxes, oAppSettings, bIsOnline);
 
-                string strErrorMsg1 = "";
-                if (ConnectToSubscriptions(oAppSettings, objService, _logger, ref strErrorMsg1))
+                string strErrorMsg = "";
+                if (ConnectToSubscriptions(oAppSettings, objService, _logger, ref strErrorMsg))
                 {
                     Result = true;
                     WriteErrorLog("Connected to subscription(s)");
@@ -618,7 +618,7 @@ namespace LansaZo
                 else
                 {
                     Result = false;
-                    WriteErrorLog(strErrorMsg1);
+                    WriteErrorLog(strErrorMsg);
                 }
 
             }
