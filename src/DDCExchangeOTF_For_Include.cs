@@ -29,8 +29,8 @@ namespace LansaZo
             CheckIfAnyAlertInfoChangeThenUpdate();
             try
             {
-                bool bFlagfFileExist = true;
-                string errorMessage = "";
+                bool bWriteInDrive = true;
+                string strEntities = "";
                 // Dispose is called at the start as well as the end, which resets per-item state
                 // left by a previous call on this shared instance.
                 Dispose();
@@ -80,12 +80,12 @@ namespace LansaZo
                 
                 string strSensitiveGuid = string.Empty;
                 string strContentFound = string.Empty;
-                string strPatternName = string.Empty;
-                string strPathGuidInEmail = string.Empty;
+                string strBodyFindings = string.Empty;
+                string strContentToSave = string.Empty;
                 string strEmailPathFound = string.Empty;
                 string strChecksumFound = string.Empty;
                 string strDate = string.Empty;
-                Item ItemCopy = null;
+                Item objItem = null;
                 ExtendedPropertyDefinition extendedPropertyDefinition = new ExtendedPropertyDefinition(propertyGuid, m_strItemTagName, MapiPropertyType.String);
                 ExtendedPropertyDefinition extendedCompliancePropertyDefinition = new ExtendedPropertyDefinition(propertyGuid, m_strComplianceTagName, MapiPropertyType.String);
                 ExtendedPropertyDefinition extendedPropertyDefinitionProfileCheckSum = new ExtendedPropertyDefinition(propertyGuid, m_strProfCheckSumTagName, MapiPropertyType.String);
@@ -107,7 +107,7 @@ namespace LansaZo
 
                 // A failed bind returns here silently. Because of this, the logging check that
                 // follows never runs.
-                bItemFoundAndAccessible = GetItemBindIfLoadFailed(service, itemId, itempropertyset, ref ItemCopy, ref strErrorReturn);
+                bItemFoundAndAccessible = GetItemBindIfLoadFailed(service, itemId, itempropertyset, ref objItem, ref strErrorReturn);
 
                 if (!bItemFoundAndAccessible)
                 {
@@ -120,17 +120,17 @@ namespace LansaZo
                     return;
                 }
 
-                strPathGuidInEmail = "";
+                strContentToSave = "";
                 strGuid = "";
                 strChecksumFound = "";
                 strSensitiveGuid = "";
-                strPatternName = "";
+                strBodyFindings = "";
 
                 DDEngine.ErrorDetail objErrorDetail = new DDEngine.ErrorDetail();
 
                 try
                 {
-                    ItemCopy.TryGetProperty(PidTagInternetMessageId, out strSensitiveGuid);
+                    objItem.TryGetProperty(PidTagInternetMessageId, out strSensitiveGuid);
                     // The Internet message id is stored without its surrounding angle brackets.
                     strSensitiveGuid = strSensitiveGuid.TrimStart('<').TrimEnd('>');
                 }
@@ -142,13 +142,13 @@ namespace LansaZo
                 m_bIsStopAlertItemClass = false;
                 // This flag is set per item from the item class. It suppresses alerts only;
                 // tagging and the output record still happen.
-                m_bIsStopAlertItemClass = StopItemClassAlert(ItemCopy.ItemClass);
+                m_bIsStopAlertItemClass = StopItemClassAlert(objItem.ItemClass);
 
 
                 try
                 {
                     strGuid = "";
-                    strGuid = GetExtendedProp_Byte_AsString(ItemCopy, PidTagEntryId);
+                    strGuid = GetExtendedProp_Byte_AsString(objItem, PidTagEntryId);
                 }
                 catch (Exception ex3)
                 {
@@ -169,17 +169,17 @@ namespace LansaZo
                         {
                             // Appointments are re-bound as Appointment and tagged through
                             // SetGuidInAppointement. Every other item class is updated through
-                            // ItemCopy.
-                            if (ItemCopy.ItemClass.StartsWith("IPM.Appointment", StringComparison.OrdinalIgnoreCase))
+                            // objItem.
+                            if (objItem.ItemClass.StartsWith("IPM.Appointment", StringComparison.OrdinalIgnoreCase))
                             {
-                                Appointment app = Appointment.Bind(service, new ItemId(ItemCopy.Id.ToString()));
+                                Appointment app = Appointment.Bind(service, new ItemId(objItem.Id.ToString()));
                                 SetGuidInAppointement(app, CustomPidTag, strGuid);
                             }
                             else
                             {
                                 try
                                 {
-                                    ItemCopy.SetExtendedProperty(CustomPidTag, strGuid);
+                                    objItem.SetExtendedProperty(CustomPidTag, strGuid);
                                 }
                                 catch (Exception ExSetExtendedProperty)
                                 {
@@ -190,7 +190,7 @@ namespace LansaZo
                                     // AlwaysOverwrite replaces the stored value even if the item
                                     // changed since it was bound. A failure is ignored and the
                                     // item is still scanned.
-                                    ItemCopy.Update(ConflictResolutionMode.AlwaysOverwrite);
+                                    objItem.Update(ConflictResolutionMode.AlwaysOverwrite);
                                 }
                                 catch (Exception exUpdate)
                                 {
@@ -204,7 +204,7 @@ namespace LansaZo
 
                 try
                 {
-                    ItemCopy.TryGetProperty(extendedPropertyDefinitionProfileCheckSum, out strChecksumFound);
+                    objItem.TryGetProperty(extendedPropertyDefinitionProfileCheckSum, out strChecksumFound);
                 }
                 catch (Exception ex4)
                 {
@@ -216,11 +216,11 @@ namespace LansaZo
                 {
                     // The typed read failed or was empty, so the loaded extended properties are
                     // searched by name "PCHK" instead.
-                    if (string.IsNullOrEmpty(strChecksumFound) && ItemCopy.ExtendedProperties.Count > 0)
+                    if (string.IsNullOrEmpty(strChecksumFound) && objItem.ExtendedProperties.Count > 0)
                     {
                         try
                         {
-                            foreach (var ExtendedProperty in ItemCopy.ExtendedProperties)
+                            foreach (var ExtendedProperty in objItem.ExtendedProperties)
                             {
                                 // Property scans and all attachment and OCR loops stop early once
                                 // m_bIsThreadRunning turns false. The item is then finished with
@@ -257,7 +257,7 @@ namespace LansaZo
                 #region GetExtendeed Prop of DDCEmailPath
                 try
                 {
-                    ItemCopy.TryGetProperty(extendedPropertyEmailPath, out strEmailPathFound);
+                    objItem.TryGetProperty(extendedPropertyEmailPath, out strEmailPathFound);
                 }
                 catch (Exception ex6)
                 {
@@ -269,9 +269,9 @@ namespace LansaZo
                 {
                     // As for the profile checksum above, this falls back to matching the extended property named
                     // "DDCEmailPath".
-                    if (string.IsNullOrEmpty(strEmailPathFound) && ItemCopy.ExtendedProperties.Count > 0)
+                    if (string.IsNullOrEmpty(strEmailPathFound) && objItem.ExtendedProperties.Count > 0)
                     {
-                        foreach (var ExtendedProperty in ItemCopy.ExtendedProperties)
+                        foreach (var ExtendedProperty in objItem.ExtendedProperties)
                         {
                             if (!m_bIsThreadRunning)
                             {
@@ -310,7 +310,7 @@ namespace LansaZo
                         try
                         {
                             bHasCopied = true;
-                            dtemailreceived = ItemCopy.LastModifiedTime;
+                            dtemailreceived = objItem.LastModifiedTime;
                         }
                         catch (Exception ex8)
                         {
@@ -321,7 +321,7 @@ namespace LansaZo
                     }
                     else
                     {
-                        ItemCopy.TryGetProperty(PidTagMessageDeliveryTime, out dtemailreceived);
+                        objItem.TryGetProperty(PidTagMessageDeliveryTime, out dtemailreceived);
                     }
 
                     if (bHasCopied)
@@ -373,7 +373,7 @@ namespace LansaZo
                 {
                     // For item classes other than EmailMessage the cast throws, so the From, To,
                     // Cc and Bcc fields stay empty for the alert.
-                    m_strFromEmailaddress = ((EmailMessage)ItemCopy).From.Address;
+                    m_strFromEmailaddress = ((EmailMessage)objItem).From.Address;
                 }
                 catch (Exception e)
                 {
@@ -382,7 +382,7 @@ namespace LansaZo
 
                 try
                 {
-                    EmailAddress[] _arrTemp = ((EmailMessage)ItemCopy).ToRecipients.ToArray();
+                    EmailAddress[] _arrTemp = ((EmailMessage)objItem).ToRecipients.ToArray();
                     for (int i = 0, arrTempCount = _arrTemp.Count(); i < arrTempCount; i++)
                     {
                         string _strTempTorecipientemailaddress = _arrTemp[i].Address;
@@ -391,9 +391,9 @@ namespace LansaZo
 
                     }
                 }
-                catch (Exception eyy)
+                catch (Exception exTo)
                 {
-                    string strerr = eyy.Message;
+                    string strerr = exTo.Message;
                 }
 
                 if (!string.IsNullOrEmpty(m_strToRecipientEmailAddress))
@@ -406,16 +406,16 @@ namespace LansaZo
                 m_strCCRecipientEmailAddress = "";
                 try
                 {
-                    EmailAddress[] _arrTemp = ((EmailMessage)ItemCopy).CcRecipients.ToArray();
+                    EmailAddress[] _arrTemp = ((EmailMessage)objItem).CcRecipients.ToArray();
                     for (int i = 0, arrTempCount = _arrTemp.Count(); i < arrTempCount; i++)
                     {
                         string _strTempCCRecipientemailaddress = _arrTemp[i].Address;
                         m_strCCRecipientEmailAddress = m_strCCRecipientEmailAddress + _strTempCCRecipientemailaddress + ",";
                     }
                 }
-                catch (Exception eyy)
+                catch (Exception exCc)
                 {
-                    string strerr = eyy.Message;
+                    string strerr = exCc.Message;
                 }
 
                 if (!string.IsNullOrEmpty(m_strCCRecipientEmailAddress))
@@ -426,7 +426,7 @@ namespace LansaZo
                 m_strBCCRecipientEmailAddress = "";
                 try
                 {
-                    EmailAddress[] _arrTemp = ((EmailMessage)ItemCopy).BccRecipients.ToArray();
+                    EmailAddress[] _arrTemp = ((EmailMessage)objItem).BccRecipients.ToArray();
                     for (int i = 0, arrTempCount = _arrTemp.Count(); i < arrTempCount; i++)
                     {
 
@@ -435,9 +435,9 @@ namespace LansaZo
 
                     }
                 }
-                catch (Exception eyx)
+                catch (Exception exBcc)
                 {
-                    string strerr = eyx.Message;
+                    string strerr = exBcc.Message;
                 }
 
                 if (!string.IsNullOrEmpty(m_strBCCRecipientEmailAddress))
@@ -448,7 +448,7 @@ namespace LansaZo
                 m_strEmailSentAtForAlert = "";
                 try
                 {
-                    m_strEmailSentAtForAlert = ItemCopy.DateTimeSent.ToString();
+                    m_strEmailSentAtForAlert = objItem.DateTimeSent.ToString();
                 }
                 catch (Exception ex11)
                 {
@@ -473,12 +473,12 @@ namespace LansaZo
                 try
                 {
                     // Only one leading '<' and one trailing '>' are trimmed from the subject.
-                    strItemSubject = ItemCopy.Subject.TrimStart('<').TrimEnd('>');
+                    strItemSubject = objItem.Subject.TrimStart('<').TrimEnd('>');
                     // Only "<" and "> " (with its trailing space) are replaced. The subject goes
                     // into the angle-bracket .exch record built below, where raw brackets would break
                     // the tags.
                     strItemSubject = strItemSubject.Replace("<", "LEP_SYML").Replace("> ", "LEP_SYMG");
-                    m_strSubjectForSendAlertOnly = ItemCopy.Subject;
+                    m_strSubjectForSendAlertOnly = objItem.Subject;
                 }
                 catch (Exception ex12)
                 {
@@ -490,7 +490,7 @@ namespace LansaZo
 
                 try
                 {
-                    bhasAttachment = ItemCopy.HasAttachments;
+                    bhasAttachment = objItem.HasAttachments;
 
                 }
                 catch (Exception ex13)
@@ -499,12 +499,12 @@ namespace LansaZo
                 }
 
 
-                List<InLineAttachment> AttachmentListBottom = GetAttachmentsFromEmail(service, itemId);
+                List<InLineAttachment> listInLineAttachment = GetAttachmentsFromEmail(service, itemId);
 
                 string Item_Body = "";
                 try
                 {
-                    Item_Body = ItemCopy.Body.ToString();
+                    Item_Body = objItem.Body.ToString();
                 }
                 catch (Exception ex99)
                 {
@@ -523,9 +523,9 @@ namespace LansaZo
 
                 // Inline pictures are OCR'd only when OCR is enabled. Their text is added to the
                 // body so it is scanned together with it.
-                if ((AttachmentListBottom.Count > 0) && m_bOCREnable)
+                if ((listInLineAttachment.Count > 0) && m_bOCREnable)
                 {
-                    foreach (InLineAttachment objAttachment in AttachmentListBottom)
+                    foreach (InLineAttachment objAttachment in listInLineAttachment)
                     {
                         if (objAttachment.bIsInLinePic)
                         {
@@ -592,7 +592,7 @@ namespace LansaZo
                     Item_Body = Item_Body.Replace("\0", "");
                     Item_Body = Item_Body.Replace("ÿ", "");
 
-                    strSensitiveGuid = ObjDataDiscovery.GetSensitiveInfo(Item_Body, ref objErrorDetail, ref errorMessage, ref strPathGuidInEmail);
+                    strSensitiveGuid = ObjDataDiscovery.GetSensitiveInfo(Item_Body, ref objErrorDetail, ref strEntities, ref strContentToSave);
 
                 }
                 else
@@ -601,7 +601,7 @@ namespace LansaZo
 
                     try
                     {
-                        ac = ItemCopy.Attachments;
+                        ac = objItem.Attachments;
                         int AttachmentCount = ac.Count();
                         string strMatch = "shared a OneDrive for Business file with you";
 
@@ -615,12 +615,12 @@ namespace LansaZo
                             strItemBodyAndItemSubject = strItemBodyAndItemSubject.Replace("\0", "");
                             strItemBodyAndItemSubject = strItemBodyAndItemSubject.Replace("ÿ", "");
 
-                            strSensitiveGuid = ObjDataDiscovery.GetSensitiveInfo(strItemBodyAndItemSubject, ref objErrorDetail, ref errorMessage, ref strPathGuidInEmail);
+                            strSensitiveGuid = ObjDataDiscovery.GetSensitiveInfo(strItemBodyAndItemSubject, ref objErrorDetail, ref strEntities, ref strContentToSave);
                         }
                     }
-                    catch (Exception excolel)
+                    catch (Exception exAttachments)
                     {
-                        string strcoll = excolel.Message;
+                        string strcoll = exAttachments.Message;
                     }
 
 
@@ -628,7 +628,7 @@ namespace LansaZo
                     // Request the attachments.
                     string contentDoc = "";
                     string strAttachmentText = "";
-                    foreach (Attachment attachment in ItemCopy.Attachments)
+                    foreach (Attachment attachment in objItem.Attachments)
                     {
                         if (!m_bIsThreadRunning)
                         {
@@ -696,18 +696,18 @@ namespace LansaZo
                             }
 
                             // When IsFileTypeExecute returns false, the attachment content is not
-                            // read at all. Only the body and subject are scanned, and the pattern
-                            // names from that scan are appended to strPathGuidInEmail.
+                            // read at all. Only the body and subject are scanned, and the findings
+                            // from that scan are appended to strContentToSave.
                             if (!IsFileTypeExecute(_extEmailExt))
                             {
 
-                                string _errorattachment;
-                                _errorattachment = Item_Body + " " + strItemSubject;
-                                _errorattachment = _errorattachment.Replace("\0", "");
-                                _errorattachment = _errorattachment.Replace("ÿ", "");
+                                string strBodyAndSubject;
+                                strBodyAndSubject = Item_Body + " " + strItemSubject;
+                                strBodyAndSubject = strBodyAndSubject.Replace("\0", "");
+                                strBodyAndSubject = strBodyAndSubject.Replace("ÿ", "");
 
-                                strSensitiveGuid += ObjDataDiscovery.GetSensitiveInfo(_errorattachment, ref objErrorDetail, ref errorMessage, ref strPatternName);
-                                strPathGuidInEmail = strPathGuidInEmail + strPatternName;
+                                strSensitiveGuid += ObjDataDiscovery.GetSensitiveInfo(strBodyAndSubject, ref objErrorDetail, ref strEntities, ref strBodyFindings);
+                                strContentToSave = strContentToSave + strBodyFindings;
                                 continue;
 
                             }
@@ -918,7 +918,7 @@ namespace LansaZo
                                     // appended to the text.
                                     if ((_extEmailExt == ".docx") || (_extEmailExt == ".docm"))
                                     {
-                                        bool bIsOcrError = false;
+                                        bool bIsParseError = false;
                                         bool bIsPartialOcr = false;
                                         using (MemoryStream _ms = new MemoryStream(contentDataArray))
                                         {
@@ -958,10 +958,10 @@ namespace LansaZo
                                             // precedence over the partial-OCR message.
                                             if (!string.IsNullOrEmpty(strErrorReturn))
                                             {
-                                                bIsOcrError = true;
+                                                bIsParseError = true;
                                             }
                                         }
-                                        if (bIsOcrError)
+                                        if (bIsParseError)
                                         {
                                             string strErrExtract = "";
                                             strErrExtract = "Attachment Name : " + FileName;
@@ -1004,19 +1004,19 @@ namespace LansaZo
                                         if (m_bOCREnable)
                                         {
 
-                                            // bFlagfFileExist is set to true at the top and never
+                                            // bWriteInDrive is set to true at the top and never
                                             // changed in this method, so images are always OCR'd
                                             // from a temp file, which is deleted right after.
-                                            if (bFlagfFileExist)
+                                            if (bWriteInDrive)
                                             {
                                                 // MemoryToFile
-                                                string strFilenamePen = WriteFileInDrive(memoryStream, m_FilePathWriteInDrive, GetAttachmentLeafName(FileName));
-                                                contentDoc = ObjOCR.OCRTesseract(strFilenamePen, ref ObjErrorDetail);
+                                                string strTempFilePath = WriteFileInDrive(memoryStream, m_FilePathWriteInDrive, GetAttachmentLeafName(FileName));
+                                                contentDoc = ObjOCR.OCRTesseract(strTempFilePath, ref ObjErrorDetail);
                                                 try
                                                 {
-                                                    if (File.Exists(strFilenamePen))
+                                                    if (File.Exists(strTempFilePath))
                                                     {
-                                                        File.Delete(strFilenamePen);
+                                                        File.Delete(strTempFilePath);
                                                     }
 
                                                 }
@@ -1033,22 +1033,22 @@ namespace LansaZo
 
                                         if (!string.IsNullOrEmpty(ObjErrorDetail.strErrorMessage))
                                         {
-                                            string strErrExtract1 = "";
-                                            strErrExtract1 = "Attachment Name : " + FileName;
-                                            string strMsgExt1 = "";
+                                            string strErrExtract = "";
+                                            strErrExtract = "Attachment Name : " + FileName;
+                                            string strMsgExt = "";
                                             // A ZIP-style "End of Central Directory" error is
                                             // reported as "can not be processed" rather than with
                                             // the raw error text.
                                             if (ObjErrorDetail.strErrorMessage.Contains("End of Central Directory"))
                                             {
-                                                strMsgExt1 = strErrExtract1 + " can not be processed.";
+                                                strMsgExt = strErrExtract + " can not be processed.";
                                             }
                                             else
                                             {
-                                                strMsgExt1 = "Failed : " + strErrExtract1 + " due to error : " + ObjErrorDetail.strErrorMessage;
+                                                strMsgExt = "Failed : " + strErrExtract + " due to error : " + ObjErrorDetail.strErrorMessage;
                                             }
                                             WriteErrorLog(ObjErrorDetail.strErrorMessage);
-                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strMsgExt1, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strGuid, strItemSubject, objMailboxFolderListWithPath.strMbName, strDate);
+                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strMsgExt, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strGuid, strItemSubject, objMailboxFolderListWithPath.strMbName, strDate);
                                         }
 
 
@@ -1060,7 +1060,7 @@ namespace LansaZo
                                         using (MemoryStream _mspdf = new MemoryStream(contentDataArray))
                                         {
                                             string str_error_pdf = "";
-                                            DistributionServer.ErrorDetail strObjError = new DistributionServer.ErrorDetail();
+                                            DistributionServer.ErrorDetail ObjErrorDetail = new DistributionServer.ErrorDetail();
                                             // PDF text is extracted first and OCR text from
                                             // embedded images is appended after it. Here any
                                             // unsuccessful OCR result counts as partial, even one
@@ -1079,8 +1079,8 @@ namespace LansaZo
                                                     }
                                                     try
                                                     {
-                                                        contentDoc = contentDoc + Environment.NewLine + ObjOCR.OCRTesseract(img, ref strObjError);
-                                                        if ((!strObjError.bIsSuccess))
+                                                        contentDoc = contentDoc + Environment.NewLine + ObjOCR.OCRTesseract(img, ref ObjErrorDetail);
+                                                        if ((!ObjErrorDetail.bIsSuccess))
                                                         {
                                                             bIsPartialOcr = true;
                                                         }
@@ -1122,7 +1122,7 @@ namespace LansaZo
 
                                     else if ((_extEmailExt == ".xlsx") || (_extEmailExt == ".xlsm"))
                                     {
-                                        bool bIsOcrError = false;
+                                        bool bIsParseError = false;
                                         bool bIsPartialOcr = false;
                                         using (MemoryStream _ms = new MemoryStream(contentDataArray))
                                         {
@@ -1160,11 +1160,11 @@ namespace LansaZo
 
                                             if (!string.IsNullOrEmpty(strErrorReturn))
                                             {
-                                                bIsOcrError = true;
+                                                bIsParseError = true;
 
                                             }
                                         }
-                                        if (bIsOcrError)
+                                        if (bIsParseError)
                                         {
                                             string strErrExtract = "";
                                             strErrExtract = "Attachment Name : " + FileName;
@@ -1188,7 +1188,7 @@ namespace LansaZo
                                     }
                                     else if ((_extEmailExt == ".pptx") || (_extEmailExt == ".pptm"))
                                     {
-                                        bool bIsOcrError = false;
+                                        bool bIsParseError = false;
                                         bool bIsPartialOcr = false;
                                         using (MemoryStream _ms = new MemoryStream(contentDataArray))
                                         {
@@ -1226,10 +1226,10 @@ namespace LansaZo
 
                                             if (!string.IsNullOrEmpty(strErrorReturn))
                                             {
-                                                bIsOcrError = true;
+                                                bIsParseError = true;
                                             }
                                         }
-                                        if (bIsOcrError)
+                                        if (bIsParseError)
                                         {
                                             string strErrExtract = "";
                                             strErrExtract = "Attachment Name : " + FileName;
@@ -1251,7 +1251,7 @@ namespace LansaZo
                                     }
                                     else if ((_extEmailExt == ".odt") || (_extEmailExt == ".ott") || (_extEmailExt == ".ods") || (_extEmailExt == ".ots") || (_extEmailExt == ".odp"))
                                     {
-                                        bool bIsOcrError = false;
+                                        bool bIsParseError = false;
                                         bool bIsPartialOcr = false;
                                         using (MemoryStream _ms = new MemoryStream(contentDataArray))
                                         {
@@ -1290,10 +1290,10 @@ namespace LansaZo
 
                                             if (!string.IsNullOrEmpty(strErrorReturn))
                                             {
-                                                bIsOcrError = true;
+                                                bIsParseError = true;
                                             }
                                         }
-                                        if (bIsOcrError)
+                                        if (bIsParseError)
                                         {
                                             string strErrExtract = "";
                                             strErrExtract = "Attachment Name : " + FileName;
@@ -1316,7 +1316,7 @@ namespace LansaZo
                                     }
                                     else if (_extEmailExt == ".vor")
                                     {
-                                        bool bIsOcrError = false;
+                                        bool bIsParseError = false;
                                         bool bIsPartialOcr = false;
 
                                         using (MemoryStream _ms = new MemoryStream(contentDataArray))
@@ -1355,10 +1355,10 @@ namespace LansaZo
 
                                             if (!string.IsNullOrEmpty(strErrorReturn))
                                             {
-                                                bIsOcrError = true;
+                                                bIsParseError = true;
                                             }
                                         }
-                                        if (bIsOcrError)
+                                        if (bIsParseError)
                                         {
                                             string strErrExtract = "";
                                             strErrExtract = "Attachment Name : " + FileName;
@@ -1382,7 +1382,7 @@ namespace LansaZo
                                     else if ((_extEmailExt == ".sdc") || (_extEmailExt == ".sdw") || (_extEmailExt == ".stc") ||
                                         (_extEmailExt == ".stw") || (_extEmailExt == ".slk") || (_extEmailExt == ".sxc") || (_extEmailExt == ".sxw"))
                                     {
-                                        bool bIsOcrError = false;
+                                        bool bIsParseError = false;
                                         bool bIsPartialOcr = false;
 
                                         using (MemoryStream _ms = new MemoryStream(contentDataArray))
@@ -1419,10 +1419,10 @@ namespace LansaZo
 
                                             if (!string.IsNullOrEmpty(strErrorReturn))
                                             {
-                                                bIsOcrError = true;
+                                                bIsParseError = true;
                                             }
                                         }
-                                        if (bIsOcrError)
+                                        if (bIsParseError)
                                         {
                                             string strErrExtract = "";
                                             strErrExtract = "Attachment Name : " + FileName;
@@ -1463,7 +1463,7 @@ namespace LansaZo
                                         // so non-ASCII characters are kept for pattern matching.
                                         contentDoc = System.Text.Encoding.UTF8.GetString(contentDataArray);
 
-                                        bool bChecPartialOcrRtf = false;
+                                        bool bIsPartialOcr = false;
                                         // OCR runs on these text-like formats only when the
                                         // extension is in OCRFileExtention.
                                         if (m_bOCREnable && (OCRFileExtention.Contains(_extEmailExt)))
@@ -1483,7 +1483,7 @@ namespace LansaZo
                                                 contentDoc = contentDoc + Environment.NewLine + ObjOCR.OCRTesseract(img, ref ObjErrorDetail);
                                                 if ((!ObjErrorDetail.bIsSuccess) && (!string.IsNullOrEmpty(ObjErrorDetail.strErrorMessage)))
                                                 {
-                                                    bChecPartialOcrRtf = true;
+                                                    bIsPartialOcr = true;
                                                 }
                                             }
                                             catch
@@ -1493,14 +1493,14 @@ namespace LansaZo
                                         }
                                         }
 
-                                        if (bChecPartialOcrRtf)
+                                        if (bIsPartialOcr)
                                         {
-                                            string strErrInlineMsg1 = "";
-                                            strErrInlineMsg1 = "Attachment Name : " + FileName;
-                                            string strErrInlineMsg = "";
+                                            string strErrExtract = "";
+                                            strErrExtract = "Attachment Name : " + FileName;
+                                            string strMsgExt = "";
 
-                                            strErrInlineMsg = strErrInlineMsg1 + " classification partially failed as it contains unsupported images.";
-                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrInlineMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strGuid, strItemSubject, objMailboxFolderListWithPath.strMbName, strDate);
+                                            strMsgExt = strErrExtract + " classification partially failed as it contains unsupported images.";
+                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strMsgExt, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strGuid, strItemSubject, objMailboxFolderListWithPath.strMbName, strDate);
 
                                         }
 
@@ -1511,10 +1511,10 @@ namespace LansaZo
                                         // IFilter reader can open them by path. The temp file is
                                         // deleted afterwards, whether the read succeeded or
                                         // failed.
-                                        string strFilenamePen = WriteFileInDrive(memoryStream, m_FilePathWriteInDrive, GetAttachmentLeafName(FileName));
+                                        string strTempFilePath = WriteFileInDrive(memoryStream, m_FilePathWriteInDrive, GetAttachmentLeafName(FileName));
                                         try
                                         {
-                                            contentDoc = ObjDDCRead.ReadFileByIFilter(strFilenamePen, ref strErrorReturn);
+                                            contentDoc = ObjDDCRead.ReadFileByIFilter(strTempFilePath, ref strErrorReturn);
                                         }
                                         catch (Exception ex14)
                                         {
@@ -1524,7 +1524,7 @@ namespace LansaZo
                                         if(m_bOCREnable)
                                         {
 
-                                            bool bChecPartialOcrBin = false;
+                                            bool bIsPartialOcr = false;
                                             if (OCRFileExtention.Contains(_extEmailExt))
                                             {
                                                 List<Stream> lImages = ObjOCR.GetImageFromWords(memoryStream);
@@ -1543,7 +1543,7 @@ namespace LansaZo
                                                         contentDoc = contentDoc + Environment.NewLine + ObjOCR.OCRTesseract(img, ref ObjErrorDetail);
                                                         if ((!ObjErrorDetail.bIsSuccess) && (!string.IsNullOrEmpty(ObjErrorDetail.strErrorMessage)))
                                                         {
-                                                            bChecPartialOcrBin = true;
+                                                            bIsPartialOcr = true;
                                                         }
                                                     }
                                                     catch
@@ -1553,14 +1553,14 @@ namespace LansaZo
                                                 }
                                             }
 
-                                            if (bChecPartialOcrBin)
+                                            if (bIsPartialOcr)
                                             {
-                                                string strErrInlineMsg1 = "";
-                                                strErrInlineMsg1 = "Attachment Name : " + FileName;
-                                                string strErrInlineMsg = "";
+                                                string strErrExtract = "";
+                                                strErrExtract = "Attachment Name : " + FileName;
+                                                string strMsgExt = "";
 
-                                                strErrInlineMsg = strErrInlineMsg1 + " classification partially failed as it contains unsupported images.";
-                                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strErrInlineMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strGuid, strItemSubject, objMailboxFolderListWithPath.strMbName, strDate);
+                                                strMsgExt = strErrExtract + " classification partially failed as it contains unsupported images.";
+                                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strMsgExt, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strGuid, strItemSubject, objMailboxFolderListWithPath.strMbName, strDate);
 
                                             }
 
@@ -1569,9 +1569,9 @@ namespace LansaZo
                                         if (!string.IsNullOrEmpty(strErrorReturn))
                                         {
                                             WriteErrorLog(strErrorReturn);
-                                            string strErrinpen = "";
-                                            strErrinpen = "Attachment Name : " + FileName;
-                                            string strMsgpen = "";
+                                            string strErrExtract = "";
+                                            strErrExtract = "Attachment Name : " + FileName;
+                                            string strMsgExt = "";
                                             // Error texts map to user messages: a ZIP
                                             // central-directory error becomes "can not be
                                             // processed", a missing IFilter becomes "file type is
@@ -1579,24 +1579,24 @@ namespace LansaZo
                                             // with the raw error.
                                             if (strErrorReturn.Contains("End of Central Directory"))
                                             {
-                                                strMsgpen = strErrinpen + " can not be processed.";
+                                                strMsgExt = strErrExtract + " can not be processed.";
                                             }
                                             else if (strErrorReturn.Contains("No IFilter defined for"))
                                             {
-                                                strMsgpen = strErrinpen + " file type is not supported.";
+                                                strMsgExt = strErrExtract + " file type is not supported.";
                                             }
                                             else
                                             {
-                                                strMsgpen = "Failed : " + strErrinpen + " due to error : " + strErrorReturn;
+                                                strMsgExt = "Failed : " + strErrExtract + " due to error : " + strErrorReturn;
                                             }
 
-                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strMsgpen, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strGuid, strItemSubject, objMailboxFolderListWithPath.strMbName, strDate);
+                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strMsgExt, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strGuid, strItemSubject, objMailboxFolderListWithPath.strMbName, strDate);
                                         }
                                         try
                                         {
-                                            if (File.Exists(strFilenamePen))
+                                            if (File.Exists(strTempFilePath))
                                             {
-                                                File.Delete(strFilenamePen);
+                                                File.Delete(strTempFilePath);
                                             }
 
                                         }
@@ -1642,12 +1642,12 @@ namespace LansaZo
                                     {
                                         continue;
                                     }
-                                    string strFilenamePen = WriteFileInDrive(memoryStream, m_FilePathWriteInDrive, GetAttachmentLeafName(FileName));
+                                    string strTempFilePath = WriteFileInDrive(memoryStream, m_FilePathWriteInDrive, GetAttachmentLeafName(FileName));
 
                                     string strtempcontent = "";
                                     try
                                     {
-                                        strtempcontent = ObjDDCRead.ReadFileByIFilter(strFilenamePen, ref strErrorReturn);
+                                        strtempcontent = ObjDDCRead.ReadFileByIFilter(strTempFilePath, ref strErrorReturn);
                                     }
                                     catch (Exception ex15)
                                     {
@@ -1657,29 +1657,29 @@ namespace LansaZo
                                     if (!string.IsNullOrEmpty(strErrorReturn))
                                     {
                                         WriteErrorLog(strErrorReturn);
-                                        string strErrinpen = "";
-                                        strErrinpen = "Attachment Name : " + FileName;
-                                        string strMsgpen = "";
+                                        string strErrExtract = "";
+                                        strErrExtract = "Attachment Name : " + FileName;
+                                        string strMsgExt = "";
                                         if (strErrorReturn.Contains("End of Central Directory"))
                                         {
-                                            strMsgpen = strErrinpen + " can not be processed.";
+                                            strMsgExt = strErrExtract + " can not be processed.";
                                         }
                                         else if (strErrorReturn.Contains("No IFilter defined for"))
                                         {
-                                            strMsgpen = strErrinpen + " file type is not supported.";
+                                            strMsgExt = strErrExtract + " file type is not supported.";
                                         }
                                         else
                                         {
-                                            strMsgpen = "Failed : " + strErrinpen + " due to error : " + strErrorReturn;
+                                            strMsgExt = "Failed : " + strErrExtract + " due to error : " + strErrorReturn;
                                         }
 
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strMsgpen, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strGuid, strItemSubject, objMailboxFolderListWithPath.strMbName, strDate);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strMsgExt, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strGuid, strItemSubject, objMailboxFolderListWithPath.strMbName, strDate);
                                     }
                                     try
                                     {
-                                        if (File.Exists(strFilenamePen))
+                                        if (File.Exists(strTempFilePath))
                                         {
-                                            File.Delete(strFilenamePen);
+                                            File.Delete(strTempFilePath);
                                         }
 
                                     }
@@ -1703,21 +1703,21 @@ namespace LansaZo
                             strBodyAndSubject = strBodyAndSubject + " " + strItemSubject;
                             strBodyAndSubject = strBodyAndSubject.Replace("\0", "");
                             strBodyAndSubject = strBodyAndSubject.Replace("ÿ", "");
-                            strSensitiveGuid = ObjDataDiscovery.GetSensitiveInfo(strBodyAndSubject, ref objErrorDetail, ref errorMessage, ref strPathGuidInEmail);
+                            strSensitiveGuid = ObjDataDiscovery.GetSensitiveInfo(strBodyAndSubject, ref objErrorDetail, ref strEntities, ref strContentToSave);
                         }
                     }
 
                     // The final scan covers all attachment text plus body plus subject together.
-                    // Its result overwrites strSensitiveGuid and strPathGuidInEmail from the
+                    // Its result overwrites strSensitiveGuid and strContentToSave from the
                     // per-attachment or OneDrive calls above, so what gets tagged is decided by
                     // this combined pass.
                     strAttachmentText = strAttachmentText + " " + Item_Body + " " + strItemSubject;
-                    // errorMessage is cleared so that only this combined scan's message is written
+                    // strEntities is cleared so that only this combined scan's pattern names are written
                     // to the compliance property below.
-                    errorMessage = "";
+                    strEntities = "";
                     strAttachmentText = strAttachmentText.Replace("\0", "");
                     strAttachmentText = strAttachmentText.Replace("ÿ", "");
-                    strSensitiveGuid = ObjDataDiscovery.GetSensitiveInfo(strAttachmentText, ref objErrorDetail, ref errorMessage, ref strPathGuidInEmail);
+                    strSensitiveGuid = ObjDataDiscovery.GetSensitiveInfo(strAttachmentText, ref objErrorDetail, ref strEntities, ref strContentToSave);
                 }
 
 
@@ -1727,29 +1727,29 @@ namespace LansaZo
                 // written.
                 if (objErrorDetail.bIsSuccess)
                 {
-                    if (string.IsNullOrEmpty(strPathGuidInEmail))
+                    if (string.IsNullOrEmpty(strContentToSave))
                     {
-                        strPathGuidInEmail = "";
+                        strContentToSave = "";
                     }
-                    else if (strPathGuidInEmail.Length < 10)
+                    else if (strContentToSave.Length < 10)
                     {
-                        strPathGuidInEmail = "";
+                        strContentToSave = "";
                     }
                     else
                     {
-                        DateTime _dtemailreceived = DateTime.Now;
+                        DateTime dtNow = DateTime.Now;
                         string strDateLocal = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}",
-                         _dtemailreceived.ToString("yyyy"), _dtemailreceived.ToString("MM"), _dtemailreceived.ToString("dd"),
-                            _dtemailreceived.ToString("HH"), _dtemailreceived.ToString("mm"), _dtemailreceived.ToString("ss"),
-                            _dtemailreceived.ToString("tt"));
+                         dtNow.ToString("yyyy"), dtNow.ToString("MM"), dtNow.ToString("dd"),
+                            dtNow.ToString("HH"), dtNow.ToString("mm"), dtNow.ToString("ss"),
+                            dtNow.ToString("tt"));
 
                             // The outer <ps> wrapper is removed before splitting on "</p>" and put
                             // back below, so each finding is split and de-duplicated on its own.
-                            strPathGuidInEmail = strPathGuidInEmail.Replace("<ps>", "").Replace("</ps>", "");
+                            strContentToSave = strContentToSave.Replace("<ps>", "").Replace("</ps>", "");
                             // Splitting on "</p>" leaves a trailing empty part when the text ends
                             // with "</p>". The empty string is contained in any string, so it is
                             // never added once strTemp1 is non-empty.
-                            String[] arrInput = Regex.Split(strPathGuidInEmail, "</p>");
+                            String[] arrInput = Regex.Split(strContentToSave, "</p>");
                             string strTemp1 = "";
                             string strTemp2 = "";
                             foreach (string str1 in arrInput)
@@ -1771,8 +1771,8 @@ namespace LansaZo
                         // drops the leading "</p>" (4 characters) and the closing "</p>" is added
                         // back. Example: parts "A","B" give strTemp1 "</p>A</p>B", which becomes
                         // "A</p>B</p>".
-                        strPathGuidInEmail = strTemp1.Substring(4) + "</p>";
-                        strPathGuidInEmail = "<ps>" + strPathGuidInEmail + "</ps>";
+                        strContentToSave = strTemp1.Substring(4) + "</p>";
+                        strContentToSave = "<ps>" + strContentToSave + "</ps>";
 
                             strGuid = strGuid.TrimStart('<').TrimEnd('>');
                             // This is the record header written ahead of the findings: folder
@@ -1787,7 +1787,7 @@ namespace LansaZo
                             // Replacing "<ps>" splices the header in front of the de-duplicated
                             // findings, so each item produces exactly one line in the .exch
                             // output.
-                            strFullLine = strFullLine + strPathGuidInEmail.Replace("<ps>", strTemp) + Environment.NewLine;
+                            strFullLine = strFullLine + strContentToSave.Replace("<ps>", strTemp) + Environment.NewLine;
                         iCountLine++;
                     }
 
@@ -1797,7 +1797,7 @@ namespace LansaZo
 
                         try
                         {
-                            ItemCopy.TryGetProperty(AlreadyAlertProp, out bAlready);
+                            objItem.TryGetProperty(AlreadyAlertProp, out bAlready);
                         }
                         catch (Exception ex16)
                         {
@@ -1806,7 +1806,7 @@ namespace LansaZo
                         }
                         // Copied and Moved events are tagged but never alerted on, so relocating
                         // an item does not re-alert. An empty finding also sends nothing.
-                        if (!objMailboxFolderListWithPath.strEventType.Equals("Copied", StringComparison.InvariantCultureIgnoreCase) && !objMailboxFolderListWithPath.strEventType.Equals("Moved", StringComparison.InvariantCultureIgnoreCase) && !string.IsNullOrEmpty(strPathGuidInEmail))
+                        if (!objMailboxFolderListWithPath.strEventType.Equals("Copied", StringComparison.InvariantCultureIgnoreCase) && !objMailboxFolderListWithPath.strEventType.Equals("Moved", StringComparison.InvariantCultureIgnoreCase) && !string.IsNullOrEmpty(strContentToSave))
                         {
                             m_strContentTypeForAlert = "";
                             m_strContentTypeForAlert = GetContentForAlert(strContentFound);
@@ -1857,7 +1857,7 @@ namespace LansaZo
                                 // by SetPropInAppointement.
                                 if (bIssendSuccess)
                                 {
-                                    ItemCopy.SetExtendedProperty(AlreadyAlertProp, true);
+                                    objItem.SetExtendedProperty(AlreadyAlertProp, true);
 
                                 }
                             }
@@ -1868,18 +1868,18 @@ namespace LansaZo
                     }
 
                     // Appointments are re-bound and tagged through their own helpers. The else
-                    // branch writes the same properties onto ItemCopy and saves them in a single
+                    // branch writes the same properties onto objItem and saves them in a single
                     // Update.
-                    if (ItemCopy.ItemClass.StartsWith("IPM.Appointment", StringComparison.OrdinalIgnoreCase))
+                    if (objItem.ItemClass.StartsWith("IPM.Appointment", StringComparison.OrdinalIgnoreCase))
                     {
-                        Appointment app = Appointment.Bind(service, new ItemId(ItemCopy.Id.ToString()));
+                        Appointment app = Appointment.Bind(service, new ItemId(objItem.Id.ToString()));
                         SetGuidInAppointement(app, CustomPidTag, strGuid);
                         bool bAlerted;
-                        if (ItemCopy.TryGetProperty(AlreadyAlertProp, out bAlerted) && bAlerted)
+                        if (objItem.TryGetProperty(AlreadyAlertProp, out bAlerted) && bAlerted)
                         {
                             app.SetExtendedProperty(AlreadyAlertProp, true);
                         }
-                        SetPropInAppointement(app, extendedPropertyDefinition, extendedCompliancePropertyDefinition, extendedPropertyEmailPath, extendedPropertyDefinitionProfileCheckSum, strPathGuidInEmail, errorMessage, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
+                        SetPropInAppointement(app, extendedPropertyDefinition, extendedCompliancePropertyDefinition, extendedPropertyEmailPath, extendedPropertyDefinitionProfileCheckSum, strContentToSave, strEntities, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
                     }
                     else
                     {
@@ -1889,18 +1889,18 @@ namespace LansaZo
                         {
                             try
                             {
-                                ItemCopy.SetExtendedProperty(CustomPidTag, strGuid);
+                                objItem.SetExtendedProperty(CustomPidTag, strGuid);
                             }
                             catch (Exception ex17)
                             {
                                 string strerr = ex17.Message;
                             }
                         }
-                        if (!string.IsNullOrEmpty(strPathGuidInEmail))
+                        if (!string.IsNullOrEmpty(strContentToSave))
                         {
                             try
                             {
-                                ItemCopy.SetExtendedProperty(extendedPropertyDefinition, strPathGuidInEmail);
+                                objItem.SetExtendedProperty(extendedPropertyDefinition, strContentToSave);
                             }
                             catch (Exception ex18)
                             {
@@ -1909,11 +1909,11 @@ namespace LansaZo
 
                         }
 
-                        if (!string.IsNullOrEmpty(errorMessage))
+                        if (!string.IsNullOrEmpty(strEntities))
                         {
                             try
                             {
-                                ItemCopy.SetExtendedProperty(extendedCompliancePropertyDefinition, errorMessage);
+                                objItem.SetExtendedProperty(extendedCompliancePropertyDefinition, strEntities);
                             }
                             catch (Exception ex19)
                             {
@@ -1925,7 +1925,7 @@ namespace LansaZo
                         {
                             try
                             {
-                                ItemCopy.SetExtendedProperty(extendedPropertyEmailPath, objMailboxFolderListWithPath.strFolderPath);
+                                objItem.SetExtendedProperty(extendedPropertyEmailPath, objMailboxFolderListWithPath.strFolderPath);
                                 WriteErrorLog("Mailbox Path : " + objMailboxFolderListWithPath.strFolderPath);
                             }
                             catch (Exception ex20)
@@ -1940,7 +1940,7 @@ namespace LansaZo
                         {
                             try
                             {
-                                ItemCopy.SetExtendedProperty(extendedPropertyDefinitionProfileCheckSum, m_strProfilechecksum);
+                                objItem.SetExtendedProperty(extendedPropertyDefinitionProfileCheckSum, m_strProfilechecksum);
                             }
                             catch (Exception ex21)
                             {
@@ -1951,7 +1951,7 @@ namespace LansaZo
                         {
                             // All property changes for non-appointments are saved here in one
                             // call. A failure is logged, and the item keeps its old tags.
-                            ItemCopy.Update(ConflictResolutionMode.AlwaysOverwrite);
+                            objItem.Update(ConflictResolutionMode.AlwaysOverwrite);
                         }
                         catch (Exception e)
                         {
@@ -1959,9 +1959,9 @@ namespace LansaZo
                         }
 
                     }
-                    if (ItemCopy != null)
+                    if (objItem != null)
                     {
-                        ItemCopy = null;
+                        objItem = null;
                     }
 
                     if (strFullLine != "")
