@@ -276,7 +276,7 @@ namespace LansaZo
                         }
                         catch (Exception ex)
                         {
-                            var ss = ex.Message;
+                            var strError = ex.Message;
                         }
                     }
                 }
@@ -329,16 +329,16 @@ namespace LansaZo
 
                 try
                 {
-                    DateTime dtImportant;
+                    DateTime dtLastModified;
                     // Items with a generated "LAS" ID use the item's LastModifiedTime. Every other
                     // item uses the MAPI last-modification property.
                     if (strItemUniqueID.StartsWith("LAS", StringComparison.OrdinalIgnoreCase))
                     {
-                        dtImportant = objItem.LastModifiedTime;
+                        dtLastModified = objItem.LastModifiedTime;
                     }
                     else
                     {
-                        objItem.TryGetProperty(PidTagLastModificationTime, out dtImportant);
+                        objItem.TryGetProperty(PidTagLastModificationTime, out dtLastModified);
 
                     }
                     // Timestamps are stored as year_month_day_hour_min_sec_AM/PM. For example,
@@ -346,8 +346,8 @@ namespace LansaZo
                     // a 24-hour clock, so the AM/PM part is redundant, and "tt" depends on the
                     // current culture.
                     strLastModifiedTime = string.Format(
-                        "{0}_{1}_{2}_{3}_{4}_{5}_{6}", dtImportant.ToString("yyyy"), dtImportant.ToString("MM"), dtImportant.ToString("dd"),
-                        dtImportant.ToString("HH"), dtImportant.ToString("mm"), dtImportant.ToString("ss"), dtImportant.ToString("tt"));
+                        "{0}_{1}_{2}_{3}_{4}_{5}_{6}", dtLastModified.ToString("yyyy"), dtLastModified.ToString("MM"), dtLastModified.ToString("dd"),
+                        dtLastModified.ToString("HH"), dtLastModified.ToString("mm"), dtLastModified.ToString("ss"), dtLastModified.ToString("tt"));
                 }
                 catch (Exception ex)
                 {
@@ -400,8 +400,8 @@ namespace LansaZo
                     {
                         // This throws if the service time-zone ID is not a known system zone. When
                         // it does, the catch below falls back to the current UTC time.
-                        TimeZoneInfo utcZone = TimeZoneInfo.FindSystemTimeZoneById(service.TimeZone.Id);
-                        dtDeliveryTime = System.TimeZoneInfo.ConvertTimeFromUtc(dtDeliveryTime, utcZone);
+                        TimeZoneInfo timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(service.TimeZone.Id);
+                        dtDeliveryTime = System.TimeZoneInfo.ConvertTimeFromUtc(dtDeliveryTime, timeZoneInfo);
                         strEmailDeliveryTime = string.Format(
                             "{0}_{1}_{2}_{3}_{4}_{5}_{6}",
                             dtDeliveryTime.ToString("yyyy"), dtDeliveryTime.ToString("MM"), dtDeliveryTime.ToString("dd"),
@@ -573,9 +573,9 @@ namespace LansaZo
                 {
                     strEmailBodHeaderContent = objItem.Body.ToString();
                 }
-                catch (System.Exception eUpdateRecord)
+                catch (System.Exception ex)
                 {
-                    strErrorReturn = eUpdateRecord.Message;
+                    strErrorReturn = ex.Message;
 
                     WriteErrorLog(string.Concat("Failed: Reading item body due to: ", strErrorReturn));
                 }
@@ -585,9 +585,9 @@ namespace LansaZo
                 // newline per picture.
                 if (listInLineAttachment.Count > 0 && m_bOCREnable)
                 {
-                    foreach (var lstAttachment in listInLineAttachment)
+                    foreach (var objInLineAttachment in listInLineAttachment)
                     {
-                        if (lstAttachment.bIsInLinePic == true)
+                        if (objInLineAttachment.bIsInLinePic == true)
                         {
                             if (m_bIsThreadRunning == false)
                             {
@@ -598,12 +598,12 @@ namespace LansaZo
 
                             try
                             {
-                                strEmailBodHeaderContent = string.Concat(Environment.NewLine, strEmailBodHeaderContent, Environment.NewLine, ObjOCR.OCRTesseract(lstAttachment.strFilePath, ref err1));
+                                strEmailBodHeaderContent = string.Concat(Environment.NewLine, strEmailBodHeaderContent, Environment.NewLine, ObjOCR.OCRTesseract(objInLineAttachment.strFilePath, ref err1));
 
                                 if (err1.bIsSuccess == false && !string.IsNullOrEmpty(err1.strErrorMessage))
                                 {
                                     var strErrLog = "";
-                                    strErrLog = string.Concat("Inline picture \"" + lstAttachment.strFileName + "\"");
+                                    strErrLog = string.Concat("Inline picture \"" + objInLineAttachment.strFileName + "\"");
                                     var strExchLogData1 = "";
                                     if (err1.strErrorMessage.Contains("End of Central Directory"))
                                     {
@@ -621,9 +621,9 @@ namespace LansaZo
                                         // The temporary picture file is deleted only when OCR
                                         // reports an error. On success, this method leaves the
                                         // file in place.
-                                        if (System.IO.File.Exists(lstAttachment.strFilePath))
+                                        if (System.IO.File.Exists(objInLineAttachment.strFilePath))
                                         {
-                                            System.IO.File.Delete(lstAttachment.strFilePath);
+                                            System.IO.File.Delete(objInLineAttachment.strFilePath);
                                         }
                                     }
                                     catch (IOException ex)
@@ -1952,12 +1952,12 @@ namespace LansaZo
                         var strPsSaveData = "";
                         var strPsSaveDataWithOutDD = "";
 
-                        foreach (var lstin in lstOFPart)
+                        foreach (var strPart in lstOFPart)
                         {
-                            if (!strPsSaveData.Contains(lstin))
+                            if (!strPsSaveData.Contains(strPart))
                             {
-                                strPsSaveData = string.Concat(strPsSaveData, "</p>", lstin);
-                                strPsSaveDataWithOutDD = strPsSaveDataWithOutDD + lstin;
+                                strPsSaveData = string.Concat(strPsSaveData, "</p>", strPart);
+                                strPsSaveDataWithOutDD = strPsSaveDataWithOutDD + strPart;
                             }
 
                         }
