@@ -28,7 +28,7 @@ namespace LansaZo
 
             try
             {
-                bool IsEnabled = true;
+                bool bWriteInDrive = true;
 
                 string Reason = "";
 
@@ -70,7 +70,7 @@ namespace LansaZo
 
                 String strDocInfoDB = string.Empty;
 
-                string strInternatMessageId = "";
+                string strItemUniqueID = "";
 
                 string strContentType = string.Empty;
 
@@ -85,18 +85,18 @@ namespace LansaZo
                 var TagGuid = new Guid(m_strTagGuid);
 
                 int iPageSize = 300;
-                Int32 iiview = 0;
+                Int32 nOffset = 0;
 
-                ItemView iv = new ItemView(iPageSize + 1, iiview);
+                ItemView iv = new ItemView(iPageSize + 1, nOffset);
                 iv.PropertySet = new PropertySet(ItemSchema.Subject);
                 iv.OrderBy.Add(ItemSchema.DateTimeReceived, SortDirection.Descending);
                 iv.Traversal = ItemTraversal.Shallow;
 
-                string strExtractedContent = string.Empty;
+                string strEmailPathFound = string.Empty;
 
                 string Findings = string.Empty;
 
-                string strCustomGuid = "";
+                string strChecksumFound = "";
 
                 Item item = null;
 
@@ -145,7 +145,7 @@ namespace LansaZo
                 }
 
 
-                strInternatMessageId = "";
+                strItemUniqueID = "";
                 Findings = "";
 
 
@@ -158,8 +158,8 @@ namespace LansaZo
                 {
                     // The Internet message id read here does not reach later steps; it is replaced
                     // below by the entry id.
-                    item.TryGetProperty(PidTagInternetMessageId, out strInternatMessageId);
-                    strInternatMessageId = strInternatMessageId.TrimStart('<').TrimEnd('>');
+                    item.TryGetProperty(PidTagInternetMessageId, out strItemUniqueID);
+                    strItemUniqueID = strItemUniqueID.TrimStart('<').TrimEnd('>');
 
                 }
                 catch (Exception ex)
@@ -184,13 +184,13 @@ namespace LansaZo
 
                 try
                 {
-                    strInternatMessageId = "";
+                    strItemUniqueID = "";
 
 
 
                     // From here on, the item's identifier is the entry id rendered as a string. It
                     // is passed to every error dump and written into the results header.
-                    strInternatMessageId = GetExtendedProp_Byte_AsString(item, PidTagEntryId);
+                    strItemUniqueID = GetExtendedProp_Byte_AsString(item, PidTagEntryId);
 
                 }
                 catch (Exception ex)
@@ -200,7 +200,7 @@ namespace LansaZo
                 // An item with no readable entry id gets a generated id made of "LAS" plus a new
                 // GUID, 39 characters in all. Later steps test for the "LAS" prefix to choose
                 // other time sources.
-                if (string.IsNullOrEmpty(strInternatMessageId))
+                if (string.IsNullOrEmpty(strItemUniqueID))
                 {
                     bool LockTaken = false;
                     try
@@ -208,18 +208,18 @@ namespace LansaZo
                         // The lock keeps generating and stamping the id to one thread at a time.
                         // It is released in the finally block only if it was actually taken.
                         Monitor.Enter(_MessageIdLock, ref LockTaken);
-                        strInternatMessageId = string.Concat("LAS", Guid.NewGuid().ToString());
+                        strItemUniqueID = string.Concat("LAS", Guid.NewGuid().ToString());
 
 
-                        if (!string.IsNullOrEmpty(strInternatMessageId))
+                        if (!string.IsNullOrEmpty(strItemUniqueID))
                         {
                             // Appointments are bound again as Appointment and stamped through the
                             // helper. Other items get the property set directly and saved with
                             // AlwaysOverwrite, so concurrent server changes lose.
                             if (item.ItemClass.StartsWith("IPM.Appointment", StringComparison.OrdinalIgnoreCase))
                             {
-                                Appointment binfrMail = Appointment.Bind(service, new ItemId(item.Id.ToString()));
-                                SetGuidInAppointement(binfrMail, PidTagGuidPropertyCustom, strInternatMessageId);
+                                Appointment appointment = Appointment.Bind(service, new ItemId(item.Id.ToString()));
+                                SetGuidInAppointement(appointment, PidTagGuidPropertyCustom, strItemUniqueID);
 
                             }
                             else
@@ -227,7 +227,7 @@ namespace LansaZo
 
                                 try
                                 {
-                                    item.SetExtendedProperty(PidTagGuidPropertyCustom, strInternatMessageId);
+                                    item.SetExtendedProperty(PidTagGuidPropertyCustom, strItemUniqueID);
                                 }
                                 catch (Exception Exp)
                                 {
@@ -257,11 +257,11 @@ namespace LansaZo
 
                     }
                 }
-                strCustomGuid = "";
+                strChecksumFound = "";
                 try
                 {
 
-                    item.TryGetProperty(PidTagProfileChecksum, out strCustomGuid);
+                    item.TryGetProperty(PidTagProfileChecksum, out strChecksumFound);
 
                 }
                 catch (Exception ex)
@@ -276,30 +276,30 @@ namespace LansaZo
                     // When the typed read of the checksum tag returns nothing, the loaded extended
                     // properties are searched by the name "PCHK". The search stops at the first
                     // match, or as soon as the worker flag clears.
-                    if (string.IsNullOrEmpty(strCustomGuid))
+                    if (string.IsNullOrEmpty(strChecksumFound))
                     {
                         if (item.ExtendedProperties.Count > 0)
                         {
                             try
                             {
-                                foreach (ExtendedProperty extendedPropertyGuid in item.ExtendedProperties)
+                                foreach (ExtendedProperty extendedProperty in item.ExtendedProperties)
                                 {
                                     if (!m_bIsThreadRunning)
                                     {
                                         break;
                                     }
-                                    string strNameTable = "";
+                                    string strPropName = "";
 
 
-                                    strNameTable = extendedPropertyGuid.PropertyDefinition.Name;
+                                    strPropName = extendedProperty.PropertyDefinition.Name;
 
 
-                                    if (strNameTable == "PCHK")
+                                    if (strPropName == "PCHK")
                                     {
 
-                                        strCustomGuid = "";
+                                        strChecksumFound = "";
 
-                                        strCustomGuid = extendedPropertyGuid.Value.ToString();
+                                        strChecksumFound = extendedProperty.Value.ToString();
 
                                         break;
                                     }
@@ -324,7 +324,7 @@ namespace LansaZo
                 {
 
 
-                    item.TryGetProperty(PidTagEmailPath, out strExtractedContent);
+                    item.TryGetProperty(PidTagEmailPath, out strEmailPathFound);
 
                 }
                 catch (Exception ex)
@@ -336,28 +336,28 @@ namespace LansaZo
                 {
                     // This is the same fallback for the path tag: a search by the name
                     // "DDCEmailPath", ending at the first match.
-                    if (string.IsNullOrEmpty(strExtractedContent))
+                    if (string.IsNullOrEmpty(strEmailPathFound))
                     {
                         if (item.ExtendedProperties.Count > 0)
                         {
-                            foreach (ExtendedProperty extendedPropertyGuid in item.ExtendedProperties)
+                            foreach (ExtendedProperty extendedProperty in item.ExtendedProperties)
                             {
                                 if (!m_bIsThreadRunning)
                                 {
                                     break;
                                 }
-                                string strNameTable = "";
+                                string strPropName = "";
 
 
-                                strNameTable = extendedPropertyGuid.PropertyDefinition.Name;
+                                strPropName = extendedProperty.PropertyDefinition.Name;
 
 
-                                if (strNameTable == "DDCEmailPath")
+                                if (strPropName == "DDCEmailPath")
                                 {
 
-                                    strExtractedContent = "";
+                                    strEmailPathFound = "";
 
-                                    strExtractedContent = extendedPropertyGuid.Value.ToString();
+                                    strEmailPathFound = extendedProperty.Value.ToString();
 
                                     break;
                                 }
@@ -377,7 +377,7 @@ namespace LansaZo
                 {
                     // Items with a generated "LAS" id take the EWS LastModifiedTime; all others
                     // take the MAPI last-modification tag.
-                    if (strInternatMessageId.StartsWith("LAS", StringComparison.OrdinalIgnoreCase))
+                    if (strItemUniqueID.StartsWith("LAS", StringComparison.OrdinalIgnoreCase))
                     {
                         dLastModify = item.LastModifiedTime;
                     }
@@ -408,7 +408,7 @@ namespace LansaZo
                 {
                     // For "LAS" items the received time is LastModifiedTime, used as is and not
                     // converted, since bolRecivedTime skips the time-zone step.
-                    if (strInternatMessageId.StartsWith("LAS", StringComparison.OrdinalIgnoreCase))
+                    if (strItemUniqueID.StartsWith("LAS", StringComparison.OrdinalIgnoreCase))
                     {
                         try
                         {
@@ -488,12 +488,12 @@ namespace LansaZo
                 }
                 try
                 {
-                    EmailAddress[] ruleFromRecipients = ((EmailMessage)item).ToRecipients.ToArray();
+                    EmailAddress[] arrRecipients = ((EmailMessage)item).ToRecipients.ToArray();
 
-                    for (int i = 0; i < ruleFromRecipients.Count(); i++)
+                    for (int i = 0; i < arrRecipients.Count(); i++)
                     {
-                        string To = ruleFromRecipients[i].Address;
-                        m_strToRecipientEmailAddress = string.Concat(m_strToRecipientEmailAddress, To, ",");
+                        string strAddress = arrRecipients[i].Address;
+                        m_strToRecipientEmailAddress = string.Concat(m_strToRecipientEmailAddress, strAddress, ",");
                     }
                 }
                 catch (Exception ex)
@@ -509,12 +509,12 @@ namespace LansaZo
                 try
                 {
 
-                    EmailAddress[] ruleFromRecipients = ((EmailMessage)item).CcRecipients.ToArray();
+                    EmailAddress[] arrRecipients = ((EmailMessage)item).CcRecipients.ToArray();
 
-                    for (int i = 0; i < ruleFromRecipients.Count(); i++)
+                    for (int i = 0; i < arrRecipients.Count(); i++)
                     {
-                        string To = ruleFromRecipients[i].Address;
-                        m_strCCRecipientEmailAddress = string.Concat(m_strCCRecipientEmailAddress, To, ",");
+                        string strAddress = arrRecipients[i].Address;
+                        m_strCCRecipientEmailAddress = string.Concat(m_strCCRecipientEmailAddress, strAddress, ",");
                     }
                 }
                 catch (Exception ex)
@@ -530,12 +530,12 @@ namespace LansaZo
 
                 try
                 {
-                    EmailAddress[] ruleFromRecipients = ((EmailMessage)item).BccRecipients.ToArray();
+                    EmailAddress[] arrRecipients = ((EmailMessage)item).BccRecipients.ToArray();
 
-                    for (int i = 0; i < ruleFromRecipients.Count(); i++)
+                    for (int i = 0; i < arrRecipients.Count(); i++)
                     {
-                        string To = ruleFromRecipients[i].Address;
-                        m_strBCCRecipientEmailAddress = string.Concat(m_strBCCRecipientEmailAddress, To, ",");
+                        string strAddress = arrRecipients[i].Address;
+                        m_strBCCRecipientEmailAddress = string.Concat(m_strBCCRecipientEmailAddress, strAddress, ",");
                     }
                 }
                 catch (Exception ex)
@@ -564,7 +564,7 @@ namespace LansaZo
                     m_strEmailSentAtForAlert = string.Format("{0}-{1}-{2}-{3}:{4}:{5}:{6}", dateReceived.ToString("dd"), dateReceived.ToString("MM"), dateReceived.ToString("yyyy"), dateReceived.ToString("HH"), dateReceived.ToString("mm"), dateReceived.ToString("ss"), dateReceived.ToString("tt"));
                 }
 
-                TimeZoneInfo sts = service.TimeZone;
+                TimeZoneInfo serviceTimeZone = service.TimeZone;
 
                 string strSubject = "";
 
@@ -603,11 +603,11 @@ namespace LansaZo
                     strErrorReturn = ex.Message;
                 }
 
-                string itemAlert = "";
+                string strItemBody = "";
 
                 try
                 {
-                    itemAlert = item.Body;
+                    strItemBody = item.Body;
                 }
                 catch (Exception ex)
                 {
@@ -617,9 +617,9 @@ namespace LansaZo
                     WriteErrorLog(string.Concat("Failed: Reading item body due to: ", strErrorReturn));
                 }
 
-                if (!string.IsNullOrEmpty(itemAlert))
+                if (!string.IsNullOrEmpty(strItemBody))
                 {
-                    itemAlert = itemAlert.Replace("</div>", " </div>");
+                    strItemBody = strItemBody.Replace("</div>", " </div>");
                 }
 
 
@@ -630,9 +630,9 @@ namespace LansaZo
                 // entirely when OCR is off.
                 if (InLineAttachments.Count > 0 && m_bOCREnable)
                 {
-                    foreach (var item1 in InLineAttachments)
+                    foreach (var inLineAttachment in InLineAttachments)
                     {
-                        if (item1.bIsInLinePic)
+                        if (inLineAttachment.bIsInLinePic)
                         {
                             if (!m_bIsThreadRunning)
                             {
@@ -641,11 +641,11 @@ namespace LansaZo
                             DistributionServer.ErrorDetail ErrOcr = new DistributionServer.ErrorDetail();
                             try
                             {
-                                itemAlert = Environment.NewLine + itemAlert + Environment.NewLine + ObjOCR.OCRTesseract(item1.strFilePath, ref ErrOcr);
+                                strItemBody = Environment.NewLine + strItemBody + Environment.NewLine + ObjOCR.OCRTesseract(inLineAttachment.strFilePath, ref ErrOcr);
                                 if (!ErrOcr.bIsSuccess && !string.IsNullOrEmpty(ErrOcr.strErrorMessage))
                                 {
                                     string strInLineFinal = "";
-                                    strInLineFinal = string.Concat("Inline picture \"", item1.strFileName, "\"");
+                                    strInLineFinal = string.Concat("Inline picture \"", inLineAttachment.strFileName, "\"");
                                     string strFailedFileFinal = "";
                                     if (ErrOcr.strErrorMessage.Contains("End of Central Directory"))
                                     {
@@ -657,13 +657,13 @@ namespace LansaZo
                                     }
 
                                     WriteErrorLog(strFailedFileFinal);
-                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFileFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                    DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFileFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
 
                                     try
                                     {
-                                        if (File.Exists(item1.strFilePath))
+                                        if (File.Exists(inLineAttachment.strFilePath))
                                         {
-                                            File.Delete(item1.strFilePath);
+                                            File.Delete(inLineAttachment.strFilePath);
                                         }
                                     }
                                     catch (IOException exp)
@@ -685,10 +685,10 @@ namespace LansaZo
                 // are skipped.
                 if (!bHasAttachments)
                 {
-                    itemAlert = string.Concat(itemAlert, " ", strSubject);
-                    itemAlert = itemAlert.Replace("\0", "");
-                    itemAlert = itemAlert.Replace("ÿ", "");
-                    strContentType = ObjDataDiscovery.GetSensitiveInfo(itemAlert, ref ObjErr, ref Reason, ref strContentTypeForAlert);
+                    strItemBody = string.Concat(strItemBody, " ", strSubject);
+                    strItemBody = strItemBody.Replace("\0", "");
+                    strItemBody = strItemBody.Replace("ÿ", "");
+                    strContentType = ObjDataDiscovery.GetSensitiveInfo(strItemBody, ref ObjErr, ref Reason, ref strContentTypeForAlert);
                 }
                 else
                 {
@@ -703,14 +703,14 @@ namespace LansaZo
 
                         // A OneDrive sharing notice that carries no real attachments is classified
                         // from its body and subject.
-                        if (itemAlert.Contains(stroneDrive) && iItemAttachment == 0)
+                        if (strItemBody.Contains(stroneDrive) && iItemAttachment == 0)
                         {
-                            string m_strTextContentData = "";
+                            string strTextContentData = "";
 
-                            m_strTextContentData = string.Concat(itemAlert, " ", strSubject);
-                            m_strTextContentData = m_strTextContentData.Replace("\0", "");
-                            m_strTextContentData = m_strTextContentData.Replace("ÿ", "");
-                            strContentType = ObjDataDiscovery.GetSensitiveInfo(m_strTextContentData, ref ObjErr, ref Reason, ref strContentTypeForAlert);
+                            strTextContentData = string.Concat(strItemBody, " ", strSubject);
+                            strTextContentData = strTextContentData.Replace("\0", "");
+                            strTextContentData = strTextContentData.Replace("ÿ", "");
+                            strContentType = ObjDataDiscovery.GetSensitiveInfo(strTextContentData, ref ObjErr, ref Reason, ref strContentTypeForAlert);
 
                         }
 
@@ -759,7 +759,7 @@ namespace LansaZo
 
 
 
-                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
 
                             }
                             else
@@ -787,11 +787,11 @@ namespace LansaZo
                                         if (!IsFileTypeExecute(strExtensionRec))
                                         {
 
-                                            string m_strTextContentDataSub = "";
-                                            m_strTextContentDataSub = string.Concat(itemAlert, " ", strSubject);
-                                            m_strTextContentDataSub = m_strTextContentDataSub.Replace("\0", "");
-                                            m_strTextContentDataSub = m_strTextContentDataSub.Replace("ÿ", "");
-                                            strContentType += ObjDataDiscovery.GetSensitiveInfo(m_strTextContentDataSub, ref ObjErr, ref Reason, ref strContentTypeForAlertSubAtt);
+                                            string strTextContentDataSub = "";
+                                            strTextContentDataSub = string.Concat(strItemBody, " ", strSubject);
+                                            strTextContentDataSub = strTextContentDataSub.Replace("\0", "");
+                                            strTextContentDataSub = strTextContentDataSub.Replace("ÿ", "");
+                                            strContentType += ObjDataDiscovery.GetSensitiveInfo(strTextContentDataSub, ref ObjErr, ref Reason, ref strContentTypeForAlertSubAtt);
                                             strContentTypeForAlert += strContentTypeForAlertSubAtt;
 
                                         }
@@ -864,7 +864,7 @@ namespace LansaZo
                                                string.Compare(strExtensionRec, ".html", StringComparison.OrdinalIgnoreCase) == 0)
                                             {
                                                 byte[] fileDataAttachment = null;
-                                                using (StreamReader streamReader1 = new StreamReader(memoryStream))
+                                                using (StreamReader streamReader = new StreamReader(memoryStream))
                                                 {
                                                     // ToArray copies only the attachment's bytes, not the
                                                     // unused tail of the stream's backing array.
@@ -877,7 +877,7 @@ namespace LansaZo
                                                     if (strExtensionRec == ".docx" || strExtensionRec == ".docm")
                                                     {
                                                         bool bIsError = false;
-                                                        bool bOcrError1 = false;
+                                                        bool bOcrError = false;
                                                         using (MemoryStream memoryStreamFile = new MemoryStream(fileDataAttachment))
                                                         {
                                                             // The error string is cleared before each parse, so
@@ -904,7 +904,7 @@ namespace LansaZo
                                                                         strOriginalContent = strOriginalContent + Environment.NewLine + ObjOCR.OCRTesseract(imgStreams, ref ErrorOcr);
                                                                         if (!ErrorOcr.bIsSuccess && !string.IsNullOrEmpty(ErrorOcr.strErrorMessage))
                                                                         {
-                                                                            bOcrError1 = true;
+                                                                            bOcrError = true;
                                                                         }
                                                                     }
                                                                     catch
@@ -931,16 +931,16 @@ namespace LansaZo
                                                             strfileNameFail = string.Concat("Attachment Name : ", strFilename);
                                                             string strFailedFileFinal = "";
                                                             strFailedFileFinal = string.Concat("Failed : ", strfileNameFail, " due to error : File can not be processed");
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFileFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFileFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
-                                                        else if (bOcrError1)
+                                                        else if (bOcrError)
                                                         {
-                                                            String strOperation = "";
-                                                            strOperation = string.Concat("Attachment Name : ", strFilename);
+                                                            String strfileName = "";
+                                                            strfileName = string.Concat("Attachment Name : ", strFilename);
                                                             String strstatus = "";
-                                                            strstatus = string.Concat(strOperation, " classification partially failed as it contains unsupported images.");
+                                                            strstatus = string.Concat(strfileName, " classification partially failed as it contains unsupported images.");
 
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
 
                                                     }
@@ -960,20 +960,20 @@ namespace LansaZo
 
                                                         if (m_bOCREnable)
                                                         {
-                                                            // IsEnabled is always true in this method, so images
+                                                            // bWriteInDrive is always true in this method, so images
                                                             // are written to disk, OCR'd from the file path, and
                                                             // the file is then deleted.
-                                                            if (IsEnabled)
+                                                            if (bWriteInDrive)
                                                             {
-                                                                string strfilePathNew = "";
-                                                                strfilePathNew = WriteFileInDrive(memoryStream, m_FilePathWriteInDrive, strFilename);
-                                                                strOriginalContent = ObjOCR.OCRTesseract(strfilePathNew, ref ErrorOcr);
+                                                                string strFilePath = "";
+                                                                strFilePath = WriteFileInDrive(memoryStream, m_FilePathWriteInDrive, strFilename);
+                                                                strOriginalContent = ObjOCR.OCRTesseract(strFilePath, ref ErrorOcr);
 
                                                                 try
                                                                 {
-                                                                    if (File.Exists(strfilePathNew))
+                                                                    if (File.Exists(strFilePath))
                                                                     {
-                                                                        File.Delete(strfilePathNew);
+                                                                        File.Delete(strFilePath);
                                                                     }
                                                                 }
                                                                 catch (IOException exp)
@@ -1003,7 +1003,7 @@ namespace LansaZo
                                                                 strFailedFile = string.Concat("Failed : ", strfileName, " due to error : ", ErrorOcr.strErrorMessage);
                                                             }
                                                             WriteErrorLog(strFailedFile);
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFile, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFile, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
 
                                                         }
 
@@ -1064,7 +1064,7 @@ namespace LansaZo
                                                             strfileName = string.Concat("Attachment Name : ", strFilename);
                                                             string strFailedFile = "";
                                                             strFailedFile = string.Concat("Failed : ", strfileName, " due to error : File can not be processed");
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFile, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFile, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
                                                         else if (bOcrError)
                                                         {
@@ -1072,7 +1072,7 @@ namespace LansaZo
                                                             strfileName = string.Concat("Attachment Name : ", strFilename);
                                                             string strstatus = "";
                                                             strstatus = string.Concat(strfileName, " classification partially failed as it contains unsupported images.");
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
 
                                                     }
@@ -1125,16 +1125,16 @@ namespace LansaZo
                                                             strfileNameFail = string.Concat("Attachment Name : ", strFilename);
                                                             string strFailedFileFinal = "";
                                                             strFailedFileFinal = string.Concat("Failed : ", strfileNameFail, " due to error : File can not be processed");
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFileFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFileFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
                                                         else if (bOcrError)
                                                         {
-                                                            String strOperation = "";
-                                                            strOperation = string.Concat("Attachment Name : ", strFilename);
+                                                            String strfileName = "";
+                                                            strfileName = string.Concat("Attachment Name : ", strFilename);
                                                             String strstatus = "";
-                                                            strstatus = string.Concat(strOperation, " classification partially failed as it contains unsupported images.");
+                                                            strstatus = string.Concat(strfileName, " classification partially failed as it contains unsupported images.");
 
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
 
                                                     }
@@ -1187,16 +1187,16 @@ namespace LansaZo
                                                             strfileNameFail = string.Concat("Attachment Name : ", strFilename);
                                                             string strFailedFileFinal = "";
                                                             strFailedFileFinal = string.Concat("Failed : ", strfileNameFail, " due to error : File can not be processed");
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFileFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFileFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
                                                         else if (bOcrError)
                                                         {
-                                                            String strOperation = "";
-                                                            strOperation = string.Concat("Attachment Name : ", strFilename);
+                                                            String strfileName = "";
+                                                            strfileName = string.Concat("Attachment Name : ", strFilename);
                                                             String strstatus = "";
-                                                            strstatus = string.Concat(strOperation, " classification partially failed as it contains unsupported images.");
+                                                            strstatus = string.Concat(strfileName, " classification partially failed as it contains unsupported images.");
 
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
 
                                                     }
@@ -1250,16 +1250,16 @@ namespace LansaZo
                                                             strfileNameFail = string.Concat("Attachment Name : ", strFilename);
                                                             string strFailedFileFinal = "";
                                                             strFailedFileFinal = string.Concat("Failed : ", strfileNameFail, " due to error : File can not be processed");
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFileFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFileFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
                                                         else if (bOcrError)
                                                         {
-                                                            String strOperation = "";
-                                                            strOperation = string.Concat("Attachment Name : ", strFilename);
+                                                            String strfileName = "";
+                                                            strfileName = string.Concat("Attachment Name : ", strFilename);
                                                             String strstatus = "";
-                                                            strstatus = string.Concat(strOperation, " classification partially failed as it contains unsupported images.");
+                                                            strstatus = string.Concat(strfileName, " classification partially failed as it contains unsupported images.");
 
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
 
                                                     }
@@ -1310,16 +1310,16 @@ namespace LansaZo
                                                             strfileNameFail = string.Concat("Attachment Name : ", strFilename);
                                                             string strFailedFileFinal = "";
                                                             strFailedFileFinal = string.Concat("Failed : ", strfileNameFail, " due to error : File can not be processed");
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFileFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFileFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
                                                         else if (bOcrError)
                                                         {
-                                                            String strOperation = "";
-                                                            strOperation = string.Concat("Attachment Name : ", strFilename);
+                                                            String strfileName = "";
+                                                            strfileName = string.Concat("Attachment Name : ", strFilename);
                                                             String strstatus = "";
-                                                            strstatus = string.Concat(strOperation, " classification partially failed as it contains unsupported images.");
+                                                            strstatus = string.Concat(strfileName, " classification partially failed as it contains unsupported images.");
 
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
 
                                                     }
@@ -1370,16 +1370,16 @@ namespace LansaZo
                                                             strfileNameFail = string.Concat("Attachment Name : ", strFilename);
                                                             string strFailedFileFinal = "";
                                                             strFailedFileFinal = string.Concat("Failed : ", strfileNameFail, " due to error : File can not be processed");
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFileFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFailedFileFinal, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
                                                         else if (bOcrError)
                                                         {
-                                                            String strOperation = "";
-                                                            strOperation = string.Concat("Attachment Name : ", strFilename);
+                                                            String strfileName = "";
+                                                            strfileName = string.Concat("Attachment Name : ", strFilename);
                                                             String strstatus = "";
-                                                            strstatus = string.Concat(strOperation, " classification partially failed as it contains unsupported images.");
+                                                            strstatus = string.Concat(strfileName, " classification partially failed as it contains unsupported images.");
 
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
                                                     }
                                                     else if (strExtensionRec == ".txt")
@@ -1403,11 +1403,11 @@ namespace LansaZo
                                                                strExtensionRec == ".pages" || strExtensionRec == ".wpd" || strExtensionRec == ".wps" || strExtensionRec == ".tex" || strExtensionRec == ".wks" || strExtensionRec == ".rgs" || strExtensionRec == ".scc" || strExtensionRec == ".shtm" ||
                                                                 strExtensionRec == ".shtml" || strExtensionRec == ".vdx" || strExtensionRec == ".rc" || strExtensionRec == ".udl" || strExtensionRec == ".usr" || strExtensionRec == ".html")
                                                     {
-                                                        Byte[] doc = fileDataAttachment.TakeWhile(b => b != 0).ToArray();
+                                                        Byte[] trimmedByteArray = fileDataAttachment.TakeWhile(b => b != 0).ToArray();
                                                         // The other text-like formats are decoded as UTF-8,
                                                         // as .txt is, so non-ASCII text is kept.
                                                         strOriginalContent = System.Text.Encoding.UTF8.GetString(fileDataAttachment);
-                                                        bool bOcrError3 = false;
+                                                        bool bOcrError = false;
                                                         // Images inside these files are OCR'd only for
                                                         // extensions listed in OCRFileExtention.
                                                         if (m_bOCREnable && OCRFileExtention.Contains(strExtensionRec))
@@ -1427,7 +1427,7 @@ namespace LansaZo
                                                                     strOriginalContent = strOriginalContent + Environment.NewLine + ObjOCR.OCRTesseract(imgStreams, ref ErrorOcr);
                                                                     if (!ErrorOcr.bIsSuccess && !string.IsNullOrEmpty(ErrorOcr.strErrorMessage))
                                                                     {
-                                                                        bOcrError3 = true;
+                                                                        bOcrError = true;
                                                                     }
 
                                                                 }
@@ -1438,14 +1438,14 @@ namespace LansaZo
 
                                                             }
                                                         }
-                                                        if (bOcrError3)
+                                                        if (bOcrError)
                                                         {
-                                                            String strOperation = "";
-                                                            strOperation = string.Concat("Attachment Name : ", strFilename);
+                                                            String strfileName = "";
+                                                            strfileName = string.Concat("Attachment Name : ", strFilename);
                                                             String strstatus = "";
-                                                            strstatus = string.Concat(strOperation, " classification partially failed as it contains unsupported images.");
+                                                            strstatus = string.Concat(strfileName, " classification partially failed as it contains unsupported images.");
 
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
 
                                                     }
@@ -1498,12 +1498,12 @@ namespace LansaZo
                                                             }
                                                             if (bOcrError)
                                                             {
-                                                                String strOperation = "";
-                                                                strOperation = string.Concat("Attachment Name : ", strFilename);
+                                                                String strfileName = "";
+                                                                strfileName = string.Concat("Attachment Name : ", strFilename);
                                                                 String strstatus = "";
-                                                                strstatus = string.Concat(strOperation, " classification partially failed as it contains unsupported images.");
+                                                                strstatus = string.Concat(strfileName, " classification partially failed as it contains unsupported images.");
 
-                                                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strstatus, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                             }
 
                                                         }
@@ -1532,7 +1532,7 @@ namespace LansaZo
                                                                 strFileFail = string.Concat("Failed : ", strfileNameFail, " due to error : ", strErrorReturn);
                                                             }
                                                             WriteErrorLog(strFileFail);
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFileFail, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFileFail, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
                                                         }
 
 
@@ -1572,7 +1572,7 @@ namespace LansaZo
                                                 // Unlisted extensions are read only through IFilter,
                                                 // with no OCR.
                                                 byte[] fileDataAttachment = null;
-                                                using (StreamReader streamReader1 = new StreamReader(memoryStream))
+                                                using (StreamReader streamReader = new StreamReader(memoryStream))
                                                 {
                                                     memoryStream.Seek(0, SeekOrigin.Begin);
                                                     fileDataAttachment = memoryStream.ToArray();
@@ -1611,7 +1611,7 @@ namespace LansaZo
                                                             strFileFail = string.Concat("Failed : ", strfileNameFail, " due to error : ", strErrorReturn);
                                                         }
                                                         WriteErrorLog(strFileFail);
-                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFileFail, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strInternatMessageId, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
+                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strFileFail, System.DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemUniqueID, strSubject, objMailboxFolderListWithPath.strMbName, strReceivedTime);
 
                                                     }
 
@@ -1640,18 +1640,18 @@ namespace LansaZo
                         }
                         else
                         {
-                            string m_strTextContentDataItem = "";
-                            m_strTextContentDataItem = string.Concat(itemAlert, " ", strSubject);
-                            m_strTextContentDataItem = m_strTextContentDataItem.Replace("\0", "");
-                            m_strTextContentDataItem = m_strTextContentDataItem.Replace("ÿ", "");
-                            strContentType = ObjDataDiscovery.GetSensitiveInfo(m_strTextContentDataItem, ref ObjErr, ref Reason, ref strContentTypeForAlert);
+                            string strTextContentDataItem = "";
+                            strTextContentDataItem = string.Concat(strItemBody, " ", strSubject);
+                            strTextContentDataItem = strTextContentDataItem.Replace("\0", "");
+                            strTextContentDataItem = strTextContentDataItem.Replace("ÿ", "");
+                            strContentType = ObjDataDiscovery.GetSensitiveInfo(strTextContentDataItem, ref ObjErr, ref Reason, ref strContentTypeForAlert);
                         }
                     }
 
                     // The final classification covers all attachment text plus the body and
                     // subject. Reason is cleared first, so it holds only this call's reason. Its
                     // result overwrites strContentTypeForAlert through the ref parameter.
-                    strComplianceContent = string.Concat(strComplianceContent, " ", itemAlert, " ", strSubject);
+                    strComplianceContent = string.Concat(strComplianceContent, " ", strItemBody, " ", strSubject);
                     Reason = "";
                     strComplianceContent = strComplianceContent.Replace("\0", "");
                     strComplianceContent = strComplianceContent.Replace("ÿ", "");
@@ -1675,12 +1675,12 @@ namespace LansaZo
                     else
                     {
 
-                        DateTime dATesecCurr;
-                        dATesecCurr = System.DateTime.Now;
+                        DateTime dtDateReportedDateTime;
+                        dtDateReportedDateTime = System.DateTime.Now;
 
                         string strWebDateandTimeReceivedNow = "{0}_{1}_{2}_{3}_{4}_{5}_{6}";
 
-                        string strWebDateandTimeReceivedNowNew = String.Format(strWebDateandTimeReceivedNow, dATesecCurr.ToString("yyyy"), dATesecCurr.ToString("MM"), dATesecCurr.ToString("dd"), dATesecCurr.ToString("HH"), dATesecCurr.ToString("mm"), dATesecCurr.ToString("ss"), dATesecCurr.ToString("tt"));
+                        string strReportDate = String.Format(strWebDateandTimeReceivedNow, dtDateReportedDateTime.ToString("yyyy"), dtDateReportedDateTime.ToString("MM"), dtDateReportedDateTime.ToString("dd"), dtDateReportedDateTime.ToString("HH"), dtDateReportedDateTime.ToString("mm"), dtDateReportedDateTime.ToString("ss"), dtDateReportedDateTime.ToString("tt"));
 
                         strContentTypeForAlert = strContentTypeForAlert.Replace("<ps>", "").Replace("</ps>", "");
                         // Findings are deduplicated by splitting on "</p>" and keeping only pieces
@@ -1688,36 +1688,36 @@ namespace LansaZo
                         // containment, so a piece that appears inside an earlier kept piece is
                         // dropped as well. For "<p>A</p><p>B</p><p>A</p>", the pieces are "<p>A",
                         // "<p>B", "<p>A" and "". The result is "<p>A</p><p>B</p>".
-                        string[] strArrCompHeader = System.Text.RegularExpressions.Regex.Split(strContentTypeForAlert, "</p>");
+                        string[] arrFindingParts = System.Text.RegularExpressions.Regex.Split(strContentTypeForAlert, "</p>");
 
 
                         string strStoreFinal = "";
-                        string sequenceNoforMatch = "";
+                        string strKeptFindings = "";
 
-                        foreach (var item1 in strArrCompHeader)
+                        foreach (var strFindingPart in arrFindingParts)
                         {
-                            if (!strStoreFinal.Contains(item1))
+                            if (!strStoreFinal.Contains(strFindingPart))
                             {
-                                strStoreFinal = strStoreFinal + "</p>" + item1;
-                                sequenceNoforMatch += item1;
+                                strStoreFinal = strStoreFinal + "</p>" + strFindingPart;
+                                strKeptFindings += strFindingPart;
                             }
                         }
 
-                        Findings = sequenceNoforMatch;
+                        Findings = strKeptFindings;
                         // Substring(4) removes the "</p>" that the loop puts in front of the first
                         // kept piece. This assumes at least one piece was kept, which holds
                         // because the string is at least 10 characters long.
                         strContentTypeForAlert = strStoreFinal.Substring(4) + "</p>";
                         strContentTypeForAlert = "<ps>" + strContentTypeForAlert + "</ps>";
 
-                        strInternatMessageId = strInternatMessageId.TrimStart('<').TrimEnd('>');
+                        strItemUniqueID = strItemUniqueID.TrimStart('<').TrimEnd('>');
 
                         // This header carries the folder path (with the same bracket tokens as the
                         // subject), the time of processing, the received time, server, profile,
                         // subject, mailbox and id. It replaces the opening <ps> of the findings
                         // when the record is built.
                         string strCommonHeaderNew = string.Format("<ps><mp>{0}</mp><lmdt>{1}</lmdt><lat>{2}</lat><srv>{3}</srv><pr>{4}</pr><sub>{5}</sub><mbn>{6}</mbn><guid>{7}</guid>",
-                     objMailboxFolderListWithPath.strFolderPath.Replace("<", "LEP_SYML").Replace("> ", "LEP_SYMG"), strWebDateandTimeReceivedNowNew, strReceivedTime, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strSubject, objMailboxFolderListWithPath.strMbName, strInternatMessageId);
+                     objMailboxFolderListWithPath.strFolderPath.Replace("<", "LEP_SYML").Replace("> ", "LEP_SYMG"), strReportDate, strReceivedTime, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strSubject, objMailboxFolderListWithPath.strMbName, strItemUniqueID);
 
                         WriteErrorLog(string.Concat("Pattern Found  : ", strCommonHeaderNew));
 
@@ -1731,11 +1731,11 @@ namespace LansaZo
 
                     if (m_bIsAlertEnabled)
                     {
-                        bool bIsProfileChecksumChange = false;
+                        bool bIsAlreadyAlerted = false;
 
                         try
                         {
-                            item.TryGetProperty(PidTagIsAlreadyAlert, out bIsProfileChecksumChange);
+                            item.TryGetProperty(PidTagIsAlreadyAlert, out bIsAlreadyAlerted);
                         }
                         catch (Exception ex)
                         {
@@ -1756,15 +1756,15 @@ namespace LansaZo
                                 ExchangeAlertInfoDB objDBInfo = new ExchangeAlertInfoDB();
                                 // An item already flagged as alerted gets no further alert
                                 // e-mails.
-                                if (!bIsProfileChecksumChange)
+                                if (!bIsAlreadyAlerted)
                                 {
                                     if (m_bIsWithoutCred == true)
                                     {
-                                        foreach (var itemObj in m_objListAlert)
+                                        foreach (var strAlert in m_objListAlert)
                                         {
                                             if (m_bIsAlertEnabled)
                                             {
-                                                GetStringAndUpdate(itemObj);
+                                                GetStringAndUpdate(strAlert);
 
                                                 bIsAlertSend = SendWithOutCred(ref objDBInfo);
                                                 InsertSendAlertInformationInDB(objDBInfo);
@@ -1774,13 +1774,13 @@ namespace LansaZo
                                     }
                                     else
                                     {
-                                        foreach (var itemObj in m_objListAlert)
+                                        foreach (var strAlert in m_objListAlert)
                                         {
                                             if (m_bIsAlertEnabled)
                                             {
-                                                string stateCredential = "";
-                                                GetStringAndUpdate(itemObj);
-                                                bIsAlertSend = SendWitCredUsingSMTP(ref objDBInfo, ref stateCredential);
+                                                string strOutput = "";
+                                                GetStringAndUpdate(strAlert);
+                                                bIsAlertSend = SendWitCredUsingSMTP(ref objDBInfo, ref strOutput);
                                                 InsertSendAlertInformationInDB(objDBInfo);
                                             }
 
@@ -1806,23 +1806,23 @@ namespace LansaZo
                     if (item.ItemClass.StartsWith("IPM.Appointment", StringComparison.OrdinalIgnoreCase))
                     {
 
-                        Appointment binfrMail = Appointment.Bind(service, new ItemId(item.Id.ToString()));
-                        SetGuidInAppointement(binfrMail, PidTagGuidPropertyCustom, strInternatMessageId);
+                        Appointment appointment = Appointment.Bind(service, new ItemId(item.Id.ToString()));
+                        SetGuidInAppointement(appointment, PidTagGuidPropertyCustom, strItemUniqueID);
                         bool bIsAlerted;
                         if (item.TryGetProperty(PidTagIsAlreadyAlert, out bIsAlerted) && bIsAlerted)
                         {
-                            binfrMail.SetExtendedProperty(PidTagIsAlreadyAlert, true);
+                            appointment.SetExtendedProperty(PidTagIsAlreadyAlert, true);
                         }
-                        SetPropInAppointement(binfrMail, PidTagItemExcExtendedProperty, PidTagComplianceExtendedProperty, PidTagEmailPath, PidTagProfileChecksum, strContentTypeForAlert, Reason, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
+                        SetPropInAppointement(appointment, PidTagItemExcExtendedProperty, PidTagComplianceExtendedProperty, PidTagEmailPath, PidTagProfileChecksum, strContentTypeForAlert, Reason, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
 
                     }
                     else
                     {
-                        if (strInternatMessageId.StartsWith("LAS", StringComparison.OrdinalIgnoreCase))
+                        if (strItemUniqueID.StartsWith("LAS", StringComparison.OrdinalIgnoreCase))
                         {
                             try
                             {
-                                item.SetExtendedProperty(PidTagGuidPropertyCustom, strInternatMessageId);
+                                item.SetExtendedProperty(PidTagGuidPropertyCustom, strItemUniqueID);
                             }
                             catch (Exception Exp)
                             {

@@ -1737,11 +1737,11 @@ namespace LansaZo
                     }
                     else
                     {
-                        DateTime dtNow = DateTime.Now;
+                        DateTime dtDateReportedDateTime = DateTime.Now;
                         string strDateLocal = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}",
-                         dtNow.ToString("yyyy"), dtNow.ToString("MM"), dtNow.ToString("dd"),
-                            dtNow.ToString("HH"), dtNow.ToString("mm"), dtNow.ToString("ss"),
-                            dtNow.ToString("tt"));
+                         dtDateReportedDateTime.ToString("yyyy"), dtDateReportedDateTime.ToString("MM"), dtDateReportedDateTime.ToString("dd"),
+                            dtDateReportedDateTime.ToString("HH"), dtDateReportedDateTime.ToString("mm"), dtDateReportedDateTime.ToString("ss"),
+                            dtDateReportedDateTime.ToString("tt"));
 
                             // The outer <ps> wrapper is removed before splitting on "</p>" and put
                             // back below, so each finding is split and de-duplicated on its own.
