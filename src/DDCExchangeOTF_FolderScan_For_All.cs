@@ -37,7 +37,7 @@ namespace LansaZo
         /// </summary>
         private void GetItemsEventFolderForAll(ExchangeService service, FolderId objFolderId, ExchangeEventMbList objMailboxFolderListWithPath, ref string strErrorReturn, DDEngine.DataDiscovery ObjDataDiscovery, XMLManager.Profile Objprofile)
         {
-            bool bAlreadyProcesseditems = true;
+            bool bWriteInDrive = true;
             string strSenstivePatterns = "";
 
             long lTotalItemC = 0;
@@ -62,7 +62,7 @@ namespace LansaZo
             string strPrecheckSum = "";
             string strGALMEREXEmailPath = "";
             string strEmailPath = string.Empty;
-            string strSourceName = string.Empty;
+            string strEmailDeliveryTime = string.Empty;
 
             // Each pass fetches one page. The loop ends when the server reports no more items,
             // when a FindItems call fails, or when m_bIsThreadRunning is cleared.
@@ -81,12 +81,12 @@ namespace LansaZo
                 // on every run.
                 ExtendedPropertyDefinition ItemTag = new ExtendedPropertyDefinition(idDataDiscovery, m_strItemTagName, MapiPropertyType.String);
                 ExtendedPropertyDefinition ClassifyTag = new ExtendedPropertyDefinition(idDataDiscovery, m_strComplianceTagName, MapiPropertyType.String);
-                ExtendedPropertyDefinition emailPath = new ExtendedPropertyDefinition(idDataDiscovery, m_strEmailPathTagName, MapiPropertyType.String);
+                ExtendedPropertyDefinition emailPathTag = new ExtendedPropertyDefinition(idDataDiscovery, m_strEmailPathTagName, MapiPropertyType.String);
                 ExtendedPropertyDefinition prfchecksumTag = new ExtendedPropertyDefinition(idDataDiscovery, m_strProfCheckSumTagName, MapiPropertyType.String);
                 // The first pass loads only ids, tags and a few MAPI properties, so the check for
                 // already-processed items stays cheap. The full item is bound later, and only when
                 // it needs scanning.
-                view.PropertySet = new PropertySet(BasePropertySet.IdOnly, ItemSchema.Subject, ItemTag, ClassifyTag, prfchecksumTag, emailPath, PidTagInternetMessageId, PidTagEntryId, Prop_PR_STORE_ENTRYID, PidTagLastModificationTime, PidTagMessageDeliveryTime);
+                view.PropertySet = new PropertySet(BasePropertySet.IdOnly, ItemSchema.Subject, ItemTag, ClassifyTag, prfchecksumTag, emailPathTag, PidTagInternetMessageId, PidTagEntryId, Prop_PR_STORE_ENTRYID, PidTagLastModificationTime, PidTagMessageDeliveryTime);
                 FindItemsResults<Item> findResults = null;
                 try
                 {
@@ -137,7 +137,7 @@ namespace LansaZo
                     // kept.
                     strGALMEREXEmailPath = "";
                     strIdMessageId = "";
-                    strSourceName = "";
+                    strEmailDeliveryTime = "";
                     DDEngine.ErrorDetail resultNotification = new DDEngine.ErrorDetail();
 
 
@@ -217,7 +217,7 @@ namespace LansaZo
 
                     try
                     {
-                        item.TryGetProperty(emailPath, out strGALMEREXEmailPath);
+                        item.TryGetProperty(emailPathTag, out strGALMEREXEmailPath);
                     }
                     catch (Exception ex)
                     {
@@ -278,14 +278,14 @@ namespace LansaZo
                     {
                         item.TryGetProperty(PidTagMessageDeliveryTime, out objItemDeliveryTime);
                         // service.TimeZone.Id must be a Windows time zone id. If it is not found,
-                        // the catch leaves strSourceName empty, and the result line then has an
+                        // the catch leaves strEmailDeliveryTime empty, and the result line then has an
                         // empty <lat> element.
                         TimeZoneInfo timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(service.TimeZone.Id);
                         objItemDeliveryTime = TimeZoneInfo.ConvertTimeFromUtc(objItemDeliveryTime, timeZoneInfo);
                         // This builds a filesystem-friendly timestamp. For example, a delivery at
                         // 14:05:09 local time on 3 March 2021 gives "2021_03_03_14_05_09_PM". The
                         // "tt" part repeats AM or PM even though HH is already in 24-hour form.
-                        strSourceName = String.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", objItemDeliveryTime.ToString("yyyy"), objItemDeliveryTime.ToString("MM"), objItemDeliveryTime.ToString("dd"), objItemDeliveryTime.ToString("HH"), objItemDeliveryTime.ToString("mm"), objItemDeliveryTime.ToString("ss"), objItemDeliveryTime.ToString("tt"));
+                        strEmailDeliveryTime = String.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", objItemDeliveryTime.ToString("yyyy"), objItemDeliveryTime.ToString("MM"), objItemDeliveryTime.ToString("dd"), objItemDeliveryTime.ToString("HH"), objItemDeliveryTime.ToString("mm"), objItemDeliveryTime.ToString("ss"), objItemDeliveryTime.ToString("tt"));
                     }
                     catch (Exception ex)
                     {
@@ -396,22 +396,22 @@ namespace LansaZo
                                     {
                                         break;
                                     }
-                                    DistributionServer.ErrorDetail resultPdfOCR = new DistributionServer.ErrorDetail();
+                                    DistributionServer.ErrorDetail resultInlineOCR = new DistributionServer.ErrorDetail();
                                     try
                                     {
                                         // Each OCR result is added after the body, and the whole
                                         // text is wrapped in new lines each time. With several
                                         // inline pictures, the body ends up with repeated line
                                         // breaks around it.
-                                        strBody = Environment.NewLine + strBody + Environment.NewLine + ObjOCR.OCRTesseract(inlinepic.strFilePath, ref resultPdfOCR);
-                                        if (resultPdfOCR.bIsSuccess == false && !string.IsNullOrEmpty(resultPdfOCR.strErrorMessage))
+                                        strBody = Environment.NewLine + strBody + Environment.NewLine + ObjOCR.OCRTesseract(inlinepic.strFilePath, ref resultInlineOCR);
+                                        if (resultInlineOCR.bIsSuccess == false && !string.IsNullOrEmpty(resultInlineOCR.strErrorMessage))
                                         {
                                             string strInlineFileName = "";
 
                                             strInlineFileName = "Inline picture \"" + inlinepic.strFileName + "\"";
                                             string strWarnOCRResult = "";
                                             // The wording is chosen from this picture's OCR error.
-                                            if (resultPdfOCR.strErrorMessage.Contains("End of Central Directory"))
+                                            if (resultInlineOCR.strErrorMessage.Contains("End of Central Directory"))
                                             {
                                                 strWarnOCRResult = strInlineFileName + " can not be processed.";
                                             }
@@ -421,7 +421,7 @@ namespace LansaZo
                                             }
 
                                             WriteErrorLog(strWarnOCRResult);
-                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnOCRResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnOCRResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                             try
                                             {
                                                 // The temporary picture file is deleted only when
@@ -473,8 +473,8 @@ namespace LansaZo
                                 // for example a link-share notice. In that case the body and
                                 // subject are scanned here, because the attachment loop below adds
                                 // nothing.
-                                string str4OB = "shared a OneDrive for Business file with you";
-                                if (strBody.Contains(str4OB) && countAttachh == 0)
+                                string strO4B = "shared a OneDrive for Business file with you";
+                                if (strBody.Contains(strO4B) && countAttachh == 0)
                                 {
                                     string strbodyO4B = strBody + " " + strItemSubject;
                                     strbodyO4B = strbodyO4B.Replace("\0", "");
@@ -513,8 +513,8 @@ namespace LansaZo
                                     MemoryStream tempStream = new MemoryStream(); ;
                                     // If the attachment cannot be loaded, it is logged and
                                     // skipped. The rest of the item is still scanned.
-                                    bool bIsFailed = GetStreamIfLoadFailed(fileattachment, ref tempStream, ref strErrorReturn);
-                                    if (bIsFailed == false && !string.IsNullOrEmpty(strErrorReturn))
+                                    bool bIsAttachmentLoad = GetStreamIfLoadFailed(fileattachment, ref tempStream, ref strErrorReturn);
+                                    if (bIsAttachmentLoad == false && !string.IsNullOrEmpty(strErrorReturn))
                                     {
                                         string messageerr = "";
                                         if (strErrorReturn.Contains("Unexpected end of file has occurred. The following elements are not closed: "))
@@ -525,7 +525,7 @@ namespace LansaZo
                                         {
                                             messageerr = "Failed: File Attachment load due to :" + strErrorReturn;
                                         }
-                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, messageerr, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, messageerr, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                         WriteErrorLog(messageerr);
                                     }
                                     else
@@ -691,18 +691,18 @@ namespace LansaZo
                                                     {
                                                         bool filefailed = false;
                                                         bool ocrFailure = false;
-                                                        using (var memStr2 = new MemoryStream(fileBytes))
+                                                        using (var memStr = new MemoryStream(fileBytes))
                                                         {
                                                             strErrorReturn = "";
                                                             // The Office parsers report failure through
                                                             // strErrorReturn, which is cleared just before the
                                                             // call. A non-empty value afterwards marks the
                                                             // attachment as failed.
-                                                            strAttachtext = ParseDataForMsDocx(memStr2, "", "word/document.xml", ref strErrorReturn);
+                                                            strAttachtext = ParseDataForMsDocx(memStr, "", "word/document.xml", ref strErrorReturn);
                                                             if (m_bOCREnable)
                                                             {
                                                                 // Images are taken from the original stream, not
-                                                                // memStr2, so the embedded pictures are OCR'd
+                                                                // memStr, so the embedded pictures are OCR'd
                                                                 // separately from the text parse.
                                                                 List<Stream> ListDocxImage = ObjOCR.GetImageFromWords(tempStream);
                                                                 DistributionServer.ErrorDetail resultDocx = new DistributionServer.ErrorDetail();
@@ -731,7 +731,7 @@ namespace LansaZo
                                                                 }
                                                             }
 
-                                                            memStr2.Dispose();
+                                                            memStr.Dispose();
                                                             if (!string.IsNullOrEmpty(strErrorReturn))
                                                             {
                                                                 filefailed = true;
@@ -746,7 +746,7 @@ namespace LansaZo
                                                             strErrorFail = "Attachment Name : " + strAttachmentName;
                                                             string strWarnDocxResult = "";
                                                             strWarnDocxResult = "Failed : " + strErrorFail + " due to error : File can not be processed";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnDocxResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnDocxResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                         else if(ocrFailure)
                                                         {
@@ -754,7 +754,7 @@ namespace LansaZo
                                                             strOcrErrorFail = "Attachment Name : " + strAttachmentName;
                                                             string strDocxOcrMsg = "";
                                                             strDocxOcrMsg = strOcrErrorFail + " classification partially failed as it contains unsupported images.";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strDocxOcrMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strDocxOcrMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                     }
                                                     #endregion
@@ -823,10 +823,10 @@ namespace LansaZo
 
                                                         if (m_bOCREnable)
                                                         {
-                                                            // bAlreadyProcesseditems is always true here, so
+                                                            // bWriteInDrive is always true here, so
                                                             // images are always written to disk and OCR'd from
                                                             // the file. The stream-based branch never runs.
-                                                            if (bAlreadyProcesseditems)
+                                                            if (bWriteInDrive)
                                                             {
                                                                 // The file name is cut down to its last path part,
                                                                 // so a name with separators cannot write outside
@@ -866,7 +866,7 @@ namespace LansaZo
                                                                 strMessage = "Failed : " + strErrorFail + " due to error : " + resultOCR.strErrorMessage;
                                                             }
                                                             WriteErrorLog(strMessage);
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strMessage, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strMessage, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                     }
                                                     #endregion
@@ -921,7 +921,7 @@ namespace LansaZo
                                                             strErrorFail = "Attachment Name : " + strAttachmentName;
                                                             string strWarnPdfResult = "";
                                                             strWarnPdfResult = "Failed : " + strErrorFail + " due to error : File can not be processed";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnPdfResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnPdfResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                         else if (ocrFailure)
                                                         {
@@ -929,7 +929,7 @@ namespace LansaZo
                                                             strOcrErrorFail = "Attachment Name : " + strAttachmentName;
                                                             string strPdfOcrMsg = "";
                                                             strPdfOcrMsg = strOcrErrorFail + " classification partially failed as it contains unsupported images.";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strPdfOcrMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strPdfOcrMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                     }
                                                     #endregion
@@ -939,13 +939,13 @@ namespace LansaZo
                                                         bool xlsxfailed = false;
                                                         bool ocrFailure = false;
 
-                                                        using (var memstr5 = new MemoryStream(fileBytes))
+                                                        using (var memStr = new MemoryStream(fileBytes))
                                                         {
                                                             strErrorReturn = "";
                                                             // For spreadsheets, only the shared strings part is
                                                             // parsed. Numbers and inline cell values kept
                                                             // elsewhere are not included.
-                                                            strAttachtext = ParseDataForExcel(memstr5, "", "xl/sharedStrings.xml", ref strErrorReturn);
+                                                            strAttachtext = ParseDataForExcel(memStr, "", "xl/sharedStrings.xml", ref strErrorReturn);
 
                                                             if (m_bOCREnable)
                                                             {
@@ -973,7 +973,7 @@ namespace LansaZo
                                                                 }
                                                             }
 
-                                                            memstr5.Dispose();
+                                                            memStr.Dispose();
                                                             if (!string.IsNullOrEmpty(strErrorReturn))
                                                             {
                                                                 xlsxfailed = true;
@@ -985,7 +985,7 @@ namespace LansaZo
                                                             strErrorFail = "Attachment Name : " + strAttachmentName;
                                                             string strWarnExcelResult = "";
                                                             strWarnExcelResult = "Failed : " + strErrorFail + " due to error : File can not be processed";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnExcelResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnExcelResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                         else if (ocrFailure)
                                                         {
@@ -993,7 +993,7 @@ namespace LansaZo
                                                             strOcrErrorFail = "Attachment Name : " + strAttachmentName;
                                                             string strExcelOcrMsg = "";
                                                             strExcelOcrMsg = strOcrErrorFail + " classification partially failed as it contains unsupported images.";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strExcelOcrMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strExcelOcrMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                     }
                                                     #endregion
@@ -1003,13 +1003,13 @@ namespace LansaZo
                                                         bool pptxfailed = false;
                                                         bool ocrFailure = false;
 
-                                                        using (var memStr5 = new MemoryStream(fileBytes))
+                                                        using (var memStr = new MemoryStream(fileBytes))
                                                         {
                                                             strErrorReturn = "";
                                                             // Only the first slide's XML is named for the
                                                             // presentation parse. Whether other slides are read
                                                             // depends on ParseDataForPptx.
-                                                            strAttachtext = ParseDataForPptx(memStr5, "", "ppt/slides/slide1.xml", ref strErrorReturn);
+                                                            strAttachtext = ParseDataForPptx(memStr, "", "ppt/slides/slide1.xml", ref strErrorReturn);
 
                                                             if (m_bOCREnable)
                                                             {
@@ -1036,7 +1036,7 @@ namespace LansaZo
                                                                 }
                                                             }
 
-                                                            memStr5.Dispose();
+                                                            memStr.Dispose();
                                                             if (!string.IsNullOrEmpty(strErrorReturn))
                                                             {
                                                                 pptxfailed = true;
@@ -1048,15 +1048,15 @@ namespace LansaZo
                                                             strErrorFail = "Attachment Name : " + strAttachmentName;
                                                             string strWarnpptResult = "";
                                                             strWarnpptResult = "Failed : " + strErrorFail + " due to error : File can not be processed";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnpptResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnpptResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                         else if (ocrFailure)
                                                         {
                                                             string strOcrErrorFail = "";
                                                             strOcrErrorFail = "Attachment Name : " + strAttachmentName;
-                                                            string strExcelOcrMsg = "";
-                                                            strExcelOcrMsg = strOcrErrorFail + " classification partially failed as it contains unsupported images.";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strExcelOcrMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            string strPptxOcrMsg = "";
+                                                            strPptxOcrMsg = strOcrErrorFail + " classification partially failed as it contains unsupported images.";
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strPptxOcrMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                     }
                                                     #endregion
@@ -1067,10 +1067,10 @@ namespace LansaZo
                                                     {
                                                         bool odtfailed = false;
                                                         bool ocrFailure = false;
-                                                        using (var memStr5 = new MemoryStream(fileBytes))
+                                                        using (var memStr = new MemoryStream(fileBytes))
                                                         {
                                                             strErrorReturn = "";
-                                                            strAttachtext = ParseDataForODTAndODS(memStr5, "", "content.xml", ref strErrorReturn);
+                                                            strAttachtext = ParseDataForODTAndODS(memStr, "", "content.xml", ref strErrorReturn);
 
                                                             if (m_bOCREnable)
                                                             {
@@ -1097,7 +1097,7 @@ namespace LansaZo
                                                                 }
                                                             }
 
-                                                            memStr5.Dispose();
+                                                            memStr.Dispose();
                                                             if (!string.IsNullOrEmpty(strErrorReturn))
                                                             {
                                                                 odtfailed = true;
@@ -1107,9 +1107,9 @@ namespace LansaZo
                                                         {
                                                             string strErrorFail = "";
                                                             strErrorFail = "Attachment Name : " + strAttachmentName;
-                                                            string strWarnodtcResult = "";
-                                                            strWarnodtcResult = "Failed : " + strErrorFail + " due to error : File can not be processed";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnodtcResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            string strWarnOdtResult = "";
+                                                            strWarnOdtResult = "Failed : " + strErrorFail + " due to error : File can not be processed";
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnOdtResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                         else if (ocrFailure)
                                                         {
@@ -1117,7 +1117,7 @@ namespace LansaZo
                                                             strOcrErrorFail = "Attachment Name : " + strAttachmentName;
                                                             string strOdtOcrMsg = "";
                                                             strOdtOcrMsg = strOcrErrorFail + " classification partially failed as it contains unsupported images.";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strOdtOcrMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strOdtOcrMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                     }
                                                     #endregion
@@ -1126,10 +1126,10 @@ namespace LansaZo
                                                     {
                                                         bool Vorfailed = false;
                                                         bool vorocrfailed = false;
-                                                        using (var memStr5 = new MemoryStream(fileBytes))
+                                                        using (var memStr = new MemoryStream(fileBytes))
                                                         {
                                                             strErrorReturn = "";
-                                                            strAttachtext = ParseDataForVorAndWps(memStr5, "", "content.xml", ref strErrorReturn);
+                                                            strAttachtext = ParseDataForVorAndWps(memStr, "", "content.xml", ref strErrorReturn);
 
                                                             if (m_bOCREnable)
                                                             {
@@ -1156,7 +1156,7 @@ namespace LansaZo
                                                                 }
                                                             }
 
-                                                            memStr5.Dispose();
+                                                            memStr.Dispose();
                                                             if (!string.IsNullOrEmpty(strErrorReturn))
                                                             {
                                                                 Vorfailed = true;
@@ -1168,7 +1168,7 @@ namespace LansaZo
                                                             strErrorFail = "Attachment Name : " + strAttachmentName;
                                                             string strWarnvorResult = "";
                                                             strWarnvorResult = "Failed : " + strErrorFail + " due to error : File can not be processed";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnvorResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnvorResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                         else if (vorocrfailed)
                                                         {
@@ -1176,7 +1176,7 @@ namespace LansaZo
                                                             strOcrErrorFail = "Attachment Name : " + strAttachmentName;
                                                             string strVorOcrMsg = "";
                                                             strVorOcrMsg = strOcrErrorFail + " classification partially failed as it contains unsupported images.";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strVorOcrMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strVorOcrMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                     }
                                                     #endregion
@@ -1186,17 +1186,17 @@ namespace LansaZo
                                                         || (strFileAtchExtension == ".slk")|| (strFileAtchExtension == ".sxc")||(strFileAtchExtension == ".sxw"))
                                                     {
                                                         bool sdcfailed = false;
-                                                        bool sdfocrfailed = false;
-                                                        using (var memStr5 = new MemoryStream(fileBytes))
+                                                        bool sdcocrfailed = false;
+                                                        using (var memStr = new MemoryStream(fileBytes))
                                                         {
                                                             strErrorReturn = "";
-                                                            strAttachtext = ParseDataForSdcAll(memStr5, "", "content.xml", ref strErrorReturn);
+                                                            strAttachtext = ParseDataForSdcAll(memStr, "", "content.xml", ref strErrorReturn);
 
                                                             if (m_bOCREnable)
                                                             {
-                                                                List<Stream> ListImagesdcesparser = ObjOCR.GetImageFromWords(tempStream);
+                                                                List<Stream> ListSdcImage = ObjOCR.GetImageFromWords(tempStream);
                                                                 DistributionServer.ErrorDetail sdcOCRResult = new DistributionServer.ErrorDetail();
-                                                                foreach (var item2 in ListImagesdcesparser)
+                                                                foreach (var item2 in ListSdcImage)
                                                                 {
                                                                     if (m_bIsThreadRunning == false)
                                                                     {
@@ -1207,7 +1207,7 @@ namespace LansaZo
                                                                         strAttachtext = strAttachtext + Environment.NewLine + ObjOCR.OCRTesseract(item2, ref sdcOCRResult);
                                                                         if (sdcOCRResult.bIsSuccess == false && !string.IsNullOrEmpty(sdcOCRResult.strErrorMessage))
                                                                         {
-                                                                            sdfocrfailed = true;
+                                                                            sdcocrfailed = true;
                                                                         }
                                                                     }
                                                                     catch
@@ -1217,7 +1217,7 @@ namespace LansaZo
                                                                 }
                                                             }
 
-                                                            memStr5.Dispose();
+                                                            memStr.Dispose();
                                                             if (!string.IsNullOrEmpty(strErrorReturn))
                                                             {
                                                                 sdcfailed = true;
@@ -1229,15 +1229,15 @@ namespace LansaZo
                                                             strErrorFail = "Attachment Name : " + strAttachmentName;
                                                             string strWarnsdcResult = "";
                                                             strWarnsdcResult = "Failed : " + strErrorFail + " due to error : File can not be processed";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnsdcResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strWarnsdcResult, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
-                                                        else if (sdfocrfailed)
+                                                        else if (sdcocrfailed)
                                                         {
                                                             string strOcrErrorFail = "";
                                                             strOcrErrorFail = "Attachment Name : " + strAttachmentName;
-                                                            string strsdfOcrMsg = "";
-                                                            strsdfOcrMsg = strOcrErrorFail + " classification partially failed as it contains unsupported images.";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strsdfOcrMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            string strSdcOcrMsg = "";
+                                                            strSdcOcrMsg = strOcrErrorFail + " classification partially failed as it contains unsupported images.";
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strSdcOcrMsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                     }
                                                     #endregion
@@ -1304,7 +1304,7 @@ namespace LansaZo
                                                         if (m_bOCREnable && OCRFileExtention.Contains(strFileAtchExtension))
                                                         {
                                                             var innerstream = ObjOCR.GetImageFromWords(tempStream);
-                                                            DistributionServer.ErrorDetail sdcOCRResult = new DistributionServer.ErrorDetail();
+                                                            DistributionServer.ErrorDetail resultOther = new DistributionServer.ErrorDetail();
                                                             foreach (var item2 in innerstream)
                                                             {
                                                                 if (m_bIsThreadRunning == false)
@@ -1313,8 +1313,8 @@ namespace LansaZo
                                                                 }
                                                                 try
                                                                 {
-                                                                    strAttachtext = strAttachtext + Environment.NewLine + ObjOCR.OCRTesseract(item2, ref sdcOCRResult);
-                                                                    if (sdcOCRResult.bIsSuccess == false && !string.IsNullOrEmpty(sdcOCRResult.strErrorMessage))
+                                                                    strAttachtext = strAttachtext + Environment.NewLine + ObjOCR.OCRTesseract(item2, ref resultOther);
+                                                                    if (resultOther.bIsSuccess == false && !string.IsNullOrEmpty(resultOther.strErrorMessage))
                                                                     {
                                                                         ocrFailureForAscii = true;
                                                                     }
@@ -1332,7 +1332,7 @@ namespace LansaZo
                                                             strOcrErrorFail = "Attachment Name : " + strAttachmentName;
                                                             string strOtherOcrmsg = "";
                                                             strOtherOcrmsg = strOcrErrorFail + " classification partially failed as it contains unsupported images.";
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strOtherOcrmsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strOtherOcrmsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                     }
                                                     else
@@ -1360,7 +1360,7 @@ namespace LansaZo
                                                             if (OCRFileExtention.Contains(strFileAtchExtension))
                                                             {
                                                                 var innerstream = ObjOCR.GetImageFromWords(tempStream);
-                                                                DistributionServer.ErrorDetail sdcOCRResult = new DistributionServer.ErrorDetail();
+                                                                DistributionServer.ErrorDetail resultOther = new DistributionServer.ErrorDetail();
                                                                 foreach (var item2 in innerstream)
                                                                 {
                                                                     if (m_bIsThreadRunning == false)
@@ -1369,8 +1369,8 @@ namespace LansaZo
                                                                     }
                                                                     try
                                                                     {
-                                                                        strAttachtext = strAttachtext + Environment.NewLine + ObjOCR.OCRTesseract(item2, ref sdcOCRResult);
-                                                                        if (sdcOCRResult.bIsSuccess == false && !string.IsNullOrEmpty(sdcOCRResult.strErrorMessage))
+                                                                        strAttachtext = strAttachtext + Environment.NewLine + ObjOCR.OCRTesseract(item2, ref resultOther);
+                                                                        if (resultOther.bIsSuccess == false && !string.IsNullOrEmpty(resultOther.strErrorMessage))
                                                                         {
                                                                             ocrFailure = true;
                                                                         }
@@ -1388,7 +1388,7 @@ namespace LansaZo
                                                                 strOcrErrorFail = "Attachment Name : " + strAttachmentName;
                                                                 string strOtherOcrmsg = "";
                                                                 strOtherOcrmsg = strOcrErrorFail + " classification partially failed as it contains unsupported images.";
-                                                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strOtherOcrmsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                                DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strOtherOcrmsg, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                             }
                                                             
                                                         }
@@ -1417,7 +1417,7 @@ namespace LansaZo
                                                                 strMessage = "Failed : " + strErrorFail + " due to error : " + strErrorReturn;
                                                             }
                                                             WriteErrorLog(strMessage);
-                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strMessage, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                            DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strMessage, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                         }
                                                         try
                                                         {
@@ -1502,7 +1502,7 @@ namespace LansaZo
                                                             strMessage = "Failed : " + strErrorFail + " due to error : " + strErrorReturn;
                                                         }
                                                         WriteErrorLog(strMessage);
-                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strMessage, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strSourceName);
+                                                        DumpExchError("DCEX", Objprofile.AgentInfo.Server, objMailboxFolderListWithPath.strFolderPath, strMessage, DateTime.Now, "low", Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strIdMessageId, strItemSubject, objMailboxFolderListWithPath.strMbName, strEmailDeliveryTime);
                                                     }
                                                     try
                                                     {
@@ -1591,12 +1591,12 @@ namespace LansaZo
                                     strGALMEREXEmailPath = output.Substring(4) + "</p>";
                                     strGALMEREXEmailPath = "<ps>" + strGALMEREXEmailPath + "</ps>";
                                     strIdMessageId = strIdMessageId.TrimStart('<').TrimEnd('>');
-                                    string strPshardString = "<ps><mp>{0}</mp><lmdt>{1}</lmdt><lat>{2}</lat><srv>{3}</srv><pr>{4}</pr><sub>{5}</sub><mbn>{6}</mbn><guid>{7}</guid>";
+                                    string strRecordHeaderFormat = "<ps><mp>{0}</mp><lmdt>{1}</lmdt><lat>{2}</lat><srv>{3}</srv><pr>{4}</pr><sub>{5}</sub><mbn>{6}</mbn><guid>{7}</guid>";
                                     // This header line carries the folder path, discovery time,
                                     // delivery time, server, profile, subject, mailbox and message
                                     // id. It replaces the opening "<ps>" tag of the findings to
                                     // make one record.
-                                    string strPatternFound = String.Format(strPshardString, objMailboxFolderListWithPath.strFolderPath.Replace("<", "LEP_SYML").Replace("> ", "LEP_SYMG"), dt, strSourceName, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemSubject, objMailboxFolderListWithPath.strMbName, strIdMessageId);
+                                    string strPatternFound = String.Format(strRecordHeaderFormat, objMailboxFolderListWithPath.strFolderPath.Replace("<", "LEP_SYML").Replace("> ", "LEP_SYMG"), dt, strEmailDeliveryTime, Objprofile.Dataset.Sharefolders[0].Server, Objprofile.ProfileID, strItemSubject, objMailboxFolderListWithPath.strMbName, strIdMessageId);
                                     WriteErrorLog("Pattern Found  : " + strPatternFound);
                                     entireMailStringForProfileUpdate = entireMailStringForProfileUpdate + strGALMEREXEmailPath.Replace("<ps>", strPatternFound) + Environment.NewLine;
                                     ProfileCounter++;
@@ -1628,7 +1628,7 @@ namespace LansaZo
                             try
                             {
                                 Appointment appointment = Appointment.Bind(service, new ItemId(item.Id.ToString()));
-                                SetPropInAppointement(appointment, ItemTag, ClassifyTag, emailPath, prfchecksumTag, strGALMEREXEmailPath, strSenstivePatterns, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
+                                SetPropInAppointement(appointment, ItemTag, ClassifyTag, emailPathTag, prfchecksumTag, strGALMEREXEmailPath, strSenstivePatterns, objMailboxFolderListWithPath.strFolderPath, m_strProfilechecksum);
                             }
                             catch (Exception ex)
                             {
@@ -1666,7 +1666,7 @@ namespace LansaZo
                             {
                                 try
                                 {
-                                    item.SetExtendedProperty(emailPath, objMailboxFolderListWithPath.strFolderPath);
+                                    item.SetExtendedProperty(emailPathTag, objMailboxFolderListWithPath.strFolderPath);
                                 }
                                 catch (Exception ex)
                                 {
