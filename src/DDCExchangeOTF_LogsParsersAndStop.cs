@@ -612,7 +612,7 @@ namespace LansaZo
 
 
         }
-        #region "Dispose"
+        #region "Stop"
 
 
 

@@ -34,7 +34,7 @@ namespace LansaZo.Tests
         public void PdfTextIsReadPageByPageFromAStreamBuffer()
         {
             byte[] pdf = MakePdf(null, "Card 4111 1111", "Second page");
-            // Callers hand over MemoryStream.GetBuffer(), which ends in unused zero bytes.
+            // Some callers hand over MemoryStream.GetBuffer(), which ends in unused zero bytes.
             Array.Resize(ref pdf, pdf.Length * 2);
             string text = "";
             string error = "";

@@ -1,5 +1,5 @@
 // Stand-in for the EWS Managed API, played over the folder store of ExchangeStore.cs: not the real library.
-// Written from the back end's call sites. This file: the enumerations, exceptions and small value types.
+// Only what the back end calls. This file: the enumerations, exceptions and small value types.
 using System;
 
 namespace Microsoft.Exchange.WebServices.Data

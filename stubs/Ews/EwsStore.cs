@@ -171,7 +171,7 @@ namespace ExchangeStandIn
         internal static List<T> Page<T>(List<T> all, int iOffset, int iPageSize, out bool bMoreAvailable)
         {
             List<T> page = all.Skip(iOffset).Take(iPageSize).ToList();
-            bMoreAvailable = (long)iOffset + page.Count < all.Count;
+            bMoreAvailable = iOffset + page.Count < all.Count;
             return page;
         }
 

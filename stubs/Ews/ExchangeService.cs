@@ -1,5 +1,5 @@
 // Stand-in for the EWS Managed API, played over the folder store of ExchangeStore.cs: not the real library.
-// Written from the back end's call sites. This file: the service. Each request first checks that the store
+// Only what the back end calls. This file: the service. Each request first checks that the store
 // is reachable and that the credentials log on (ExchangeStore.Logon), then works on the mailbox it names.
 using System;
 using System.Collections.Concurrent;

@@ -1,5 +1,5 @@
 // Stand-in for the EWS Managed API, played over the folder store of ExchangeStore.cs: not the real library.
-// Written from the back end's call sites. This file: mail folders (the sub-folders of a mailbox folder that
+// Only what the back end calls. This file: mail folders (the sub-folders of a mailbox folder that
 // are not `.item` folders), views, search filters and find results.
 using System;
 using System.Collections;

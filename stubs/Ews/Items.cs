@@ -1,5 +1,5 @@
 // Stand-in for the EWS Managed API, played over the folder store of ExchangeStore.cs: not the real library.
-// Written from the back end's call sites. This file: items (an item is a `.item` folder with message.txt,
+// Only what the back end calls. This file: items (an item is a `.item` folder with message.txt,
 // attachment files and properties.txt), e-mail addresses, bodies and file attachments.
 using System;
 using System.Collections;

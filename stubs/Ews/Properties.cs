@@ -1,5 +1,5 @@
 // Stand-in for the EWS Managed API, played over the folder store of ExchangeStore.cs: not the real library.
-// Written from the back end's call sites. This file: property definitions, property sets, schemas, extended
+// Only what the back end calls. This file: property definitions, property sets, schemas, extended
 // properties and the bag of loaded values that items and folders keep.
 using System;
 using System.Collections;

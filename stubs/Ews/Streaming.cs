@@ -1,5 +1,5 @@
 // Stand-in for the EWS Managed API, played over the folder store of ExchangeStore.cs: not the real library.
-// Written from the back end's call sites. This file: streaming notifications. An open connection polls the
+// Only what the back end calls. This file: streaming notifications. An open connection polls the
 // mailbox folder of each subscription about once a second on a background thread and reports what changed
 // since the last look.
 using System;

@@ -23,7 +23,7 @@ namespace DDEngine
                 return;
             }
 
-            // Callers pass MemoryStream.GetBuffer(), which may carry unused zero bytes after %%EOF.
+            // Some callers pass MemoryStream.GetBuffer(), which may carry unused zero bytes after %%EOF.
             int length = pdfBytes.Length;
             while (length > 0 && pdfBytes[length - 1] == 0)
             {
